@@ -1,11 +1,20 @@
 // Local stand-ins for the outside servers that PrinoNex talks to (KSeF, white list, GUS, KRS,
 // licence, update, crash reports, mail). Listens on loopback only; one file per replaced server.
 // dotnet run --project stubs/ExternalServices -- --urls http://127.0.0.1:5080
-var builder = WebApplication.CreateBuilder(args);
-var app = builder.Build();
-string dataDir = Path.Combine(AppContext.BaseDirectory, "Data");
+StubServer.Build(args).Run();
 
-app.MapGet("/", () => "PrinoNex local stand-ins");
-// Each server's file adds one line here: app.MapXxx(dataDir);
+public static class StubServer
+{
+    /// <summary>Builds the stand-ins; the tests start it in-process on a free loopback port (--urls http://127.0.0.1:0).</summary>
+    public static WebApplication Build(string[] args, string? dataDir = null)
+    {
+        var builder = WebApplication.CreateBuilder(args);
+        var app = builder.Build();
+        dataDir ??= Path.Combine(AppContext.BaseDirectory, "Data");
 
-app.Run();
+        app.MapGet("/", () => "PrinoNex local stand-ins");
+        // Each server's file adds one line here, e.g. app.MapKsef(dataDir);
+
+        return app;
+    }
+}
