@@ -15,9 +15,9 @@ using Fakturki.Models;
 using PrinoNex.Models;
 using PrinoNex.Services;
 using Microsoft.Data.Sqlite;
-using MigraDoc.DocumentObjectModel.Tables;
-using MigraDoc.Rendering;
-using PdfSharp.Pdf;
+using MigraDocCore.DocumentObjectModel.Tables;
+using MigraDocCore.Rendering;
+using PdfSharpCore.Pdf;
 using QRCoder;
 
 namespace PrinoNex

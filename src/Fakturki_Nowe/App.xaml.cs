@@ -69,7 +69,7 @@ namespace PrinoNex
 
                 try
                 {
-                    var crashWindow = new CrashReportWindow(e.Exception, isCriticalTermination: false);
+                    var crashWindow = new CrashReportWindow(e.Exception, isFatal: false);
                     crashWindow.ShowDialog();
                 }
                 catch
@@ -97,7 +97,7 @@ namespace PrinoNex
 
                     try
                     {
-                        var crashWindow = new CrashReportWindow(ex, isCriticalTermination: true);
+                        var crashWindow = new CrashReportWindow(ex, isFatal: true);
                         crashWindow.ShowDialog();
                     }
                     catch

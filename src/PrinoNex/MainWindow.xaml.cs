@@ -5,10 +5,10 @@ using Fakturki.Services;
 using PrinoNex.Models;
 using PrinoNex.Services;
 using Microsoft.Win32;
-using MigraDoc.DocumentObjectModel;
-using MigraDoc.DocumentObjectModel.Shapes;
+using MigraDocCore.DocumentObjectModel;
+using MigraDocCore.DocumentObjectModel.Shapes;
 using Microsoft.Web.WebView2.Core;
-using PdfSharp.Fonts;
+using PdfSharpCore.Fonts;
 
 using System;
 using System.Collections.Generic;

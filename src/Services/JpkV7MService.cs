@@ -4,6 +4,7 @@ using System.Linq;
 using System.Text;
 using System.Xml;
 using System.Xml.Linq;
+using System.Xml.Schema;
 using Fakturki.Data;
 using Fakturki.Models;
 using PrinoNex.Models;

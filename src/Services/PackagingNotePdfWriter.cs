@@ -1,9 +1,9 @@
 using System.IO;
 using Fakturki.Models;
 using PrinoNex.Models;
-using MigraDoc.DocumentObjectModel;
-using MigraDoc.DocumentObjectModel.Tables;
-using MigraDoc.Rendering;
+using MigraDocCore.DocumentObjectModel;
+using MigraDocCore.DocumentObjectModel.Tables;
+using MigraDocCore.Rendering;
 
 namespace PrinoNex.Services;
 
@@ -22,7 +22,7 @@ public static class PackagingNotePdfWriter
         var linked = section.AddParagraph("Dokument powiązany: " + (string.IsNullOrWhiteSpace(note.NumerFaktury) ? "brak" : note.NumerFaktury)); linked.Format.SpaceBefore = Unit.FromMillimeter(7); linked.Format.SpaceAfter = Unit.FromMillimeter(4); linked.Format.Font.Bold = true;
         var table = section.AddTable(); table.Borders.Width = 0.5;
         foreach (double width in new[] { 0.8, 2.2, 5.2, 2.1, 1.7, 2.5, 2.5 }) table.AddColumn(Unit.FromCentimeter(width));
-        var header = table.AddRow(); header.Shading.Color = Color.FromRgb(226, 232, 240);
+        var header = table.AddRow(); header.Shading.Color = new Color(226, 232, 240);
         string[] headers = { "Lp.", "Operacja", "Rodzaj opakowania", "Pojemność", "Ilość", "Kaucja jedn.", "Wartość" };
         for (int i = 0; i < headers.Length; i++) { header.Cells[i].AddParagraph(headers[i]); header.Cells[i].Format.Font.Bold = true; }
         int no = 1;
@@ -36,7 +36,7 @@ public static class PackagingNotePdfWriter
         var notice = section.AddParagraph("Dokument ewidencyjny opakowań zwrotnych. Nie jest fakturą VAT ani fakturą korygującą."); notice.Format.SpaceBefore = Unit.FromMillimeter(5); notice.Format.Font.Color = Colors.Gray;
         var signatures = section.AddTable(); signatures.AddColumn(Unit.FromCentimeter(8)); signatures.AddColumn(Unit.FromCentimeter(1.6)); signatures.AddColumn(Unit.FromCentimeter(8)); signatures.Format.SpaceBefore = Unit.FromMillimeter(18);
         var sig = signatures.AddRow(); sig.Cells[0].AddParagraph("................................................\nwydający"); sig.Cells[2].AddParagraph("................................................\nprzyjmujący"); sig.Cells[2].Format.Alignment = ParagraphAlignment.Right;
-        var renderer = new PdfDocumentRenderer { Document = document }; renderer.RenderDocument(); renderer.PdfDocument.Save(path); return path;
+        var renderer = new PdfDocumentRenderer(unicode: true) { Document = document }; renderer.RenderDocument(); renderer.PdfDocument.Save(path); return path;
     }
 
     public static string GetPath(string number, DateTime date)

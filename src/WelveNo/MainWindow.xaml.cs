@@ -10,7 +10,7 @@ using Microsoft.Data.Sqlite;
 using Microsoft.Win32;
 using Microsoft.Web.WebView2.Core;
 using Microsoft.Web.WebView2.Wpf;
-using MigraDoc.DocumentObjectModel;
+using MigraDocCore.DocumentObjectModel;
 using QRCoder;
 using System;
 using System.Collections.Generic;

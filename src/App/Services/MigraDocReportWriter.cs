@@ -4,10 +4,10 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Xml.Linq;
-using MigraDoc.DocumentObjectModel;
-using MigraDoc.DocumentObjectModel.Tables;
-using MigraDoc.Rendering;
-using PdfSharp.Pdf;
+using MigraDocCore.DocumentObjectModel;
+using MigraDocCore.DocumentObjectModel.Tables;
+using MigraDocCore.Rendering;
+using PdfSharpCore.Pdf;
 
 namespace PrinoNex.Services;
 
@@ -16,9 +16,9 @@ namespace PrinoNex.Services;
 /// </summary>
 internal static class MigraDocReportWriter
 {
-    private static readonly Color HeaderBlue = Color.FromRgb(30, 58, 138);
-    private static readonly Color HeaderBackground = Color.FromRgb(241, 245, 249);
-    private static readonly Color TotalBackground = Color.FromRgb(238, 242, 255);
+    private static readonly Color HeaderBlue = new Color(30, 58, 138);
+    private static readonly Color HeaderBackground = new Color(241, 245, 249);
+    private static readonly Color TotalBackground = new Color(238, 242, 255);
     private static readonly CultureInfo Pl = new("pl-PL");
 
     public static string WritePurchase(PurchaseRegisterSummary summary, Models.AppSettings settings, string targetPath)
@@ -42,7 +42,7 @@ internal static class MigraDocReportWriter
                 notes += $" Dokumenty w walutach innych niż PLN: {summary.ForeignCurrencyCount}; nie są sumowane z PLN.";
             }
             var warning = section.AddParagraph(notes.Trim());
-            warning.Format.Font.Color = Color.FromRgb(146, 64, 14);
+            warning.Format.Font.Color = new Color(146, 64, 14);
             warning.Format.SpaceBefore = Unit.FromPoint(5);
         }
 
@@ -201,7 +201,7 @@ internal static class MigraDocReportWriter
         {
             var warning = section.AddParagraph(
                 $"Uwaga: dokumenty wymagające sprawdzenia: {purchases.PendingCount}; dokumenty w walutach innych niż PLN: {purchases.ForeignCurrencyCount}. Nie zostały ujęte w wyniku.");
-            warning.Format.Font.Color = Color.FromRgb(146, 64, 14);
+            warning.Format.Font.Color = new Color(146, 64, 14);
             warning.Format.SpaceBefore = Unit.FromPoint(7);
         }
         AddFooter(section, "Raport pomocniczy. Szacunkowy wynik stanowi VAT należny ze sprzedaży pomniejszony o VAT do odliczenia z zatwierdzonych zakupów w PLN. Korekty, ulgi i kwoty z poprzednich okresów mogą zmienić rozliczenie.");
@@ -306,7 +306,7 @@ internal static class MigraDocReportWriter
     private static Table AddTable(Section section, double[] widthsMm, params string[] headers)
     {
         var table = section.AddTable();
-        table.Borders.Width = Unit.FromPoint(0.45); table.Borders.Color = Color.FromRgb(203, 213, 225);
+        table.Borders.Width = Unit.FromPoint(0.45); table.Borders.Color = new Color(203, 213, 225);
         double total = widthsMm.Sum();
         double printableWidthCm = section.PageSetup.Orientation == Orientation.Landscape ? 27.5 : 19.2;
         double scale = total > 0 ? printableWidthCm / total : 1;
@@ -360,7 +360,7 @@ internal static class MigraDocReportWriter
     {
         var dir = Path.GetDirectoryName(targetPath);
         if (!string.IsNullOrWhiteSpace(dir)) Directory.CreateDirectory(dir);
-        var renderer = new PdfDocumentRenderer { Document = document };
+        var renderer = new PdfDocumentRenderer(unicode: true) { Document = document };
         renderer.RenderDocument();
         renderer.PdfDocument.PageLayout = PdfPageLayout.SinglePage;
         renderer.PdfDocument.Save(targetPath);

@@ -66,7 +66,7 @@ namespace PrinoNex
             string reference = await CrashReporterService.ReportExceptionAsync(
                 _exception,
                 "Ręczne zgłoszenie z okna błędu",
-                forceNetworkSend: true);
+                userApproved: true);
 
             if (string.IsNullOrWhiteSpace(reference))
             {

@@ -1,3 +1,4 @@
+using System.IO;
 using PrinoNex.Models;
 using Microsoft.Data.Sqlite;
 

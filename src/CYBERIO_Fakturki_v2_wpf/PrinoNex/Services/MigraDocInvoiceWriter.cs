@@ -1,12 +1,14 @@
+using System.IO;
 using System.Globalization;
-using MigraDoc.DocumentObjectModel;
-using MigraDoc.DocumentObjectModel.Shapes;
-using MigraDoc.DocumentObjectModel.Tables;
-using MigraDoc.Rendering;
+using MigraDocCore.DocumentObjectModel;
+using MigraDocCore.DocumentObjectModel.Shapes;
+using MigraDocCore.DocumentObjectModel.MigraDoc.DocumentObjectModel.Shapes;
+using MigraDocCore.DocumentObjectModel.Tables;
+using MigraDocCore.Rendering;
 using QRCoder;
-using Color = MigraDoc.DocumentObjectModel.Color;
-using DocumentTable = MigraDoc.DocumentObjectModel.Tables.Table;
-using DocumentUnit = MigraDoc.DocumentObjectModel.Unit;
+using Color = MigraDocCore.DocumentObjectModel.Color;
+using DocumentTable = MigraDocCore.DocumentObjectModel.Tables.Table;
+using DocumentUnit = MigraDocCore.DocumentObjectModel.Unit;
 using Faktura = Fakturki.Models.Faktura;
 
 namespace PrinoNex.Services;
@@ -16,8 +18,8 @@ internal static class MigraDocInvoiceWriter
     private static readonly CultureInfo Pl = new("pl-PL");
     private static readonly Color BorderColor = Colors.Black;
     private static readonly Color HeaderBackground = Colors.White;
-    private static readonly Color Muted = Color.FromRgb(75, 85, 99);
-    private static readonly Color AccentBackground = Color.FromRgb(239, 246, 255);
+    private static readonly Color Muted = new Color(75, 85, 99);
+    private static readonly Color AccentBackground = new Color(239, 246, 255);
 
     private sealed record InvoiceLayout(
         double PartiesAfter,
@@ -53,7 +55,7 @@ internal static class MigraDocInvoiceWriter
             var correctionSummary = AddSummary(section, invoice, layout);
             AddPaymentAndQr(section, invoice, ksefVisualization, ksefInvoiceHash, ksefEnvironment, temporaryImages, layout, correctionSummary);
 
-            var renderer = new PdfDocumentRenderer { Document = document };
+            var renderer = new PdfDocumentRenderer(unicode: true) { Document = document };
             renderer.RenderDocument();
             renderer.PdfDocument.Save(path);
             return path;
@@ -382,7 +384,7 @@ internal static class MigraDocInvoiceWriter
         }
     }
 
-    private static MigraDoc.DocumentObjectModel.Tables.Table? AddSummary(Section section, Faktura invoice, InvoiceLayout layout)
+    private static MigraDocCore.DocumentObjectModel.Tables.Table? AddSummary(Section section, Faktura invoice, InvoiceLayout layout)
     {
         AddVerticalSpace(section, layout.SummaryBefore);
         if (invoice.CzyKorekta)
@@ -488,7 +490,7 @@ internal static class MigraDocInvoiceWriter
         string? environment,
         List<string> temporaryImages,
         InvoiceLayout layout,
-        MigraDoc.DocumentObjectModel.Tables.Table? correctionSummary)
+        MigraDocCore.DocumentObjectModel.Tables.Table? correctionSummary)
     {
         if (!invoice.CzyKorekta)
         {
@@ -575,7 +577,8 @@ internal static class MigraDocInvoiceWriter
         File.WriteAllBytes(path, bytes);
         images.Add(path);
         var paragraph = cell.AddParagraph();
-        var image = paragraph.AddImage(path);
+        ImageSource.ImageSourceImpl ??= new PdfSharpCore.Utils.ImageSharpImageSource<SixLabors.ImageSharp.PixelFormats.Rgba32>();
+        var image = paragraph.AddImage(ImageSource.FromFile(path));
         image.Width = DocumentUnit.FromCentimeter(sizeCm);
         image.LockAspectRatio = true;
         paragraph.Format.Alignment = ParagraphAlignment.Left;
@@ -682,7 +685,7 @@ internal static class MigraDocInvoiceWriter
     {
         foreach (DocumentObject element in cell.Elements)
         {
-            if (element is MigraDoc.DocumentObjectModel.Paragraph paragraph)
+            if (element is MigraDocCore.DocumentObjectModel.Paragraph paragraph)
             {
                 paragraph.Format.LineSpacingRule = LineSpacingRule.Exactly;
                 paragraph.Format.LineSpacing = DocumentUnit.FromPoint(points);
