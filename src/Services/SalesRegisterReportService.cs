@@ -104,16 +104,17 @@ public class SalesRegisterReportService
                     entry.NabywcaNazwa = fullFaktura.Nabywca?.Nazwa ?? inv.NabywcaNazwa ?? string.Empty;
                     entry.NumerKSeF = fullFaktura.NumerKSeF ?? inv.NumerKSeF ?? string.Empty;
 
-                    entry.RazemNetto = fullFaktura.SumaNetto;
-                    entry.RazemVat = fullFaktura.SumaVat;
-                    entry.RazemBrutto = fullFaktura.SumaBrutto;
+                    // Korekta wchodzi do rejestru różnicą (po korekcie - przed korektą), jak w jej PDF.
+                    entry.RazemNetto = fullFaktura.CzyKorekta ? fullFaktura.Pozycje.Sum(p => p.WartoscNettoKorekty(false) - p.WartoscNettoKorekty(true)) : fullFaktura.SumaNetto;
+                    entry.RazemVat = fullFaktura.CzyKorekta ? fullFaktura.Pozycje.Sum(p => p.VatKorekty(false) - p.VatKorekty(true)) : fullFaktura.SumaVat;
+                    entry.RazemBrutto = entry.RazemNetto + entry.RazemVat;
 
                     if (fullFaktura.Pozycje != null)
                     {
                         foreach (var pos in fullFaktura.Pozycje)
                         {
-                            var netto = pos.WartoscNetto;
-                            var vat = pos.Vat;
+                            var netto = fullFaktura.CzyKorekta ? pos.WartoscNettoKorekty(false) - pos.WartoscNettoKorekty(true) : pos.WartoscNetto;
+                            var vat = fullFaktura.CzyKorekta ? pos.VatKorekty(false) - pos.VatKorekty(true) : pos.Vat;
                             var rate = pos.StawkaVat;
 
                             if (rate == 23m) { entry.Netto23 += netto; entry.Vat23 += vat; }
