@@ -12,7 +12,7 @@ public sealed class WhiteListService
     private static readonly ConcurrentDictionary<string, WhiteListCompany> DailyCache = new();
     private static readonly HttpClient Http = new()
     {
-        BaseAddress = new Uri("https://wl-api.mf.gov.pl/"),
+        BaseAddress = new Uri(Environment.GetEnvironmentVariable("FAKTURKI_WHITELIST_URL") ?? "https://wl-api.mf.gov.pl/"),
         Timeout = TimeSpan.FromSeconds(20)
     };
 

@@ -90,7 +90,7 @@ namespace PrinoNex.Services
                     message = Sanitize(message, 1000),
                     stackTrace = Sanitize(stackTrace, 6000)
                 };
-                using var request = new HttpRequestMessage(HttpMethod.Post, "https://crash-reports.example/crash-report");
+                using var request = new HttpRequestMessage(HttpMethod.Post, (Environment.GetEnvironmentVariable("FAKTURKI_CRASH_URL") ?? "https://crash-reports.example") + "/crash-report");
                 request.Content = JsonContent.Create(body);
                 request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token);
                 using var response = await Http.SendAsync(request);

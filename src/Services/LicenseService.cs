@@ -16,7 +16,7 @@ namespace PrinoNex.Services
 {
     public sealed class LicenseService
     {
-        public const string BackendUrl = "https://license-backend.example";
+        public static string BackendUrl => Environment.GetEnvironmentVariable("FAKTURKI_LICENSE_URL") ?? "https://license-backend.example";
         
         private static readonly TimeSpan OfflineGracePeriod = TimeSpan.FromDays(7);
 

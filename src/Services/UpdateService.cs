@@ -26,8 +26,8 @@ namespace PrinoNex.Services
             RollbackRoot,
             "rollback.json");
 
-        private const string VersionJsonUrl = "https://updates.example/version.json";
-        private const string ReleasesJsonUrl = "https://updates.example/releases.json";
+        private static string VersionJsonUrl => (Environment.GetEnvironmentVariable("FAKTURKI_UPDATE_URL") ?? "https://updates.example") + "/version.json";
+        private static string ReleasesJsonUrl => (Environment.GetEnvironmentVariable("FAKTURKI_UPDATE_URL") ?? "https://updates.example") + "/releases.json";
 
         private readonly static HttpClient _httpClient = new HttpClient();
 
