@@ -14,6 +14,13 @@ public static class StubServer
 
         app.MapGet("/", () => "PrinoNex local stand-ins");
         // Each server's file adds one line here, e.g. app.MapKsef(dataDir);
+        app.MapWhiteList(dataDir);
+        app.MapGus(dataDir);
+        app.MapKrs(dataDir);
+        app.MapLicense(dataDir);
+        app.MapUpdate(dataDir);
+        app.MapCrashReports(dataDir);
+        app.MapMail(dataDir);
 
         return app;
     }
