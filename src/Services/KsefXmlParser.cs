@@ -101,7 +101,7 @@ namespace PrinoNex.Services
                 f.NumerFakturyKorygowanej = Element(dkap, "NrFaKorygowanej")?.Value ?? "";
                 f.DataWystawieniaFakturyKorygowanej = PobierzDate(Element(dkap, "DataWystFaKorygowanej")?.Value);
 
-                var podmiot2k = Element(root, "Podmiot2K");
+                var podmiot2k = Element(fa, "Podmiot2K");
                 if (podmiot2k != null)
                 {
                     f.CzyKorektaDanychNabywcy = true;

@@ -45,6 +45,7 @@ public class KsefDocumentsTests
         DataWystawieniaFakturyKorygowanej = new DateTime(2026, 3, 2),
         NumerKsefFakturyKorygowanej = "5265877635-20260302-0200A0D6723E-C2",
         PowodKorekty = "Zwrot części towaru",
+        CzyKorektaDanychNabywcy = true, NabywcaNazwaPrzedKorekta = "Sklep Stary", NabywcaNipPrzedKorekta = "7740001454", NabywcaAdresPrzedKorekta = "Rynek 1",
         WartoscOpakowanWydanych = 45m,
         WartoscOpakowanZwroconych = 12.5m,
         Pozycje =
@@ -62,7 +63,7 @@ public class KsefDocumentsTests
         f.Numer, f.DataWystawienia, f.DataSprzedazy, f.TerminPlatnosci, f.MiejsceWystawienia, Uwagi = f.Uwagi ?? "",
         Sprzedawca = new { f.Sprzedawca.Nazwa, f.Sprzedawca.NIP, f.Sprzedawca.Adres, f.Sprzedawca.Konto },
         Nabywca = new { f.Nabywca.Nazwa, f.Nabywca.NIP, f.Nabywca.Adres },
-        f.CzyKorekta, f.PowodKorekty, f.NumerFakturyKorygowanej, f.DataWystawieniaFakturyKorygowanej,
+        f.CzyKorekta, f.PowodKorekty, f.CzyKorektaDanychNabywcy, f.NabywcaNazwaPrzedKorekta, f.NabywcaNipPrzedKorekta, f.NabywcaAdresPrzedKorekta, f.NumerFakturyKorygowanej, f.DataWystawieniaFakturyKorygowanej,
         f.WartoscOpakowanWydanych, f.WartoscOpakowanZwroconych,
         f.Pozycje
     };
