@@ -256,7 +256,7 @@ public class JpkV7MService
                  new XElement(tns + "DataZakupu", k.IssueDate.ToString("yyyy-MM-dd"))
             );
 
-            if (!string.IsNullOrWhiteSpace(k.KsefNumber))
+            if (!string.IsNullOrWhiteSpace(k.KsefNumber) && !k.IsManualPurchase)
                 wiersz.Add(new XElement(tns + "NrKSeF", k.KsefNumber));
             else
                 wiersz.Add(new XElement(tns + "BFK", "1"));
