@@ -355,4 +355,32 @@ public class DatabaseTests
         Assert.Throws<SqliteException>(() => db.SavePackagingNote(note));
         Assert.Throws<ArgumentException>(() => db.SavePackagingNote(new NotaOpakowaniowa { Numer = "NO/2026/0009" }));
     }
+    [Fact]
+    public void DatabaseFromAnOlderVersionIsUpgradedWhenOpened()
+    {
+        using var folder = new TempFolder();
+        var path = Path.Combine(folder.Path, "faktury.db");
+        using (var old = new SqliteConnection("Data Source=" + path))
+        {
+            old.Open();
+            using var command = old.CreateCommand();
+            command.CommandText = """
+                CREATE TABLE FakturyKsef (Id INTEGER PRIMARY KEY AUTOINCREMENT, KsefNumber TEXT NOT NULL UNIQUE, InvoiceNumber TEXT,
+                    IssueDate TEXT, InvoicingDate TEXT, SellerNip TEXT, SellerName TEXT, BuyerNip TEXT, BuyerName TEXT,
+                    NetAmount REAL, VatAmount REAL, GrossAmount REAL, Currency TEXT, InvoiceType TEXT, InvoiceHash TEXT, DownloadDate TEXT);
+                INSERT INTO FakturyKsef (KsefNumber, InvoiceNumber, IssueDate) VALUES ('K-OLD', 'H/0', '2025-12-01');
+                CREATE TABLE Kontrahenci (Id INTEGER PRIMARY KEY AUTOINCREMENT, Nazwa TEXT NOT NULL, NIP TEXT, Adres TEXT, DataModyfikacji TEXT NOT NULL);
+                INSERT INTO Kontrahenci (Nazwa, NIP, Adres, DataModyfikacji) VALUES ('Stary klient', '7740001454', 'Łódź', '2025-12-01T10:00:00');
+                """;
+            command.ExecuteNonQuery();
+        }
+        SqliteConnection.ClearAllPools();
+
+        var db = new Database(path);
+
+        Assert.Equal("Stary klient", Assert.Single(db.GetKontrahenci()).Nazwa);
+        Assert.Equal("H/0", db.GetKsefInvoiceMetadata("K-OLD")!.InvoiceNumber);
+        db.SaveKsefPurchaseInvoices(new[] { Purchase("K-NEW", "H/1", new DateTime(2026, 3, 3), "7740001454", 100m, 23m) });
+        Assert.Equal("H/1", Assert.Single(db.GetKoszty()).InvoiceNumber);
+    }
 }

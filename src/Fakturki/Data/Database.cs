@@ -248,9 +248,6 @@ namespace Fakturki.Data
                 Sku TEXT NOT NULL DEFAULT '',
                 FOREIGN KEY(FakturaKsefId) REFERENCES FakturyKsef(Id)
             );
-            UPDATE Koszty SET Status='Do klasyfikacji'
-            WHERE Status='Do sprawdzenia' AND FakturaKsefId IN
-                (SELECT Id FROM FakturyKsef WHERE Kierunek='KosztManualny');
             CREATE TABLE IF NOT EXISTS RegulyKosztow (
                 Id INTEGER PRIMARY KEY AUTOINCREMENT,
                 SprzedawcaNip TEXT NOT NULL UNIQUE,
@@ -363,6 +360,12 @@ namespace Fakturki.Data
                 EnsureTableColumn(connection, "Kontrahenci", "KrsRiskCheckedAt", "TEXT");
                 EnsureTableColumn(connection, "FakturyKsef", "Kierunek", "TEXT");
                 EnsureTableColumn(connection, "FakturyKsef", "XmlContent", "TEXT");
+                // Dopiero gdy FakturyKsef ma kolumnę Kierunek (starsze bazy jej nie mają).
+                command.CommandText = @"
+            UPDATE Koszty SET Status='Do klasyfikacji'
+            WHERE Status='Do sprawdzenia' AND FakturaKsefId IN
+                (SELECT Id FROM FakturyKsef WHERE Kierunek='KosztManualny');";
+                command.ExecuteNonQuery();
                 // Bazy faktur utworzone przed modułem powiadomień nie mają tej kolumny.
                 EnsureTableColumn(connection, "HistoriaEmail", "TypWiadomosci", "TEXT NOT NULL DEFAULT 'Faktura'");
                 EnsureTableColumn(connection, "KatalogPozycji", "CzyMagazynowy", "INTEGER NOT NULL DEFAULT 0");
