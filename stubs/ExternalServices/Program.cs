@@ -14,6 +14,7 @@ public static class StubServer
 
         app.MapGet("/", () => "PrinoNex local stand-ins");
         // Each server's file adds one line here, e.g. app.MapKsef(dataDir);
+        app.MapKsef(dataDir);
 
         return app;
     }
