@@ -1,6 +1,4 @@
-using System.Globalization;
 using System.Security.Cryptography;
-using System.Text;
 using System.Text.Json;
 using System.Text.RegularExpressions;
 using System.Xml.Linq;
@@ -218,24 +216,7 @@ public sealed class KsefApiTests : IClassFixture<KsefStubServer>
         };
         db.SaveInvoice(invoice);
         var xmlPath = DocumentStorageService.GetInvoiceXmlPath(settings, invoice);
-        File.WriteAllText(xmlPath, Fa3(invoice), new UTF8Encoding(false));
+        new KsefXmlGenerator().ZapiszXmlDoPliku(invoice, xmlPath);
         return (invoice, xmlPath);
-    }
-
-    private static string Fa3(Faktura f)
-    {
-        string Amount(decimal value) => value.ToString("0.00", CultureInfo.InvariantCulture);
-        return $"""
-            <?xml version="1.0" encoding="UTF-8"?>
-            <Faktura xmlns="http://crd.gov.pl/wzor/2025/06/25/13775/">
-              <Naglowek><KodFormularza kodSystemowy="FA (3)" wersjaSchemy="1-0E">FA</KodFormularza><WariantFormularza>3</WariantFormularza></Naglowek>
-              <Podmiot1><DaneIdentyfikacyjne><NIP>{f.Sprzedawca.NIP}</NIP><Nazwa>{f.Sprzedawca.Nazwa}</Nazwa></DaneIdentyfikacyjne></Podmiot1>
-              <Podmiot2><DaneIdentyfikacyjne><NIP>{f.Nabywca.NIP}</NIP><Nazwa>{f.Nabywca.Nazwa}</Nazwa></DaneIdentyfikacyjne></Podmiot2>
-              <Fa><KodWaluty>PLN</KodWaluty><P_1>{f.DataWystawienia:yyyy-MM-dd}</P_1><P_2>{f.Numer}</P_2>
-                <P_13_1>{Amount(f.SumaNetto)}</P_13_1><P_14_1>{Amount(f.SumaVat)}</P_14_1><P_15>{Amount(f.SumaBrutto)}</P_15><RodzajFaktury>VAT</RodzajFaktury>
-                <FaWiersz><NrWierszaFa>1</NrWierszaFa><P_7>{f.Pozycje[0].Nazwa}</P_7><P_8A>szt</P_8A><P_8B>1</P_8B><P_9A>{Amount(f.Pozycje[0].CenaNetto)}</P_9A><P_12>23</P_12></FaWiersz>
-              </Fa>
-            </Faktura>
-            """;
     }
 }
