@@ -13,7 +13,7 @@ public static class StubServer
         dataDir ??= Path.Combine(AppContext.BaseDirectory, "Data");
 
         app.MapGet("/", () => "PrinoNex local stand-ins");
-        // Each server's file adds one line here, e.g. app.MapKsef(dataDir);
+        // One line per replaced server; each server's file says at its top what it stands in for.
         app.MapWhiteList(dataDir);
         app.MapGus(dataDir);
         app.MapKrs(dataDir);
