@@ -21,12 +21,17 @@ public sealed class TempFolder : IDisposable
 
     public TempFolder()
     {
+        var root = Path;
+        if (!OperatingSystem.IsWindows())
+        {
+            if (new FileInfo(Current).LinkTarget != null) File.Delete(Current);
+            Directory.CreateSymbolicLink(Current, Path);
+            root = Current;
+        }
         Directory.CreateDirectory(System.IO.Path.Combine(Path, "data"));
         Directory.CreateDirectory(System.IO.Path.Combine(Path, "home"));
-        if (new FileInfo(Current).LinkTarget != null) File.Delete(Current);
-        Directory.CreateSymbolicLink(Current, Path);
-        Environment.SetEnvironmentVariable("XDG_DATA_HOME", System.IO.Path.Combine(Current, "data"));
-        Environment.SetEnvironmentVariable("HOME", System.IO.Path.Combine(Current, "home"));
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", System.IO.Path.Combine(root, "data"));
+        Environment.SetEnvironmentVariable("HOME", System.IO.Path.Combine(root, "home"));
     }
 
     public void Dispose()
