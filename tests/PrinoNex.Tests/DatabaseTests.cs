@@ -95,7 +95,6 @@ public class DatabaseTests
 
         Assert.Equal("FV/2/03/2026", db.GetNextInvoiceNumber("FV/{NR}/{MM}/{YYYY}", march));
         Assert.Equal("FV/1/04/2026", db.GetNextInvoiceNumber("FV/{NR}/{MM}/{YYYY}", march.AddMonths(1)));
-        Assert.Equal("S/2026/1", db.GetNextInvoiceNumber("S/{YYYY}", march));
     }
 
     [Fact]

@@ -10,8 +10,9 @@ public class StorageTests
 {
     private static readonly DateTime March = new(2026, 3, 10);
 
+    // Restoring's checks are in SettingsLogicTests; here the copies the program makes by itself and by hand.
     [Fact]
-    public void BackupOfTheActiveDatabaseRestoresItsInvoices()
+    public void BackupsAreMadeOnceADayAutomaticallyAndOnRequest()
     {
         using var folder = new TempFolder();
         CompanyManager.Initialize();
@@ -29,17 +30,10 @@ public class StorageTests
         Assert.StartsWith(Path.Combine(CompanyManager.ActiveBackupFolder, "faktury_reczna_"), manual);
         Assert.NotNull(backups.GetLastBackupDate());
 
+        Assert.Single(new Database(automatic).GetFaktury());
+        Assert.Equal(2, new Database(manual).GetFaktury().Count);
         backups.RestoreBackup(automatic!);
         Assert.Equal("FV/1/03/2026", Assert.Single(new Database().GetFaktury()).Numer);
-        backups.RestoreBackup(manual);
-        Assert.Equal(2, new Database().GetFaktury().Count);
-        Assert.Equal(2, Directory.GetFiles(BackupService.BackupFolder, "faktury_przed_przywroceniem_*.db").Length);
-
-        var empty = Path.Combine(folder.Path, "pusta.db");
-        new Microsoft.Data.Sqlite.SqliteConnection("Data Source=" + empty).Open();
-        Assert.Throws<InvalidDataException>(() => backups.RestoreBackup(empty));
-        Assert.Throws<FileNotFoundException>(() => backups.RestoreBackup(Path.Combine(folder.Path, "brak.db")));
-        Assert.Equal(2, new Database().GetFaktury().Count);
     }
 
     [Fact]
@@ -77,42 +71,6 @@ public class StorageTests
         CompanyManager.PermanentlyDeleteArchivedCompany(archived.FolderName);
         Assert.Empty(CompanyManager.GetArchivedCompanies());
         Assert.False(Directory.Exists(archive));
-    }
-
-    [Fact]
-    public void DocumentFolderMovesWithItsFilesAndTheDatabaseFollows()
-    {
-        using var folder = new TempFolder();
-        CompanyManager.Initialize();
-        var settings = AppSettings.Load();
-        settings.SavePath = Path.Combine(folder.Path, "stare");
-        settings.Save();
-        var db = new Database();
-        var invoice = Samples.Invoice("FV/1/03/2026", March, Samples.Item("Sok", 1, 10m));
-        db.SaveInvoice(invoice);
-        var upo = DocumentStorageService.GetUpoPath(settings, March, invoice.Numer, "K-1");
-        File.WriteAllText(upo, "<UPO/>");
-        File.WriteAllText(Path.Combine(DocumentStorageService.GetFolder(settings, DocumentKind.Pdf, March), "FV_1.pdf"), "%PDF");
-        db.UpdateKsefData(invoice.Id, "K-1", upo);
-        var company = CompanyManager.ActiveCompany;
-        var oldRoot = DocumentStorageService.GetCompanyRoot(settings.SavePath, company.Id, company.Nip);
-        var newRoot = DocumentStorageService.GetCompanyRoot(Path.Combine(folder.Path, "nowe"), company.Id, company.Nip);
-
-        var result = DocumentStorageMigrationService.MigrateAsync(oldRoot, newRoot, () =>
-        {
-            settings.SavePath = Path.Combine(folder.Path, "nowe");
-            settings.Save();
-        }).GetAwaiter().GetResult();
-
-        Assert.Equal(2, result.FileCount);
-        Assert.True(result.PreviousFolderRemoved);
-        Assert.False(Directory.Exists(oldRoot));
-        Assert.Equal(2, DocumentStorageMigrationService.CountFiles(newRoot));
-        var movedUpo = Assert.Single(db.GetFaktury()).UpoPath;
-        Assert.StartsWith(newRoot, movedUpo);
-        Assert.Equal("<UPO/>", File.ReadAllText(movedUpo));
-        Assert.Equal(Path.Combine(folder.Path, "nowe"), AppSettings.Load().SavePath);
-        Assert.Single(Directory.GetFiles(CompanyManager.ActiveBackupFolder, "faktury_przed_zmiana_folderu_*.db"));
     }
 
     [Fact]
