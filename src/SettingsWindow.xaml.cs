@@ -460,6 +460,7 @@ namespace PrinoNex
             try
             {
                 _db.Clear(scope);
+                MessageBox.Show(this, "Dane zostały usunięte.", "Ustawienia", MessageBoxButton.OK, MessageBoxImage.Information);
             }
             catch (Exception ex)
             {
@@ -474,6 +475,7 @@ namespace PrinoNex
             {
                 _db.Reset();
                 RefreshCostRules();
+                MessageBox.Show(this, "Baza danych została utworzona od nowa.", "Ustawienia", MessageBoxButton.OK, MessageBoxImage.Information);
             }
             catch (Exception ex)
             {
