@@ -315,6 +315,11 @@ namespace PrinoNex {
             Dispatcher.BeginInvoke(new Action(() => PokazDodanaPozycjeKaucji(dodanaKaucja)), DispatcherPriority.Loaded);
         }
 
+        private void PokazDodanaPozycjeKaucji(PozycjaKaucji pozycja) {
+            dgvOpakowania.SelectedItem = pozycja;
+            dgvOpakowania.ScrollIntoView(pozycja);
+        }
+
         private void UsunOpakowanie_Click(object sender, RoutedEventArgs e) {
             if (dgvOpakowania.SelectedItem is PozycjaKaucji pozycja) {
                 pozycjeKaucji.Remove(pozycja);

@@ -118,6 +118,10 @@ namespace PrinoNex
             PokazInfoPopup(PopupType.Success, "Eksport KSeF zakończony", $"Wyeksportowano {listaFaktur.Count} widocznych faktur KSeF.");
         }
 
+        private static string MaskujCsv(string value) => SalesRegisterReportService.QuoteCsv(value);
+
+        private static string MaskujCsvKsef(string value) => MaskujCsv(value);
+
 
         private void btnMiesieczneZestawienie_Click(object sender, RoutedEventArgs e)
         {

@@ -203,6 +203,12 @@ namespace PrinoNex
             return bledy;
         }
 
+        private static void ZaznaczBlad(System.Windows.Controls.Control kontrolka)
+        {
+            kontrolka.BorderBrush = Brushes.Red;
+            kontrolka.BorderThickness = new Thickness(2);
+        }
+
         private void ConfigureOptionalModules()
         {
             var license = new LicenseService().LoadLicense();

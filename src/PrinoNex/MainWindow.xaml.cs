@@ -32,6 +32,7 @@ namespace PrinoNex
         private readonly ObservableCollection<PozycjaKaucji> pozycjeKaucji = new ObservableCollection<PozycjaKaucji>();
 
         private readonly Database db = new Database();
+        private static readonly System.Globalization.CultureInfo DisplayCulture = PrinoNex.Models.DisplayCulture.Culture;
 
         // Pamięć skanowania Białej Listy (VAT)
         private string _lastBuyerLookupNip = string.Empty;

@@ -100,6 +100,14 @@ namespace PrinoNex
             }), DispatcherPriority.Input);
         }
 
+        private static T FindVisualParent<T>(DependencyObject child) where T : DependencyObject
+        {
+            while (child != null && child is not T)
+                child = child is Visual ? VisualTreeHelper.GetParent(child) : LogicalTreeHelper.GetParent(child);
+
+            return child as T;
+        }
+
         private void btnInfoOk_Click(
             object sender,
             RoutedEventArgs e)
