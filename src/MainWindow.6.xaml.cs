@@ -1,7 +1,6 @@
 using Fakturki.Data;
 using Fakturki.Models;
 using Fakturki.Services;
-using PrinoNex.Constants;
 using PrinoNex.Models;
 using PrinoNex.Services;
 using MigraDocCore.Rendering;
@@ -24,8 +23,6 @@ using System.Windows.Media;
 using System.Windows.Threading;
 using System.Windows.Shapes;
 using System.Security.Cryptography;
-using Fakturki.Printing;
-using PrinoNex.Dialogs;
 using System.Threading;
 using System.Xml.Linq;
 using Path = System.IO.Path;
@@ -160,15 +157,15 @@ namespace PrinoNex
 
                 PokazKsefPopup(
                     $"✅ Zsynchronizowano zakupy z KSeF: {faktury.Count}\n\nPonowne pobranie nie tworzy duplikatów i nie zmienia klasyfikacji kosztów.",
-                    zamknij: true);
+                    operationCompleted: true);
             }
             catch (OperationCanceledException)
             {
-                PokazKsefPopup("⛔ Pobieranie anulowane", zamknij: true);
+                PokazKsefPopup("⛔ Pobieranie anulowane", operationCompleted: true);
             }
             catch (Exception ex)
             {
-                PokazKsefPopup("❌ Nie udało się pobrać kosztów z KSeF:\n\n" + ex.Message, zamknij: true);
+                PokazKsefPopup("❌ Nie udało się pobrać kosztów z KSeF:\n\n" + ex.Message, operationCompleted: true);
             }
             finally
             {

@@ -114,7 +114,7 @@ namespace PrinoNex
                     {
                         Dispatcher.Invoke(() =>
                         {
-                            PokazKsefPopup(status, countdownActive: false);
+                            PokazKsefPopup(status, operationCompleted: false);
                         });
                     }
                 };
@@ -125,7 +125,7 @@ namespace PrinoNex
                     faktura.Numer ?? string.Empty,
                     xmlPath);
 
-                PokazKsefPopup(result, countdownActive: true);
+                PokazKsefPopup(result, operationCompleted: true);
 
                 ZaladujListeFaktur();
 
@@ -142,7 +142,7 @@ namespace PrinoNex
             }
             catch (Exception ex)
             {
-                PokazKsefPopup("❌ Nieoczekiwany błąd:\n\n" + ex.Message, countdownActive: true);
+                PokazKsefPopup("❌ Nieoczekiwany błąd:\n\n" + ex.Message, operationCompleted: true);
             }
         }
         private void OdswiezPdfPoAkceptacjiKsef(long fakturaId, string xmlPath, PrinoNex.Models.AppSettings settings)
@@ -162,7 +162,7 @@ namespace PrinoNex
 
                 // Wygeneruj PDF z aktualnymi danymi
                 var generator = new PrinoNex.Services.PdfGenerator();
-                generator.GenerujPdf(faktura, null, ksefAccepted: true, xmlHashBase64, settings.KsefEnvironment);
+                generator.GenerujPdf(faktura, null, wizualizacjaKsef: true, xmlHashBase64, settings.KsefEnvironment);
             }
             catch
             {
@@ -229,7 +229,7 @@ namespace PrinoNex
 
             btnCheckKsefSubmission.IsEnabled = false;
             _ksefCancellation = new CancellationTokenSource();
-            PokazKsefPopup("🔎 Sprawdzanie zapisanego statusu faktury w KSeF...", countdownActive: false);
+            PokazKsefPopup("🔎 Sprawdzanie zapisanego statusu faktury w KSeF...", operationCompleted: false);
 
             try
             {
@@ -237,7 +237,7 @@ namespace PrinoNex
                 {
                     StatusChanged = status => Dispatcher.Invoke(() =>
                     {
-                        PokazKsefPopup(status, countdownActive: false);
+                        PokazKsefPopup(status, operationCompleted: false);
                     })
                 };
 
@@ -260,7 +260,7 @@ namespace PrinoNex
 
                 PokazKsefPopup(prefix + result.Message +
                     (result.Status == "Odrzucona" ? "\n\n" + submission.LastError : ""),
-                    countdownActive: true);
+                    operationCompleted: true);
 
                 if (result.Status == "Przyjęta")
                     await OfferEmailAfterKsefAsync(item.Id);
@@ -268,12 +268,12 @@ namespace PrinoNex
             catch (OperationCanceledException)
             {
                 PokazKsefPopup("⛔ Sprawdzanie statusu zostało przerwane. Dane faktury nie zostały zmienione.",
-                    countdownActive: true);
+                    operationCompleted: true);
             }
             catch (Exception ex)
             {
                 PokazKsefPopup("❌ Nie udało się sprawdzić statusu KSeF.\n\n" + ex.Message,
-                    countdownActive: true);
+                    operationCompleted: true);
             }
             finally
             {
@@ -384,8 +384,8 @@ namespace PrinoNex
             {
                 pdfPath = generator.GenerujPdf(
                 faktura,
-                ksefAccepted: hasKsefXml,
-                ksefXmlSha256Base64: hash,
+                wizualizacjaKsef: hasKsefXml,
+                ksefInvoiceHash: hash,
                 ksefEnvironment: settings.KsefEnvironment);
             }
             catch (UnauthorizedAccessException)
@@ -400,8 +400,8 @@ namespace PrinoNex
                 pdfPath = generator.GenerujPdf(
                     faktura,
                     temporaryPdfPath,
-                    ksefAccepted: hasKsefXml,
-                    ksefXmlSha256Base64: hash,
+                    wizualizacjaKsef: hasKsefXml,
+                    ksefInvoiceHash: hash,
                     ksefEnvironment: settings.KsefEnvironment);
             }
 

@@ -5,24 +5,17 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Markup;
 using System.Windows.Media;
-using PrinoNex.Extensions;
 using Fakturki.Models;
 using Fakturki.Services;
 using System.Collections.Generic;
 using System.Text;
 using System.Text.Json;
-using Fakturki.Windows;
 using System.Net.Http;
 using QRCoder;
 
-using DialogButton = PrinoNex.Models.DialogButtonSpec;
-using DialogButtonRow = PrinoNex.Models.DialogButtonRow;
-using DialogSpec = PrinoNex.Models.DialogSpec;
-using DialogTone = PrinoNex.Models.DialogTone;
-using FakturaPdfRequest = PrinoNex.Services.FakturaPdfRequest;
-using KSeF2_API_App.Services;
 using WinForms = System.Windows.Forms;
 using PrinoNex.Models;
+using PrinoNex.Services;
 namespace PrinoNex
 {
     /// <summary>

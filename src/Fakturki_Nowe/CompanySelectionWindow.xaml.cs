@@ -67,7 +67,7 @@ namespace PrinoNex
                 MfLookupOverlay.Visibility = Visibility.Visible;
                 await System.Windows.Threading.Dispatcher.Yield(System.Windows.Threading.DispatcherPriority.Render);
                 var env = cmbEnvironment.SelectedValue as string ?? "Test";
-                var data = await new Services.WhiteListService().FindByNipAsync(nip, env, useProd: true);
+                var data = await new Services.WhiteListService().FindByNipAsync(nip, env, enrichFromKrs: true);
                 if (string.IsNullOrWhiteSpace(txtName.Text)) txtName.Text = data.Name; // nie nadpisuj ręcznie wpisanej nazwy
                 txtNip.Text = data.Nip;
                 if (string.IsNullOrWhiteSpace(txtAddress.Text) || Services.WhiteListService.IsIncompleteAddress(txtAddress.Text))
@@ -103,6 +103,7 @@ namespace PrinoNex
             string nip = txtNip.Text.Trim();
             var company = CompanyManager.AddCompany(companyName, nip);
             CompanyManager.SelectCompany(company);
+            CompanyManager.SelectEnvironment(cmbEnvironment.SelectedValue as string ?? "Test");
 
             var settings = AppSettings.Load();
             settings.SavePath = saveFolder;

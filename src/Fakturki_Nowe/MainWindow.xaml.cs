@@ -14,7 +14,6 @@ using System.Windows.Media.Effects;
 using Microsoft.Win32;
 using Fakturki.Data;
 using Fakturki.Models;
-using PrinoNex.Helpers;
 using PrinoNex.Models;
 using PrinoNex.Services;
 
@@ -128,11 +127,11 @@ public partial class MainWindow : Window
             var license = new LicenseService();
             var settings = AppSettings.Load();
             var result = await license.ActivateLicenseAsync(klucz, settings.CompanyNip);
-            if (result.Success)
+            if (result.success)
             {
                 _licenseReadOnly = false;
                 LicenseErrorText.Foreground = Brushes.Green;
-                LicenseErrorText.Text = result.Message;
+                LicenseErrorText.Text = result.message;
                 LicenseOverlay.Visibility = Visibility.Collapsed;
 
                 // Aplikuj opcjonalne moduły
@@ -151,7 +150,7 @@ public partial class MainWindow : Window
             else
             {
                 LicenseErrorText.Foreground = Brushes.Red;
-                LicenseErrorText.Text = result.Message;
+                LicenseErrorText.Text = result.message;
             }
         }
         catch (Exception ex)

@@ -1,10 +1,8 @@
 using Fakturki;
 using Fakturki.Models;
 using Fakturki.Services;
-using Fakturki.UI;
 using PrinoNex.Models;
 using PrinoNex.Services;
-using PrinoNex.UI;
 using MailKit;
 using Microsoft.Data.Sqlite;
 using Microsoft.Win32;
@@ -32,7 +30,6 @@ using System.Windows.Controls.Primitives;
 using System.Windows.Input;
 using System.Windows.Media;
 using System.Xml.Linq;
-using static Fakturki.Services.DocumentFormatter;
 using MimeKit;
 
 namespace PrinoNex
@@ -334,7 +331,7 @@ namespace PrinoNex
             }
 
             var source = db.GetFakturaById(selectedRow.Id);
-            int nextNumber = db.GetNextPackagingNoteNumber(DateTime.Today);
+            string nextNumber = db.GetNextPackagingNoteNumber(DateTime.Today);
             var window = new PackagingNoteWindow(source, nextNumber) { Owner = this };
             if (!window.ShowDialog().GetValueOrDefault() || window.Note == null) return;
 
@@ -465,8 +462,8 @@ namespace PrinoNex
             txtNabywcaNazwa.Clear();
             txtNabywcaNip.Clear();
             txtNabywcaAdres.Clear();
-            SetBuyerVatStatus(string.Empty);
-            SetBuyerRisk(string.Empty, "NotChecked");
+            SetBuyerVatStatus(string.Empty, null);
+            SetBuyerRisk(string.Empty, "NotChecked", string.Empty, null);
             cmbKontrahentZKartoteki.SelectedIndex = -1;
 
             // 3. Pozycje i kaucje.

@@ -294,7 +294,8 @@ namespace PrinoNex
             string tekstPotwierdzenia = "Potwierdź",
             string tekstAnulowania = "Anuluj",
             bool successStyle = false,
-            bool showCancelButton = true)
+            bool showCancelButton = true,
+            bool isDanger = false)
         {
             ConfirmPopupHeader.Text = naglowek;
             ConfirmPopupText.Text = tekst;
@@ -303,13 +304,17 @@ namespace PrinoNex
             btnConfirmNo.Visibility = showCancelButton ? Visibility.Visible : Visibility.Collapsed;
             btnConfirmYes.Margin = showCancelButton ? new Thickness(0, 0, 10, 0) : new Thickness(0);
 
-            var accentColor = successStyle
+            var accentColor = isDanger
+                ? System.Windows.Media.Color.FromRgb(197, 48, 48)
+                : successStyle
                 ? System.Windows.Media.Color.FromRgb(22, 163, 74)
                 : System.Windows.Media.Color.FromRgb(214, 158, 46);
 
             ConfirmAccentBar.Background = new SolidColorBrush(accentColor);
             ConfirmIconBorder.Background = new SolidColorBrush(
-                successStyle
+                isDanger
+                ? System.Windows.Media.Color.FromRgb(255, 245, 245)
+                : successStyle
                 ? System.Windows.Media.Color.FromRgb(236, 253, 245)
                 : System.Windows.Media.Color.FromRgb(255, 250, 240));
             ConfirmIconPath.Fill = new SolidColorBrush(accentColor);
