@@ -102,6 +102,7 @@ namespace PrinoNex {
         }
 
         private void InvoiceScrollViewer_PreviewMouseWheel(object sender, MouseWheelEventArgs e) {
+            ((ScrollViewer)sender).ScrollToVerticalOffset(((ScrollViewer)sender).VerticalOffset - e.Delta);
             e.Handled = true;
         }
 

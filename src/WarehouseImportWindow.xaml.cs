@@ -104,7 +104,7 @@ namespace PrinoNex
             if (!costEntryMode) return;
             Title = "Faktura kosztowa spoza KSeF";
             txtHeading.Text = "Dodaj fakturę spoza KSeF";
-            txtSubtitle.Text = "Wprowadź dane faktury i jej pozycje. Dokument trafi do Kosztów ze statusem „Do sprawdzenia”.";
+            txtSubtitle.Text = "Wprowadź dane faktury i jej pozycje. Dokument trafi do Kosztów ze statusem „Do klasyfikacji”.";
             btnImport.Content = "Zapisz fakturę";
             chkAddToCosts.Visibility = Visibility.Collapsed;
             colManualWarehouse.Visibility = warehouseAvailable ? Visibility.Visible : Visibility.Collapsed;

@@ -294,7 +294,7 @@ namespace PrinoNex
             var selected = dgvFaktury.SelectedItem is FakturaListaItem;
             var item = dgvFaktury.SelectedItem as FakturaListaItem;
             var canSend = selected && item.CanSendToKsef;
-            btn.IsEnabled = canSend;
+            btn.IsEnabled = canSend && !_licenseReadOnly;
             btnEdytujFakture.IsEnabled = canSend && !_licenseReadOnly;
             btnUsunFakture.IsEnabled = canSend && !_licenseReadOnly;
             btnWystawPodobna.IsEnabled = selected && !_licenseReadOnly;
@@ -347,7 +347,7 @@ namespace PrinoNex
             btnKopiujNumerKsef.IsEnabled = !string.IsNullOrWhiteSpace(item.NumerKSeF);
             btnPokazUpo.IsEnabled = !string.IsNullOrWhiteSpace(item.UpoPath) && File.Exists(item.UpoPath);
             btnEmailHistory.IsEnabled = history != null;
-            btnPaymentReminder.IsEnabled = item.PozostaloDoZaplaty > 0;
+            btnPaymentReminder.IsEnabled = !_licenseReadOnly && item.PozostaloDoZaplaty > 0;
             btnCheckKsefSubmission.IsEnabled = item.KsefSubmissionPending;
         }
 

@@ -90,6 +90,7 @@ namespace PrinoNex
                     return;
                 }
 
+                LicenseOverlay.Visibility = Visibility.Collapsed;
                 ConfigureOptionalModules();
                 ZaladujKartoteki();
                 if (_warehouseEnabled)
