@@ -400,6 +400,7 @@ namespace PrinoNex
 
         private void OpenEmailComposer(Fakturki.Models.Faktura? invoice, string messageType, decimal? amountOverride = null)
         {
+            if (_licenseReadOnly) { ShowReadOnlyNotice(); return; }
             var settings = AppSettings.Load();
             var errors = EmailService.ValidateConfiguration(settings);
             if (errors.Count > 0)
