@@ -223,6 +223,8 @@ public partial class MainWindow : Window
 
         if (_licenseReadOnly)
             Title = "Fakturki — tylko do odczytu";
+        else
+            UpdateCompanyAndEnvironmentIndicator(AppSettings.Load());
     }
 
     private void ShowReadOnlyNotice()
