@@ -102,6 +102,7 @@ namespace PrinoNex {
         }
 
         private void InvoiceScrollViewer_PreviewMouseWheel(object sender, MouseWheelEventArgs e) {
+            ((ScrollViewer)sender).ScrollToVerticalOffset(((ScrollViewer)sender).VerticalOffset - e.Delta);
             e.Handled = true;
         }
 
@@ -313,6 +314,11 @@ namespace PrinoNex {
             txtOpakowanieKaucja.Clear();
             PrzeliczSumy();
             Dispatcher.BeginInvoke(new Action(() => PokazDodanaPozycjeKaucji(dodanaKaucja)), DispatcherPriority.Loaded);
+        }
+
+        private void PokazDodanaPozycjeKaucji(PozycjaKaucji pozycja) {
+            dgvOpakowania.SelectedItem = pozycja;
+            dgvOpakowania.ScrollIntoView(pozycja);
         }
 
         private void UsunOpakowanie_Click(object sender, RoutedEventArgs e) {

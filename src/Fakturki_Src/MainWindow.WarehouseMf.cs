@@ -10,6 +10,7 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Input;
 using System.Windows.Media;
+using System.Windows.Threading;
 
 namespace PrinoNex
 {
@@ -201,6 +202,12 @@ namespace PrinoNex
             }
 
             return bledy;
+        }
+
+        private static void ZaznaczBlad(System.Windows.Controls.Control kontrolka)
+        {
+            kontrolka.BorderBrush = Brushes.Red;
+            kontrolka.BorderThickness = new Thickness(2);
         }
 
         private void ConfigureOptionalModules()

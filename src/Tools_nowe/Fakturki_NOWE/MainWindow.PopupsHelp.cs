@@ -100,6 +100,14 @@ namespace PrinoNex
             }), DispatcherPriority.Input);
         }
 
+        private static T FindVisualParent<T>(DependencyObject child) where T : DependencyObject
+        {
+            while (child != null && child is not T)
+                child = child is Visual ? VisualTreeHelper.GetParent(child) : LogicalTreeHelper.GetParent(child);
+
+            return child as T;
+        }
+
         private void btnInfoOk_Click(
             object sender,
             RoutedEventArgs e)
@@ -286,7 +294,8 @@ namespace PrinoNex
             string tekstPotwierdzenia = "Potwierdź",
             string tekstAnulowania = "Anuluj",
             bool successStyle = false,
-            bool showCancelButton = true)
+            bool showCancelButton = true,
+            bool isDanger = false)
         {
             ConfirmPopupHeader.Text = naglowek;
             ConfirmPopupText.Text = tekst;
@@ -295,13 +304,17 @@ namespace PrinoNex
             btnConfirmNo.Visibility = showCancelButton ? Visibility.Visible : Visibility.Collapsed;
             btnConfirmYes.Margin = showCancelButton ? new Thickness(0, 0, 10, 0) : new Thickness(0);
 
-            var accentColor = successStyle
+            var accentColor = isDanger
+                ? System.Windows.Media.Color.FromRgb(197, 48, 48)
+                : successStyle
                 ? System.Windows.Media.Color.FromRgb(22, 163, 74)
                 : System.Windows.Media.Color.FromRgb(214, 158, 46);
 
             ConfirmAccentBar.Background = new SolidColorBrush(accentColor);
             ConfirmIconBorder.Background = new SolidColorBrush(
-                successStyle
+                isDanger
+                ? System.Windows.Media.Color.FromRgb(255, 245, 245)
+                : successStyle
                 ? System.Windows.Media.Color.FromRgb(236, 253, 245)
                 : System.Windows.Media.Color.FromRgb(255, 250, 240));
             ConfirmIconPath.Fill = new SolidColorBrush(accentColor);
