@@ -5,24 +5,17 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Markup;
 using System.Windows.Media;
-using PrinoNex.Extensions;
 using Fakturki.Models;
 using Fakturki.Services;
 using System.Collections.Generic;
 using System.Text;
 using System.Text.Json;
-using Fakturki.Windows;
 using System.Net.Http;
 using QRCoder;
 
-using DialogButton = PrinoNex.Models.DialogButtonSpec;
-using DialogButtonRow = PrinoNex.Models.DialogButtonRow;
-using DialogSpec = PrinoNex.Models.DialogSpec;
-using DialogTone = PrinoNex.Models.DialogTone;
-using FakturaPdfRequest = PrinoNex.Services.FakturaPdfRequest;
-using KSeF2_API_App.Services;
 using WinForms = System.Windows.Forms;
 using PrinoNex.Models;
+using PrinoNex.Services;
 namespace PrinoNex
 {
     /// <summary>
@@ -301,7 +294,7 @@ namespace PrinoNex
             var selected = dgvFaktury.SelectedItem is FakturaListaItem;
             var item = dgvFaktury.SelectedItem as FakturaListaItem;
             var canSend = selected && item.CanSendToKsef;
-            btn.IsEnabled = canSend;
+            btn.IsEnabled = canSend && !_licenseReadOnly;
             btnEdytujFakture.IsEnabled = canSend && !_licenseReadOnly;
             btnUsunFakture.IsEnabled = canSend && !_licenseReadOnly;
             btnWystawPodobna.IsEnabled = selected && !_licenseReadOnly;
@@ -354,7 +347,7 @@ namespace PrinoNex
             btnKopiujNumerKsef.IsEnabled = !string.IsNullOrWhiteSpace(item.NumerKSeF);
             btnPokazUpo.IsEnabled = !string.IsNullOrWhiteSpace(item.UpoPath) && File.Exists(item.UpoPath);
             btnEmailHistory.IsEnabled = history != null;
-            btnPaymentReminder.IsEnabled = item.PozostaloDoZaplaty > 0;
+            btnPaymentReminder.IsEnabled = !_licenseReadOnly && item.PozostaloDoZaplaty > 0;
             btnCheckKsefSubmission.IsEnabled = item.KsefSubmissionPending;
         }
 
@@ -407,6 +400,7 @@ namespace PrinoNex
 
         private void OpenEmailComposer(Fakturki.Models.Faktura? invoice, string messageType, decimal? amountOverride = null)
         {
+            if (_licenseReadOnly) { ShowReadOnlyNotice(); return; }
             var settings = AppSettings.Load();
             var errors = EmailService.ValidateConfiguration(settings);
             if (errors.Count > 0)
