@@ -1,6 +1,6 @@
 namespace Fakturki.Services;
 
-/// <summary>Kwota słownie po polsku, np. 1234.56 → "jeden tysiąc dwieście trzydzieści cztery złote 56/100".</summary>
+/// <summary>Kwota słownie po polsku, np. 1234.56 → "tysiąc dwieście trzydzieści cztery złote 56/100".</summary>
 public static class NumberToWordsPL
 {
     private static readonly string[] Jednosci = { "", "jeden", "dwa", "trzy", "cztery", "pięć", "sześć", "siedem", "osiem", "dziewięć" };
