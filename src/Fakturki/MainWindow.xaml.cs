@@ -208,6 +208,7 @@ namespace PrinoNex
                     faktura = fakturaZFormularza;
                     db.SaveInvoice(faktura, null);
                     AktualnaFakturaId = faktura.Id;
+                    _trybEdycjiFaktury = true;
                 }
 
                 ApplyWarehouseSaleEffect(faktura);

@@ -164,7 +164,7 @@ namespace PrinoNex
                 bledy.Add("Brak miejsca wystawienia faktury.");
                 ZaznaczBlad(txtMiejsceWystawienia);
             }
-            if (faktura.TerminPlatnosci.Date < faktura.DataWystawienia.Date)
+            if (!faktura.CzyKorekta && faktura.TerminPlatnosci.Date < faktura.DataWystawienia.Date)
             {
                 bledy.Add("Termin płatności nie może być wcześniejszy niż data wystawienia.");
                 ZaznaczBlad(dtpTerminPlatnosci);
@@ -189,14 +189,14 @@ namespace PrinoNex
                 {
                     if (string.IsNullOrWhiteSpace(pozycja.Nazwa))
                         bledy.Add("Pozycja faktury: brak nazwy.");
-                    if (pozycja.Ilosc <= 0)
+                    if (!faktura.CzyKorekta && pozycja.Ilosc <= 0)
                         bledy.Add($"Pozycja {pozycja.Nazwa}: ilość musi być większa od 0.");
                     if (pozycja.CenaNetto < 0)
                         bledy.Add($"Pozycja {pozycja.Nazwa}: cena netto nie może być ujemna.");
                 }
             }
 
-            if (faktura.SumaBrutto <= 0)
+            if (!faktura.CzyKorekta && faktura.SumaBrutto <= 0)
             {
                 bledy.Add("Suma brutto musi być większa od 0.");
             }

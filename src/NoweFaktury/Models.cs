@@ -262,8 +262,12 @@ namespace Fakturki.Models
         public decimal SumaNetto => Pozycje.Sum(x => x.WartoscNetto);
         public decimal SumaVat => Pozycje.Sum(x => x.Vat);
         public decimal SumaBrutto => SumaNetto + SumaVat;
-        /// <summary>Brutto faktury plus kaucja za opakowania wydane, minus za zwrócone.</summary>
-        public decimal RazemDoZaplaty => SumaBrutto + WartoscOpakowanWydanych - WartoscOpakowanZwroconych;
+        /// <summary>Brutto faktury plus kaucja za opakowania wydane, minus za zwrócone; w korekcie różnica po korekcie i przed nią.</summary>
+        public decimal RazemDoZaplaty => CzyKorekta
+            ? Pozycje.Sum(x => x.WartoscBruttoKorekty(before: false) - x.WartoscBruttoKorekty(before: true))
+                + (WartoscOpakowanWydanych - WartoscOpakowanZwroconych)
+                - (WartoscOpakowanWydanychPrzedKorekta - WartoscOpakowanZwroconychPrzedKorekta)
+            : SumaBrutto + WartoscOpakowanWydanych - WartoscOpakowanZwroconych;
     }
 
     /// <summary>Wiersz listy faktur sprzedaży.</summary>

@@ -73,7 +73,10 @@ public class DatabaseTests
         var line = Assert.Single(read.Pozycje);
         Assert.Equal(-5m, line.WartoscNettoKorekty(false) - line.WartoscNettoKorekty(true));
         Assert.Equal(-1.15m, line.VatKorekty(false) - line.VatKorekty(true));
-        Assert.Equal("Faktura korygująca", db.GetFaktury().Single(x => x.Id == correction.Id).TypDokumentu);
+        var row = db.GetFaktury().Single(x => x.Id == correction.Id);
+        Assert.Equal("Faktura korygująca", row.TypDokumentu);
+        Assert.Equal(-6.15m, row.RazemDoZaplaty); // the correction's own amount, not the gross after it
+        Assert.Equal("Zapłacona", row.StatusPlatnosci); // nothing to collect, though past the original's due date
 
         var error = Assert.Throws<InvalidOperationException>(() => db.DeleteInvoice(original.Id));
         Assert.Contains("istnieje korekta", error.Message);

@@ -105,6 +105,19 @@ public class KsefDocumentsTests
     }
 
     [Fact]
+    public void Correction_with_unchanged_deposits_settles_no_deposits_again()
+    {
+        using var temp = new TempFolder();
+        var korekta = Korekta();
+        korekta.WartoscOpakowanWydanychPrzedKorekta = korekta.WartoscOpakowanWydanych;
+        korekta.WartoscOpakowanZwroconychPrzedKorekta = korekta.WartoscOpakowanZwroconych;
+
+        var (path, _) = ZapiszIWczytaj(korekta, temp.Path);
+
+        Assert.Empty(XDocument.Load(path).Descendants(Fa3 + "Rozliczenie"));
+    }
+
+    [Fact]
     public void Xml_has_the_fa3_shape_and_the_schema_order_of_the_fa_part()
     {
         using var temp = new TempFolder();

@@ -57,6 +57,14 @@ public class PdfTests
         Assert.Contains("Kwota zmniejszenia słownie: sześć złotych 15/100", text);
     }
 
+    [Theory]
+    [InlineData(1, "jeden złoty 00/100")]
+    [InlineData(1001, "tysiąc jeden złotych 00/100")]
+    public void AmountInWordsTakesZlotyOnlyForExactlyOne(decimal amount, string words)
+    {
+        Assert.Equal(words, Fakturki.Services.NumberToWordsPL.Convert(amount));
+    }
+
     [Fact]
     public void AcceptedInvoicePdfCarriesTheKsefNumberAndVerificationCode()
     {

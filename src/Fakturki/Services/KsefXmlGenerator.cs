@@ -101,19 +101,22 @@ public sealed class KsefXmlGenerator
 
     private static XElement? Rozliczenie(Faktura f)
     {
-        if (f.WartoscOpakowanWydanych == 0 && f.WartoscOpakowanZwroconych == 0)
+        // Korekta rozlicza tylko zmianę kaucji (po korekcie mniej przed nią).
+        var wydane = f.WartoscOpakowanWydanych - (f.CzyKorekta ? f.WartoscOpakowanWydanychPrzedKorekta : 0m);
+        var zwrocone = f.WartoscOpakowanZwroconych - (f.CzyKorekta ? f.WartoscOpakowanZwroconychPrzedKorekta : 0m);
+        if (wydane == 0 && zwrocone == 0)
             return null;
         decimal doZaplaty = f.RazemDoZaplaty;
         return new XElement(Ns + "Rozliczenie",
-            f.WartoscOpakowanWydanych == 0 ? null : new[]
+            wydane == 0 ? null : new[]
             {
-                new XElement(Ns + "Obciazenia", E("Kwota", Kwota(f.WartoscOpakowanWydanych)), E("Powod", "Kaucja za opakowania zwrotne wydane")),
-                E("SumaObciazen", Kwota(f.WartoscOpakowanWydanych))
+                new XElement(Ns + "Obciazenia", E("Kwota", Kwota(wydane)), E("Powod", "Kaucja za opakowania zwrotne wydane")),
+                E("SumaObciazen", Kwota(wydane))
             },
-            f.WartoscOpakowanZwroconych == 0 ? null : new[]
+            zwrocone == 0 ? null : new[]
             {
-                new XElement(Ns + "Odliczenia", E("Kwota", Kwota(f.WartoscOpakowanZwroconych)), E("Powod", "Kaucja za opakowania zwrotne zwrócone")),
-                E("SumaOdliczen", Kwota(f.WartoscOpakowanZwroconych))
+                new XElement(Ns + "Odliczenia", E("Kwota", Kwota(zwrocone)), E("Powod", "Kaucja za opakowania zwrotne zwrócone")),
+                E("SumaOdliczen", Kwota(zwrocone))
             },
             f.CzyKorekta ? null : doZaplaty >= 0 ? E("DoZaplaty", Kwota(doZaplaty)) : E("DoRozliczenia", Kwota(-doZaplaty)));
     }

@@ -37,7 +37,7 @@ public static class NumberToWordsPL
             slowa.Add(Trzycyfrowa(reszta));
         if (zlote == 0)
             slowa.Add("zero");
-        slowa.Add(zlote == 1 ? Rzedy[0][0] : Odmiana(reszta == 0 && zlote > 0 ? 5 : reszta, Rzedy[0]));
+        slowa.Add(zlote == 1 ? Rzedy[0][0] : Odmiana(reszta <= 1 ? 5 : reszta, Rzedy[0]));
 
         return $"{string.Join(" ", slowa)} {grosze:00}/100";
     }
