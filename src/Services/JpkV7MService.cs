@@ -24,6 +24,7 @@ public class JpkV7MService
         var monthEnd = monthStart.AddMonths(1).AddDays(-1);
         var koszty = db.GetKoszty(monthStart, monthEnd)
             .Where(k => k.IssueDate.Year == parameters.Rok && k.IssueDate.Month == parameters.Miesiac)
+            .Where(PurchaseRegisterSummary.IsPln)
             .ToList();
 
         ValidateParameters(parameters, summary, koszty);
@@ -135,6 +136,10 @@ public class JpkV7MService
         var sumVat = vat5 + vat8 + vat23;
         ps.Add(new XElement(tns + "P_38", sumVat.ToString(CultureInfo.InvariantCulture)));
 
+        // P_39: Nadwyżka z poprzedniej deklaracji
+        var p39 = RoundAmount(p.P_39);
+        if (p39 != 0) ps.Add(new XElement(tns + "P_39", p39.ToString(CultureInfo.InvariantCulture)));
+
         // ZAKUP
         var approvedKoszty = koszty.Where(PurchaseRegisterSummary.IsApproved).ToList();
         
@@ -145,6 +150,17 @@ public class JpkV7MService
         // P_43: Suma podatku naliczonego
         var sumVatZakup = RoundAmount(approvedKoszty.Sum(k => k.DeductibleVat));
         if (sumVatZakup != 0) ps.Add(new XElement(tns + "P_43", sumVatZakup.ToString(CultureInfo.InvariantCulture)));
+
+        // P_44–P_47: korekty podatku naliczonego z parametrów
+        var p44 = RoundAmount(p.P_44);
+        var p45 = RoundAmount(p.P_45);
+        var p46 = RoundAmount(p.P_46);
+        var p47 = RoundAmount(p.P_47);
+
+        if (p44 != 0) ps.Add(new XElement(tns + "P_44", p44.ToString(CultureInfo.InvariantCulture)));
+        if (p45 != 0) ps.Add(new XElement(tns + "P_45", p45.ToString(CultureInfo.InvariantCulture)));
+        if (p46 != 0) ps.Add(new XElement(tns + "P_46", p46.ToString(CultureInfo.InvariantCulture)));
+        if (p47 != 0) ps.Add(new XElement(tns + "P_47", p47.ToString(CultureInfo.InvariantCulture)));
 
         // P_48: Suma odliczeń: P_39, P_43, P_44, P_45, P_46, P_47
         var p48 = RoundAmount(p.P_39 + sumVatZakup + p.P_44 + p.P_45 + p.P_46 + p.P_47);

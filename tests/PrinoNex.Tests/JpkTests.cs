@@ -33,7 +33,9 @@ public class JpkTests
             new FakturaKsef { KsefNumber = "7740001454-20260305-010101010101-02", InvoiceNumber = "H/1", IssueDate = new DateTime(2026, 3, 5),
                 SellerNip = "7740001454", SellerName = "Hurtownia Ćma", NetAmount = 40m, VatAmount = 9.20m, GrossAmount = 49.20m, Currency = "PLN" },
             new FakturaKsef { KsefNumber = "K-PENDING", InvoiceNumber = "H/2", IssueDate = new DateTime(2026, 3, 6),
-                SellerNip = "7740001454", SellerName = "Hurtownia Ćma", NetAmount = 1000m, VatAmount = 230m, GrossAmount = 1230m, Currency = "PLN" }
+                SellerNip = "7740001454", SellerName = "Hurtownia Ćma", NetAmount = 1000m, VatAmount = 230m, GrossAmount = 1230m, Currency = "PLN" },
+            new FakturaKsef { KsefNumber = "K-EUR", InvoiceNumber = "E/1", IssueDate = new DateTime(2026, 3, 8),
+                SellerNip = "7740001454", SellerName = "Hurtownia Ćma", NetAmount = 100m, VatAmount = 23m, GrossAmount = 123m, Currency = "EUR" }
         });
         db.SaveManualPurchaseCost(new WarehouseReceiptSource { SourceType = "ManualPurchase", DocumentNumber = "PAR/5", DocumentDate = new DateTime(2026, 3, 7), SupplierName = "Stacja", SupplierNip = "1111111111" },
             new[] { new WarehouseImportLine { ProductName = "Paliwo", Quantity = 10, PurchasePriceNet = 5m, VatRate = 23m } });
@@ -65,7 +67,7 @@ public class JpkTests
         Assert.Equal("20", Value(declaration, "P_17"));
         Assert.Equal("2", Value(declaration, "P_18"));
         Assert.Equal("37", Value(declaration, "P_38"));
-        Assert.Equal("90", Value(declaration, "P_42"));    // 40 + 50, bez dokumentu do sprawdzenia
+        Assert.Equal("90", Value(declaration, "P_42"));    // 40 + 50, bez dokumentu do sprawdzenia i bez zakupu w EUR
         Assert.Equal("15", Value(declaration, "P_43"));    // 9,20 + 50 % z 11,50
         Assert.Equal("22", Value(declaration, "P_51"));
 
@@ -106,6 +108,7 @@ public class JpkTests
         var declaration = new JpkV7MService().Generate(parameters, db).Root!.Element(Tns + "Deklaracja")!;
 
         Assert.Equal("Pominięta faktura", Value(declaration, "P_ORDZU"));
+        Assert.Equal("100", Value(declaration, "P_39"));
         Assert.Equal("100", Value(declaration, "P_53"));
         Assert.Equal("60", Value(declaration, "P_54"));
         Assert.Equal("1", Value(declaration, "P_55"));
