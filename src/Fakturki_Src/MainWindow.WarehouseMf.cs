@@ -55,8 +55,9 @@ namespace PrinoNex
             {
                 return;
             }
+            var companyId = CompanyManager.ActiveCompany.Id;
             var dialog = new CompanySelectionWindow { Owner = this };
-            if (!dialog.ShowDialog().GetValueOrDefault())
+            if (!dialog.ShowDialog().GetValueOrDefault() && CompanyManager.ActiveCompany.Id == companyId)
             {
                 return;
             }
