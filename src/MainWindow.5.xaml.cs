@@ -331,6 +331,7 @@ namespace PrinoNex
             pnlSalesRegisterSummary.Visibility = _purchaseRegisterMode ? Visibility.Collapsed : Visibility.Visible;
             pnlSalesVatBreakdown.Visibility = _purchaseRegisterMode ? Visibility.Collapsed : Visibility.Visible;
             pnlPurchaseRegisterSummary.Visibility = _purchaseRegisterMode ? Visibility.Visible : Visibility.Collapsed;
+            if (!_purchaseRegisterMode) pnlPurchaseRegisterWarning.Visibility = Visibility.Collapsed;
         }
 
         private void InitSalesRegisterControls()
