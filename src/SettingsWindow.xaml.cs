@@ -24,6 +24,7 @@ namespace PrinoNex
         public bool LicenseDeactivated { get; private set; }
         public bool LicenseActivationRequested { get; private set; }
         public bool EnvironmentChanged { get; private set; }
+        public bool DataChanged { get; private set; }
 
         public SettingsWindow()
         {
@@ -438,6 +439,7 @@ namespace PrinoNex
             try
             {
                 new BackupService().RestoreBackup(dialog.FileName);
+                DataChanged = true;
                 RefreshCostRules();
                 MessageBox.Show(this, "Kopia bazy danych została przywrócona.", "Przywracanie kopii", MessageBoxButton.OK, MessageBoxImage.Information);
             }
@@ -460,6 +462,7 @@ namespace PrinoNex
             try
             {
                 _db.Clear(scope);
+                DataChanged = true;
                 MessageBox.Show(this, "Dane zostały usunięte.", "Ustawienia", MessageBoxButton.OK, MessageBoxImage.Information);
             }
             catch (Exception ex)
@@ -474,6 +477,7 @@ namespace PrinoNex
             try
             {
                 _db.Reset();
+                DataChanged = true;
                 RefreshCostRules();
                 MessageBox.Show(this, "Baza danych została utworzona od nowa.", "Ustawienia", MessageBoxButton.OK, MessageBoxImage.Information);
             }

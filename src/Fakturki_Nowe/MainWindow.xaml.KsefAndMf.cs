@@ -92,7 +92,7 @@ namespace PrinoNex
                 return;
             }
 
-            if (res == true)
+            if (res == true || win.DataChanged)
             {
                 if (win.EnvironmentChanged)
                 {
