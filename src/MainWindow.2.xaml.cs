@@ -162,10 +162,10 @@ namespace PrinoNex {
             txtKsefPopupStatus.Text = status;
             txtKsefPopupNumer.Text = "";
             string statusMalymi = status.ToLowerInvariant();
-            if (status.Contains("zaakceptowana") || status.Contains("Numer KSeF") || status.Contains("Pobrano") || status.Contains("XML")) {
+            if (!status.Contains("❌") && !status.Contains("⛔") && (status.Contains("zaakceptowana") || status.Contains("Numer KSeF") || status.Contains("Pobrano") || status.Contains("XML"))) {
                 txtKsefPopupHeader.Text = "✅ KSeF";
                 txtKsefPopupHeader.Foreground = Brushes.Green;
-            } else if (status.Contains("odrzucona") || status.Contains("Duplikat") || status.Contains("❌")) {
+            } else if (status.Contains("odrzucona") || status.Contains("Duplikat") || status.Contains("❌") || status.Contains("⛔")) {
                 txtKsefPopupHeader.Text = "❌ KSeF";
                 txtKsefPopupHeader.Foreground = Brushes.Red;
             } else if (statusMalymi.Contains("do sprawdzenia") || statusMalymi.Contains("wysyłanie zostało przerwane") || statusMalymi.Contains("przerwano oczekiwanie") || statusMalymi.Contains("brak połączenia") || statusMalymi.Contains("nie udało się połączyć") || statusMalymi.Contains("połączenie z internetem")) {
