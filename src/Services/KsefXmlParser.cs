@@ -195,6 +195,10 @@ namespace PrinoNex.Services
             // =========================
             f.TerminPlatnosci = PobierzDate(
                 root.Descendants().Where(x => x.Name.LocalName == "Termin").FirstOrDefault()?.Value);
+            f.RodzajPlatnosci =
+                root.Descendants()
+                .FirstOrDefault(x => x.Name.LocalName == "FormaPlatnosci")
+                ?.Value?.Trim() switch { "1" => "Gotówka", "2" => "Karta", "6" => "Przelew", _ => string.Empty };
 
             // =========================
             // KONTO BANKOWE
@@ -202,6 +206,10 @@ namespace PrinoNex.Services
             f.Sprzedawca.Konto =
                 root.Descendants()
                 .FirstOrDefault(x => x.Name.LocalName == "NrRB")
+                ?.Value?.Trim() ?? string.Empty;
+            f.Sprzedawca.Bank =
+                root.Descendants()
+                .FirstOrDefault(x => x.Name.LocalName == "NazwaBanku")
                 ?.Value?.Trim() ?? string.Empty;
 
             return f;

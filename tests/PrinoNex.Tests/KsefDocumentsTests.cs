@@ -20,7 +20,7 @@ public class KsefDocumentsTests
         TerminPlatnosci = new DateTime(2026, 3, 16),
         MiejsceWystawienia = "Łódź",
         RodzajPlatnosci = "Przelew",
-        Sprzedawca = new Kontrahent { Nazwa = "Prino Sp. z o.o.", NIP = "5265877635", Adres = "ul. Długa 1" + Environment.NewLine + "90-001 Łódź", Konto = "61109010140000071219812874" },
+        Sprzedawca = new Kontrahent { Nazwa = "Prino Sp. z o.o.", NIP = "5265877635", Adres = "ul. Długa 1" + Environment.NewLine + "90-001 Łódź", Bank = "PKO BP", Konto = "61109010140000071219812874" },
         Nabywca = new Kontrahent { Nazwa = "Sklep & Spółka", NIP = "7740001454", Adres = "Rynek 5" + Environment.NewLine + "00-950 Warszawa" },
         Uwagi = string.Concat(Enumerable.Repeat("Dostawa w dni robocze do godziny 15. ", 9)),
         Pozycje =
@@ -57,11 +57,11 @@ public class KsefDocumentsTests
         }
     };
 
-    // What KsefXmlParser reads back (seller's bank name, payment form and the corrected invoice's KSeF number are not read).
+    // What KsefXmlParser reads back (the corrected invoice's KSeF number is not read).
     private static object Widok(Faktura f) => new
     {
-        f.Numer, f.DataWystawienia, f.DataSprzedazy, f.TerminPlatnosci, f.MiejsceWystawienia, Uwagi = f.Uwagi ?? "",
-        Sprzedawca = new { f.Sprzedawca.Nazwa, f.Sprzedawca.NIP, f.Sprzedawca.Adres, f.Sprzedawca.Konto },
+        f.Numer, f.DataWystawienia, f.DataSprzedazy, f.TerminPlatnosci, f.RodzajPlatnosci, f.MiejsceWystawienia, Uwagi = f.Uwagi ?? "",
+        Sprzedawca = new { f.Sprzedawca.Nazwa, f.Sprzedawca.NIP, f.Sprzedawca.Adres, f.Sprzedawca.Bank, f.Sprzedawca.Konto },
         Nabywca = new { f.Nabywca.Nazwa, f.Nabywca.NIP, f.Nabywca.Adres },
         f.CzyKorekta, f.PowodKorekty, f.CzyKorektaDanychNabywcy, f.NabywcaNazwaPrzedKorekta, f.NabywcaNipPrzedKorekta, f.NabywcaAdresPrzedKorekta, f.NumerFakturyKorygowanej, f.DataWystawieniaFakturyKorygowanej,
         f.WartoscOpakowanWydanych, f.WartoscOpakowanZwroconych,
