@@ -79,7 +79,7 @@ public sealed class WhiteListService
     {
         var krsCacheKey = $"{DateTime.Today:yyyy-MM-dd}:{normalizedNip}:krs";
         if (DailyCache.TryGetValue(krsCacheKey, out var cachedKrsCompany))
-            return cachedKrsCompany;
+            return ApplyMfVerification(mfCompany, cachedKrsCompany);
 
         try
         {
@@ -222,6 +222,7 @@ public sealed class WhiteListService
         GusLookupFailed = company.GusLookupFailed,
         VatStatus = mf.VatStatus,
         Krs = mf.Krs,
+        KrsDataApplied = mf.KrsDataApplied,
         KrsRiskLevel = mf.KrsRiskLevel,
         KrsRiskDetails = mf.KrsRiskDetails,
         KrsRiskCheckedAt = mf.KrsRiskCheckedAt,

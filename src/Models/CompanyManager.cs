@@ -243,7 +243,7 @@ namespace PrinoNex.Models
         private static List<CompanyProfile> LoadRegistry()
         {
             try { return File.Exists(RegistryPath) ? JsonSerializer.Deserialize<List<CompanyProfile>>(File.ReadAllText(RegistryPath)) ?? new List<CompanyProfile>() : new(); }
-            catch { return new(); }
+            catch (Exception ex) { throw new InvalidOperationException($"Nie można odczytać listy firm z pliku {RegistryPath}. Plik pozostał bez zmian.", ex); }
         }
 
         private static void SaveRegistry()

@@ -137,7 +137,7 @@ namespace PrinoNex.Services
                 }
                 catch { }
             }
-            try { Directory.Delete(directoryPath, true); } catch { }
+            Directory.Delete(directoryPath, true);
         }
 
         private static void EnsureFilesAreNotLocked(IEnumerable<string> files)
@@ -146,7 +146,7 @@ namespace PrinoNex.Services
             {
                 try
                 {
-                    using var stream = new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete);
+                    using var stream = new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.Read);
                 }
                 catch (Exception ex)
                 {

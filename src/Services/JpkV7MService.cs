@@ -163,7 +163,7 @@ public class JpkV7MService
         if (p47 != 0) ps.Add(new XElement(tns + "P_47", p47.ToString(CultureInfo.InvariantCulture)));
 
         // P_48: Suma odliczeń: P_39, P_43, P_44, P_45, P_46, P_47
-        var p48 = RoundAmount(p.P_39 + sumVatZakup + p.P_44 + p.P_45 + p.P_46 + p.P_47);
+        var p48 = p39 + sumVatZakup + p44 + p45 + p46 + p47;
         if (p48 != 0) ps.Add(new XElement(tns + "P_48", p48.ToString(CultureInfo.InvariantCulture)));
 
         // P_49, P_50, P_52: kwoty z parametrów
@@ -387,7 +387,7 @@ public class JpkV7MService
         var sumVat = RoundAmount(summary.Vat5) + RoundAmount(summary.Vat8) + RoundAmount(summary.Vat23);
         var approvedKoszty = koszty.Where(PurchaseRegisterSummary.IsApproved).ToList();
         var sumPrzdaVat = RoundAmount(approvedKoszty.Sum(k => k.DeductibleVat));
-        var p48 = RoundAmount(parameters.P_39 + sumPrzdaVat + parameters.P_44 + parameters.P_45 + parameters.P_46 + parameters.P_47);
+        var p48 = RoundAmount(parameters.P_39) + sumPrzdaVat + RoundAmount(parameters.P_44) + RoundAmount(parameters.P_45) + RoundAmount(parameters.P_46) + RoundAmount(parameters.P_47);
         var p49 = RoundAmount(parameters.P_49);
         var p50 = RoundAmount(parameters.P_50);
         var p52 = RoundAmount(parameters.P_52);

@@ -33,7 +33,7 @@ namespace PrinoNex.Services
 
             f.DataWystawienia = PobierzDate(Element(fa, "P_1")?.Value);
             f.MiejsceWystawienia = Element(fa, "P_1M")?.Value ?? string.Empty;
-            f.DataSprzedazy = PobierzDate(Element(fa, "P_6")?.Value);
+            f.DataSprzedazy = DateTime.TryParse(Element(fa, "P_6")?.Value, out var dataSprzedazy) ? dataSprzedazy : f.DataWystawienia;
 
             f.Uwagi = fa == null
                 ? string.Empty
@@ -99,7 +99,7 @@ namespace PrinoNex.Services
                 f.PowodKorekty = Element(fa, "PrzyczynaKorekty")?.Value ?? "";
                 XElement? dkap = Element(fa, "DaneFaKorygowanej");
                 f.NumerFakturyKorygowanej = Element(dkap, "NrFaKorygowanej")?.Value ?? "";
-                f.DataWystawieniaFakturyKorygowanej = PobierzDate(Element(dkap, "DataWystFaKorygowanej")?.Value);
+                f.DataWystawieniaFakturyKorygowanej = DateTime.TryParse(Element(dkap, "DataWystFaKorygowanej")?.Value, out var dataKorygowanej) ? dataKorygowanej : null;
 
                 var podmiot2k = Element(fa, "Podmiot2K");
                 if (podmiot2k != null)

@@ -126,11 +126,9 @@ public class SalesRegisterReportService
                     }
                 }
             }
-            catch
+            catch (Exception ex)
             {
-                entry.RazemNetto = inv.RazemDoZaplaty;
-                entry.RazemBrutto = inv.RazemDoZaplaty;
-                entry.Netto23 = inv.RazemDoZaplaty;
+                throw new InvalidOperationException($"Nie udało się odczytać faktury {inv.Numer} do rejestru sprzedaży: {ex.Message}", ex);
             }
 
             summary.Entries.Add(entry);

@@ -91,6 +91,20 @@ public class KsefDocumentsTests
     }
 
     [Fact]
+    public void Buyer_without_a_nip_is_marked_brak_id_and_parses_back_without_one()
+    {
+        using var temp = new TempFolder();
+        var faktura = Faktura();
+        faktura.Nabywca.NIP = "";
+        var (path, parsed) = ZapiszIWczytaj(faktura, temp.Path);
+
+        var dane = XDocument.Load(path).Root!.Element(Fa3 + "Podmiot2")!.Element(Fa3 + "DaneIdentyfikacyjne")!;
+        Assert.Equal(["BrakID", "Nazwa"], dane.Elements().Select(x => x.Name.LocalName));
+        Assert.Equal("1", dane.Element(Fa3 + "BrakID")!.Value);
+        Assert.Equal("", parsed.Nabywca.NIP);
+    }
+
+    [Fact]
     public void Correction_with_deposits_parses_back_to_the_same_invoice()
     {
         using var temp = new TempFolder();

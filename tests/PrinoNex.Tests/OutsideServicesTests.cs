@@ -109,6 +109,12 @@ public sealed class OutsideServicesTests(OutsideStubs stubs) : IClassFixture<Out
         Assert.Equal(KrsRiskLevels.OutsideKrs, companies["7343000032"].KrsRiskLevel);
         Assert.Equal(KrsRiskLevels.Attention, companies["6765000054"].KrsRiskLevel);
         Assert.Equal(KrsRiskLevels.High, companies["1136000069"].KrsRiskLevel); // foundation: register S
+
+        // The same day's single look-up reuses the KRS check, but keeps its own GUS data.
+        var single = await new WhiteListService().FindByNipAsync("6765000054", "Demo");
+        Assert.True(single.GusDataApplied);
+        Assert.Equal("356500054", single.Regon);
+        Assert.Equal(KrsRiskLevels.Attention, single.KrsRiskLevel);
     }
 
     [Fact]

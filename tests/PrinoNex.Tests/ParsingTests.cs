@@ -41,6 +41,7 @@ public class ParsingTests
 
         Assert.Equal("H/2026/03/117", invoice.Numer);
         Assert.Equal(new DateTime(2026, 3, 5), invoice.DataWystawienia);
+        Assert.Equal(new DateTime(2026, 3, 5), invoice.DataSprzedazy); // no P_6: sold on the day of issue
         Assert.Equal(new DateTime(2026, 3, 19), invoice.TerminPlatnosci);
         Assert.Equal("Hurtownia Ćma S.A.", invoice.Sprzedawca.Nazwa);
         Assert.Equal("ul. Składowa 3" + Environment.NewLine + "60-001 Poznań", invoice.Sprzedawca.Adres);

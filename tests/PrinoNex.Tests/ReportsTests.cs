@@ -1,5 +1,6 @@
 using Fakturki.Data;
 using Fakturki.Models;
+using Microsoft.Data.Sqlite;
 using PrinoNex.Models;
 using PrinoNex.Services;
 using Xunit;
@@ -49,8 +50,9 @@ public class ReportsTests
     {
         using var folder = new TempFolder();
         var service = new SalesRegisterReportService();
+        var books = Books(folder);
 
-        var summary = service.GenerateSummary(2026, 3, Books(folder));
+        var summary = service.GenerateSummary(2026, 3, books);
 
         Assert.Equal(new[] { "FV/1/03/2026", "FV/2/03/2026", "KOR/1/03/2026" }, summary.Entries.Select(x => x.Numer));
         Assert.Equal("7740001454", summary.Entries[0].NabywcaNip);
@@ -66,6 +68,16 @@ public class ReportsTests
         Assert.Contains("Liczba dokumentów:;3", csv);
         Assert.Contains("23%;80,00;18,40;98,40", csv);
         Assert.Contains("\"KOR/1/03/2026\"", csv);
+
+        // An invoice whose lines cannot be read stops the register instead of being booked at 23 %.
+        using (var connection = new SqliteConnection($"Data Source={Path.Combine(folder.Path, "faktury.db")}"))
+        {
+            connection.Open();
+            using var drop = connection.CreateCommand();
+            drop.CommandText = "DROP TABLE Pozycje;";
+            drop.ExecuteNonQuery();
+        }
+        Assert.Contains("FV/1/03/2026", Assert.Throws<InvalidOperationException>(() => service.GenerateSummary(2026, 3, books)).Message);
     }
 
     [Fact]

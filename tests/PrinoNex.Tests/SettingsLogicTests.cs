@@ -237,10 +237,16 @@ public sealed class SettingsLogicTests
         SaveInvoice(db, "FV/1/05/2026");
         var backup = new BackupService().CreateManualBackup();
         SaveInvoice(db, "FV/2/05/2026");
+        for (var i = 0; i < 19; i++) // a full folder: the chosen copy is the oldest one
+        {
+            Thread.Sleep(2);
+            new BackupService().CreateManualBackup();
+        }
 
         new BackupService().RestoreBackup(backup);
 
         Assert.Equal(["FV/1/05/2026"], new Database().GetFaktury().Select(f => f.Numer));
+        Assert.True(File.Exists(backup));
         var before = Directory.GetFiles(BackupService.BackupFolder, "faktury_przed_przywroceniem_*.db").Single();
         Assert.Equal(2, new Database(before).GetFaktury().Count);
     }

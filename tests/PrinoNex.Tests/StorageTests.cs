@@ -74,6 +74,21 @@ public class StorageTests
     }
 
     [Fact]
+    public void UnreadableCompanyListOrSettingsAreReportedAndLeftAsTheyWere()
+    {
+        using var folder = new TempFolder();
+        CompanyManager.Initialize();
+        File.WriteAllText(CompanyManager.ActiveSettingsPath, "{ \"CompanyName\": ");
+        Assert.ThrowsAny<System.Text.Json.JsonException>(() => AppSettings.Load());
+        Assert.Equal("{ \"CompanyName\": ", File.ReadAllText(CompanyManager.ActiveSettingsPath));
+
+        var registry = Path.Combine(folder.Path, "data", "Fakturki", "companies.json");
+        File.WriteAllText(registry, "[{\"Id\": ");
+        Assert.Throws<InvalidOperationException>(CompanyManager.Initialize);
+        Assert.Equal("[{\"Id\": ", File.ReadAllText(registry));
+    }
+
+    [Fact]
     public void DraftIsSavedRestoredAndDeleted()
     {
         using var folder = new TempFolder();
@@ -155,5 +170,14 @@ public class StorageTests
         File.SetLastWriteTimeUtc(CrashReporterService.LocalLogPath, DateTime.UtcNow.AddDays(-31));
         CrashReporterService.ApplyLocalRetention();
         Assert.False(CrashReporterService.LocalLogExists);
+    }
+
+    [Fact]
+    public void AiPromptKeepsNoQuotedSecretValues()
+    {
+        var prompt = Fakturki_Nowe.AiSecretRedactor.Redact("{\"ksefToken\": \"20260101-EC-7A1B\", \"password\": \"tajne haslo\"}");
+
+        Assert.DoesNotContain("7A1B", prompt);
+        Assert.DoesNotContain("tajne", prompt);
     }
 }

@@ -54,7 +54,7 @@ internal static class MigraDocReportWriter
         {
             AddRow(table,
                 [number++.ToString(), entry.IssueDate.ToString("dd.MM.yyyy"), entry.InvoiceNumber, entry.SellerName, entry.SellerNip,
-                entry.Category, $"{entry.NetAmount:N2} {entry.Currency}", entry.VatAmount.ToString("N2", Pl), entry.GrossAmount.ToString("N2", Pl),
+                entry.Category, $"{entry.NetAmount.ToString("N2", Pl)} {entry.Currency}", entry.VatAmount.ToString("N2", Pl), entry.GrossAmount.ToString("N2", Pl),
                 entry.TaxCost.ToString("N2", Pl), entry.DeductibleVat.ToString("N2", Pl), entry.Status], false, 6);
         }
 

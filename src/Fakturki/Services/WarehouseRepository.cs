@@ -433,7 +433,7 @@ VALUES(@sku,@name,@unit,@now); SELECT last_insert_rowid();
         using (var delete = connection.CreateCommand())
         {
             delete.Transaction = transaction;
-            delete.CommandText = "DELETE FROM MagazynRuchy WHERE Typ='WZ' AND FakturaSprzedazyId=@id;";
+            delete.CommandText = "DELETE FROM MagazynRuchy WHERE Typ='WZ' AND FakturaSprzedazyId=@id AND COALESCE(DokumentMagazynowyId,0) NOT IN (SELECT Id FROM MagazynDokumenty WHERE Status='Anulowany');";
             delete.Parameters.AddWithValue("@id", invoiceId);
             delete.ExecuteNonQuery();
         }
@@ -464,6 +464,15 @@ VALUES(@p,@document,'WZ',@q,@cost,@date,@description,@invoice,@number,@sale);
             command.Parameters.AddWithValue("@sale", sale);
             command.ExecuteNonQuery();
         }
+        if (grouped.Count == 0)
+        {
+            using var cancel = connection.CreateCommand();
+            cancel.Transaction = transaction;
+            cancel.CommandText = "UPDATE MagazynDokumenty SET Status='Anulowany',DataAnulowania=@date,PowodAnulowania='Faktura nie ma pozycji magazynowych' WHERE TypZrodla='FakturaSprzedazy' AND IdZrodla=@id AND Status<>'Anulowany';";
+            cancel.Parameters.AddWithValue("@date", DateTime.Now.ToString("O"));
+            cancel.Parameters.AddWithValue("@id", invoiceId.ToString(CultureInfo.InvariantCulture));
+            cancel.ExecuteNonQuery();
+        }
         RecalculateMovingAverageCosts(connection, transaction, changedProducts);
         transaction.Commit();
     }
@@ -485,7 +494,7 @@ VALUES(@p,@document,'WZ',@q,@cost,@date,@description,@invoice,@number,@sale);
         using (var delete = connection.CreateCommand())
         {
             delete.Transaction = transaction;
-            delete.CommandText = "DELETE FROM MagazynRuchy WHERE Typ IN ('PZK','WZK') AND FakturaSprzedazyId=@id;";
+            delete.CommandText = "DELETE FROM MagazynRuchy WHERE Typ IN ('PZK','WZK') AND FakturaSprzedazyId=@id AND COALESCE(DokumentMagazynowyId,0) NOT IN (SELECT Id FROM MagazynDokumenty WHERE Status='Anulowany');";
             delete.Parameters.AddWithValue("@id", correctionId);
             delete.ExecuteNonQuery();
         }

@@ -42,7 +42,7 @@ public sealed class BackupService
                 throw new InvalidDataException("Wybrana baza nie zawiera wymaganych tabel faktur.");
         }
 
-        CreateBackup("przed_przywroceniem");
+        CreateBackup("przed_przywroceniem", backupPath);
 
         using var backupSource =
             new SqliteConnection($"Data Source={backupPath};Mode=ReadOnly");
@@ -62,7 +62,7 @@ public sealed class BackupService
             .FirstOrDefault();
     }
 
-    private string CreateBackup(string type)
+    private string CreateBackup(string type, string? keepPath = null)
     {
         if (!File.Exists(DatabasePath))
             throw new FileNotFoundException("Nie znaleziono bazy danych aplikacji.", DatabasePath);
@@ -77,16 +77,17 @@ public sealed class BackupService
         destination.Open();
         source.BackupDatabase(destination);
 
-        RemoveOldBackups();
+        RemoveOldBackups(keepPath);
         return destinationPath;
     }
 
-    private static void RemoveOldBackups()
+    private static void RemoveOldBackups(string? keepPath)
     {
         var filesToRemove = Directory.EnumerateFiles(BackupFolder, "faktury_*.db")
             .Select(path => new FileInfo(path))
             .OrderByDescending(file => file.CreationTimeUtc)
             .Skip(MaxBackupCount)
+            .Where(file => keepPath == null || !string.Equals(file.FullName, Path.GetFullPath(keepPath), StringComparison.OrdinalIgnoreCase))
             .ToList();
 
         foreach (var file in filesToRemove)

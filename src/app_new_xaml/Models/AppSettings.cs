@@ -177,7 +177,7 @@ public class AppSettings
                 return settings;
             }
         }
-        catch { }
+        catch when (!File.Exists(CompanyManager.ActiveSettingsPath)) { }
 
         var defaults = new AppSettings();
         defaults.Save();

@@ -182,7 +182,7 @@ internal static class MigraDocInvoiceWriter
         SetExactLineSpacing(row.Cells[0], 21.5);
         SetExactLineSpacing(row.Cells[1], 21.5);
         table.Format.SpaceBefore = DocumentUnit.FromPoint(7);
-        table.Format.SpaceAfter = DocumentUnit.FromPoint(invoice.CzyKorekta ? 51 : 39);
+        AddVerticalSpace(section, invoice.CzyKorekta ? 51 : 39);
     }
 
     private static void AddParties(Section section, Faktura invoice, InvoiceLayout layout)
@@ -202,7 +202,7 @@ internal static class MigraDocInvoiceWriter
             ("Nabywca", true), (invoice.Nabywca?.Nazwa, false),
             (AddressFormatter.FormatForDisplay(invoice.Nabywca?.Adres), false),
             ($"NIP: {invoice.Nabywca?.NIP}", false));
-        table.Format.SpaceAfter = DocumentUnit.FromPoint(layout.PartiesAfter);
+        AddVerticalSpace(section, layout.PartiesAfter);
     }
 
     private static void AddItems(Section section, Faktura invoice, InvoiceLayout layout)

@@ -12,7 +12,7 @@ namespace Fakturki_Nowe
         [GeneratedRegex("(?i)(\\bNIP\\s*[:=]?\\s*)\\d{10}\\b")]
         private static partial Regex NipNumberRegex();
 
-        [GeneratedRegex("(?i)(authorization\\s*:\\s*bearer|bearer|token|secret|api[_-]?key|password|hasło)\\s*[:=]?\\s*[^\\s,;]+")]
+        [GeneratedRegex("(?i)(authorization\\s*:\\s*bearer|bearer|token|secret|api[_-]?key|password|hasło)\"?\\s*[:=]?\\s*(?:\"[^\"]*\"|[^\\s,;]+)")]
         private static partial Regex SecretTokenRegex();
 
         [GeneratedRegex(@"(?<![A-Za-z0-9_-])eyJ[A-Za-z0-9_-]{8,}\.[A-Za-z0-9_-]{8,}\.[A-Za-z0-9_-]{8,}(?![A-Za-z0-9_-])")]
