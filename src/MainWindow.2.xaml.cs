@@ -439,18 +439,23 @@ namespace PrinoNex {
             };
             if (dialog.ShowDialog().GetValueOrDefault()) {
                 bool byłaEdycja = _trybEdycjiFaktury;
-                PdfGenerator generatorPdf = new PdfGenerator();
-                generatorPdf.GenerujPdf(faktura, dialog.FileName, false, null, null);
-                string sciezkaXml = DocumentStorageService.GetInvoiceXmlPath(ustawienia, faktura);
-                KsefXmlGenerator generatorXml = new KsefXmlGenerator();
-                generatorXml.ZapiszXmlDoPliku(fakturaXml, sciezkaXml);
-                if (_trybEdycjiFaktury && AktualnaFakturaId.HasValue) {
-                    faktura.Id = AktualnaFakturaId.Value;
-                    db.UpdateInvoice(faktura);
-                    _trybEdycjiFaktury = false;
-                } else {
-                    db.SaveInvoice(faktura, null);
-                    AktualnaFakturaId = faktura.Id;
+                try {
+                    PdfGenerator generatorPdf = new PdfGenerator();
+                    generatorPdf.GenerujPdf(faktura, dialog.FileName, false, null, null);
+                    string sciezkaXml = DocumentStorageService.GetInvoiceXmlPath(ustawienia, faktura);
+                    KsefXmlGenerator generatorXml = new KsefXmlGenerator();
+                    generatorXml.ZapiszXmlDoPliku(fakturaXml, sciezkaXml);
+                    if (_trybEdycjiFaktury && AktualnaFakturaId.HasValue) {
+                        faktura.Id = AktualnaFakturaId.Value;
+                        db.UpdateInvoice(faktura);
+                        _trybEdycjiFaktury = false;
+                    } else {
+                        db.SaveInvoice(faktura, null);
+                        AktualnaFakturaId = faktura.Id;
+                    }
+                } catch (Exception ex) {
+                    PokazInfoPopup(PopupType.Error, "Nie udało się zapisać faktury", ex.Message);
+                    return;
                 }
                 ApplyWarehouseSaleEffect(faktura);
                 _trybEdycjiFaktury = true;

@@ -257,12 +257,12 @@ namespace PrinoNex
             txtUwagi.Text = source.Uwagi ?? "";
             txtSprzedawcaNazwa.Text = source.Sprzedawca?.Nazwa ?? "";
             txtSprzedawcaNip.Text = source.Sprzedawca?.NIP ?? "";
-            txtSprzedawcaAdres.Text = source.Sprzedawca?.Adres ?? "";
+            txtSprzedawcaAdres.Text = AddressFormatter.FormatForDisplay(source.Sprzedawca?.Adres);
             txtBank.Text = source.Sprzedawca?.Bank ?? "";
             txtKonto.Text = source.Sprzedawca?.Konto ?? "";
             txtNabywcaNazwa.Text = source.Nabywca?.Nazwa ?? "";
             txtNabywcaNip.Text = source.Nabywca?.NIP ?? "";
-            txtNabywcaAdres.Text = source.Nabywca?.Adres ?? "";
+            txtNabywcaAdres.Text = AddressFormatter.FormatForDisplay(source.Nabywca?.Adres);
             LoadBuyerVatStatusForNip(txtNabywcaNip.Text);
             pozycje.Clear();
             foreach (var p in source.Pozycje) pozycje.Add(new FakturkiPozycjaFaktury { Nazwa = p.Nazwa, JednostkaMiary = p.JednostkaMiary, Ilosc = p.Ilosc, CenaNetto = p.CenaNetto, CenaBrutto = p.CenaBrutto, TrybCeny = p.TrybCeny, StawkaVat = p.StawkaVat, WarehouseProductId = p.WarehouseProductId });
@@ -373,10 +373,12 @@ namespace PrinoNex
                 }
 
                 if (AktualnaFakturaId == item.Id)
+                {
                     WyczyscFormularzPoWysylce();
+                    _formularzZmodyfikowany = false;
+                }
 
                 ZaladujListeFaktur();
-                _formularzZmodyfikowany = false;
 
                 PokazInfoPopup(PopupType.Success, "Faktura usunięta", "Dokument został usunięty z lokalnej bazy.");
             }

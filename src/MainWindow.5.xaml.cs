@@ -65,7 +65,15 @@ namespace PrinoNex
                 ));
             }
 
-            File.WriteAllText(saveDialog.FileName, csv.ToString(), new System.Text.UTF8Encoding(true));
+            try
+            {
+                File.WriteAllText(saveDialog.FileName, csv.ToString(), new System.Text.UTF8Encoding(true));
+            }
+            catch (Exception ex)
+            {
+                PokazInfoPopup(PopupType.Error, "Błąd eksportu CSV", "Nie udało się zapisać pliku CSV:\n\n" + ex.Message);
+                return;
+            }
             PokazInfoPopup(PopupType.Success, "Eksport zakończony", $"Wyeksportowano {listaFaktur.Count} faktur do pliku CSV.");
         }
 
@@ -114,7 +122,15 @@ namespace PrinoNex
                 ));
             }
 
-            File.WriteAllText(saveDialog.FileName, csv.ToString(), new System.Text.UTF8Encoding(true));
+            try
+            {
+                File.WriteAllText(saveDialog.FileName, csv.ToString(), new System.Text.UTF8Encoding(true));
+            }
+            catch (Exception ex)
+            {
+                PokazInfoPopup(PopupType.Error, "Błąd eksportu CSV", "Nie udało się zapisać pliku CSV:\n\n" + ex.Message);
+                return;
+            }
             PokazInfoPopup(PopupType.Success, "Eksport KSeF zakończony", $"Wyeksportowano {listaFaktur.Count} widocznych faktur KSeF.");
         }
 

@@ -125,10 +125,11 @@ namespace PrinoNex
 
         private async void SyncCostsKsef_Click(object sender, RoutedEventArgs e)
         {
+            var cancellation = new CancellationTokenSource();
             try
             {
                 btnSyncCostsKsef.IsEnabled = false;
-                _ksefCancellation = new CancellationTokenSource();
+                _ksefCancellation = cancellation;
 
                 var ksefService = new KsefApiService();
                 ksefService.StatusChanged = status =>
@@ -148,7 +149,7 @@ namespace PrinoNex
                 var faktury = await ksefService.PobierzFakturyZakupAsync(
                     from,
                     to,
-                    _ksefCancellation.Token);
+                    cancellation.Token);
 
                 db.SaveKsefPurchaseInvoices(faktury);
                 _startupNewPurchases.Clear();
@@ -169,8 +170,9 @@ namespace PrinoNex
             }
             finally
             {
-                _ksefCancellation?.Dispose();
-                _ksefCancellation = null;
+                if (ReferenceEquals(_ksefCancellation, cancellation))
+                    _ksefCancellation = null;
+                cancellation.Dispose();
                 btnSyncCostsKsef.IsEnabled = true;
             }
         }
@@ -413,7 +415,7 @@ namespace PrinoNex
             return new KsefOfficialPdfData
             {
                 NrKSeF = cost.KsefNumber,
-                AcquisitionDate = metadata?.InvoicingDate == default
+                AcquisitionDate = metadata == null || metadata.InvoicingDate == default
                     ? null
                     : metadata.InvoicingDate.ToString("dd.MM.yyyy", CultureInfo.InvariantCulture),
                 QrCode = qrContent

@@ -91,36 +91,36 @@ public partial class MainWindow
             DateTime.TryParse(settings.OwnerBirthDate, out var dtBirth))
             dataUrodzenia = dtBirth;
 
-        var jpkParams = new JpkV7MParams
-        {
-            Rok = rok,
-            Miesiac = miesiac,
-            KodUrzedu = settings.KodUrzeduSkarbowego.Trim(),
-            CelZlozenia = celZlozenia,
-            // Dane firmowe
-            Nip = settings.CompanyNip,
-            PelnaNazwa = settings.CompanyName,
-            Email = jpkEmail,
-            IsOsobaFizyczna = settings.IsOsobaFizyczna,
-            ImiePierwsze = settings.OwnerFirstName,
-            Nazwisko = settings.OwnerLastName,
-            DataUrodzenia = dataUrodzenia,
-            // Wartości P_39, P_44–P_54 (wpisane ręcznie)
-            P_39 = ParseDecimalSafe(txtJpkP39.Text),
-            P_44 = ParseDecimalSafe(txtJpkP44.Text),
-            P_45 = ParseDecimalSafe(txtJpkP45.Text),
-            P_46 = ParseDecimalSafe(txtJpkP46.Text),
-            P_47 = ParseDecimalSafe(txtJpkP47.Text),
-            P_49 = ParseDecimalSafe(txtJpkP49.Text),
-            P_50 = ParseDecimalSafe(txtJpkP50.Text),
-            P_52 = ParseDecimalSafe(txtJpkP52.Text),
-            P_54 = ParseDecimalSafe(txtJpkP54.Text),
-            TerminZwrotu = cmbJpkRefundTerm.SelectedValue as string,
-            P_ORDZU = celZlozenia == 2 ? txtJpkCorrectionReason.Text.Trim() : null
-        };
-
         try
         {
+            var jpkParams = new JpkV7MParams
+            {
+                Rok = rok,
+                Miesiac = miesiac,
+                KodUrzedu = settings.KodUrzeduSkarbowego.Trim(),
+                CelZlozenia = celZlozenia,
+                // Dane firmowe
+                Nip = settings.CompanyNip,
+                PelnaNazwa = settings.CompanyName,
+                Email = jpkEmail,
+                IsOsobaFizyczna = settings.IsOsobaFizyczna,
+                ImiePierwsze = settings.OwnerFirstName,
+                Nazwisko = settings.OwnerLastName,
+                DataUrodzenia = dataUrodzenia,
+                // Wartości P_39, P_44–P_54 (wpisane ręcznie)
+                P_39 = ParseDecimalSafe(txtJpkP39.Text),
+                P_44 = ParseDecimalSafe(txtJpkP44.Text),
+                P_45 = ParseDecimalSafe(txtJpkP45.Text),
+                P_46 = ParseDecimalSafe(txtJpkP46.Text),
+                P_47 = ParseDecimalSafe(txtJpkP47.Text),
+                P_49 = ParseDecimalSafe(txtJpkP49.Text),
+                P_50 = ParseDecimalSafe(txtJpkP50.Text),
+                P_52 = ParseDecimalSafe(txtJpkP52.Text),
+                P_54 = ParseDecimalSafe(txtJpkP54.Text),
+                TerminZwrotu = cmbJpkRefundTerm.SelectedValue as string,
+                P_ORDZU = celZlozenia == 2 ? txtJpkCorrectionReason.Text.Trim() : null
+            };
+
             var service = new JpkV7MService();
             var doc = service.Generate(jpkParams, db);
 
@@ -152,8 +152,9 @@ public partial class MainWindow
     private static decimal ParseDecimalSafe(string text)
     {
         if (string.IsNullOrWhiteSpace(text)) return 0m;
-        text = text.Replace(",", ".").Trim();
-        return decimal.TryParse(text, System.Globalization.NumberStyles.Any,
-            System.Globalization.CultureInfo.InvariantCulture, out var val) ? val : 0m;
+        var number = new string(text.Where(c => !char.IsWhiteSpace(c)).ToArray()).Replace(",", ".");
+        return decimal.TryParse(number, System.Globalization.NumberStyles.Any,
+            System.Globalization.CultureInfo.InvariantCulture, out var val) ? val
+            : throw new FormatException($"Nieprawidłowa kwota „{text.Trim()}” w polach P_39–P_54. Wpisz samą liczbę, np. 1234,56.");
     }
 }

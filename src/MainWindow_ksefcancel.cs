@@ -228,7 +228,8 @@ namespace PrinoNex
             }
 
             btnCheckKsefSubmission.IsEnabled = false;
-            _ksefCancellation = new CancellationTokenSource();
+            var cancellation = new CancellationTokenSource();
+            _ksefCancellation = cancellation;
             PokazKsefPopup("🔎 Sprawdzanie zapisanego statusu faktury w KSeF...", operationCompleted: false);
 
             try
@@ -244,7 +245,7 @@ namespace PrinoNex
                 var result = await api.SprawdzStatusWysylkiAsync(
                     submission,
                     item.Numer,
-                    _ksefCancellation.Token);
+                    cancellation.Token);
 
                 if (result.Status == "Przyjęta" && File.Exists(submission.XmlPath))
                     OdswiezPdfPoAkceptacjiKsef(item.Id, submission.XmlPath, PrinoNex.Models.AppSettings.Load());
@@ -277,8 +278,9 @@ namespace PrinoNex
             }
             finally
             {
-                _ksefCancellation?.Dispose();
-                _ksefCancellation = null;
+                if (ReferenceEquals(_ksefCancellation, cancellation))
+                    _ksefCancellation = null;
+                cancellation.Dispose();
                 btnCheckKsefSubmission.IsEnabled = (dgvFaktury.SelectedItem as FakturaListaItem)?.KsefSubmissionPending == true;
             }
         }
@@ -318,8 +320,9 @@ namespace PrinoNex
             ZaladujListeFaktur();
 
             if (accepted > 0)
-                PokazInfoPopup(PopupType.Success, "Odzyskano status KSeF",
-                    $"{accepted} oczekujących operacji zakończyło się przyjęciem faktury. Numery KSeF zapisano lokalnie.");
+                PokazInfoPopup(rejected > 0 ? PopupType.Warning : PopupType.Success, "Odzyskano status KSeF",
+                    $"{accepted} oczekujących operacji zakończyło się przyjęciem faktury. Numery KSeF zapisano lokalnie." +
+                    (rejected > 0 ? $"\n\nLiczba odrzuconych operacji: {rejected}. Otwórz Sprzedaż i wybierz fakturę, aby zobaczyć jej status." : ""));
             else if (rejected > 0)
                 PokazInfoPopup(PopupType.Warning, "KSeF odrzucił oczekującą fakturę",
                     $"Liczba odrzuconych operacji: {rejected}. Otwórz Sprzedaż i wybierz fakturę, aby zobaczyć jej status.");

@@ -418,7 +418,7 @@ namespace PrinoNex
                 _emailMessageType = messageType;
                 _emailAttachmentPath = GeneratePdfForEmail(_emailInvoice, settings);
                 var normalizedBuyerNip = new string((_emailInvoice.Nabywca?.NIP ?? string.Empty).Where(char.IsDigit).ToArray());
-                var contractor = db.GetKontrahenci().FirstOrDefault(x => new string((x.NIP ?? string.Empty).Where(char.IsDigit).ToArray()) == normalizedBuyerNip);
+                var contractor = normalizedBuyerNip.Length == 0 ? null : db.GetKontrahenci().FirstOrDefault(x => new string((x.NIP ?? string.Empty).Where(char.IsDigit).ToArray()) == normalizedBuyerNip);
                 txtEmailRecipient.Text = contractor?.Email ?? string.Empty;
                 var isReminder = string.Equals(messageType, "Przypomnienie", StringComparison.OrdinalIgnoreCase);
                 var subjectTemplate = isReminder ? settings.PaymentReminderSubjectTemplate : settings.EmailSubjectTemplate;

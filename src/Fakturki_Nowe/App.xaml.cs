@@ -97,8 +97,8 @@ namespace PrinoNex
 
                     try
                     {
-                        var crashWindow = new CrashReportWindow(ex, isFatal: true);
-                        crashWindow.ShowDialog();
+                        // Okno WPF musi powstać w wątku interfejsu, a wyjątek domeny często pochodzi z wątku w tle.
+                        Dispatcher.Invoke(() => new CrashReportWindow(ex, isFatal: true).ShowDialog());
                     }
                     catch
                     {

@@ -455,15 +455,23 @@ namespace PrinoNex
                 current ? "Anulować skutek magazynowy tej faktury i przywrócić towar na stan?" : "Utworzyć WZ dla tej faktury i zmniejszyć stan powiązanych produktów?",
                 current ? "Anuluj WZ" : "Utwórz WZ", "Anuluj", false, true)) return;
 
-            if (current)
-                Warehouse.RemoveSale(item.Id);
-            else
+            try
             {
-                var invoice = db.GetFakturaById(item.Id);
-                Warehouse.SyncSale(invoice.Id, invoice.Numer ?? string.Empty, invoice.DataSprzedazy, invoice.Pozycje, invoice.Nabywca?.Nazwa ?? string.Empty, invoice.Nabywca?.NIP ?? string.Empty);
-            }
+                if (current)
+                    Warehouse.RemoveSale(item.Id);
+                else
+                {
+                    var invoice = db.GetFakturaById(item.Id);
+                    Warehouse.SyncSale(invoice.Id, invoice.Numer ?? string.Empty, invoice.DataSprzedazy, invoice.Pozycje, invoice.Nabywca?.Nazwa ?? string.Empty, invoice.Nabywca?.NIP ?? string.Empty);
+                }
 
-            Warehouse.SetSaleEffect(item.Id, !current);
+                Warehouse.SetSaleEffect(item.Id, !current);
+            }
+            catch (Exception ex)
+            {
+                PokazInfoPopup(PopupType.Warning, current ? "Nie udało się anulować WZ" : "Nie udało się utworzyć WZ", ex.Message);
+                return;
+            }
             RefreshWarehouse();
             btnInvoiceWarehouseEffect.Content = current ? "Utwórz WZ" : "Anuluj WZ";
             PokazInfoPopup(PopupType.Success, "Magazyn", current ? "WZ anulowano, a stan został przywrócony." : "Utworzono WZ i zaktualizowano stan magazynu.");

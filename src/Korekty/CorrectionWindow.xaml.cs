@@ -104,7 +104,7 @@ namespace PrinoNex
 
         private void AddLine_Click(object sender, RoutedEventArgs e)
         {
-            _lines.Add(new CorrectionLine { Name = "Nowa pozycja", VatRate = 23 });
+            _lines.Add(new CorrectionLine { Name = "Nowa pozycja", VatRate = 23, PriceMode = _original.Pozycje.FirstOrDefault()?.CzyCenaBrutto == true ? "Brutto" : "Netto" });
             gridLines.SelectedItem = _lines.Last();
         }
 
@@ -137,6 +137,14 @@ namespace PrinoNex
                     _lines.Remove(line);
             }
             RefreshSummary();
+        }
+
+        private void GridLines_BeginningEdit(object sender, DataGridBeginningEditEventArgs e)
+        {
+            // Stawka VAT pozycji jest jedna dla stanu przed i po korekcie, dlatego stawkę istniejącej
+            // pozycji zmienia się jej wyzerowaniem i dodaniem nowej pozycji z właściwą stawką.
+            e.Cancel = (e.Column as DataGridBoundColumn)?.Binding is Binding { Path.Path: nameof(CorrectionLine.VatRate) }
+                && e.Row.Item is CorrectionLine line && (line.QuantityBefore != 0m || line.PriceBefore != 0m);
         }
 
         private void GridLines_CellEditEnding(object sender, DataGridCellEditEndingEventArgs e)

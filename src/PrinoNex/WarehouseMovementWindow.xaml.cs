@@ -39,8 +39,13 @@ public partial class WarehouseMovementWindow : System.Windows.Window
             return;
         }
 
-        decimal.TryParse(txtUnitCost.Text, NumberStyles.Number, CultureInfo.CurrentCulture, out var unitCost);
+        var costParsed = decimal.TryParse(txtUnitCost.Text, NumberStyles.Number, CultureInfo.CurrentCulture, out var unitCost);
         var operation = (cmbOperation.SelectedItem as System.Windows.Controls.ComboBoxItem)?.Tag?.ToString() ?? "receipt";
+        if (!costParsed && operation != "issue")
+        {
+            ShowError("Wpisz prawidłową cenę jednostkową netto.");
+            return;
+        }
 
         try
         {

@@ -222,9 +222,10 @@ namespace PrinoNex
 
         private async System.Threading.Tasks.Task PobierzFakturyKsefAsync(bool czyZakupy)
         {
+            var cancellation = new CancellationTokenSource();
             try
             {
-                _ksefCancellation = new CancellationTokenSource();
+                _ksefCancellation = cancellation;
                 var ksef = new KsefApiService();
                 ksef.StatusChanged = status =>
                 {
@@ -233,8 +234,8 @@ namespace PrinoNex
                 var od = dtpKsefOd.SelectedDate ?? DateTime.Today.AddDays(-30);
                 var doo = dtpKsefDo.SelectedDate ?? DateTime.Today;
                 var lista = czyZakupy
-                    ? await ksef.PobierzFakturyZakupAsync(od, doo, _ksefCancellation.Token)
-                    : await ksef.PobierzFakturySprzedazAsync(od, doo, _ksefCancellation.Token);
+                    ? await ksef.PobierzFakturyZakupAsync(od, doo, cancellation.Token)
+                    : await ksef.PobierzFakturySprzedazAsync(od, doo, cancellation.Token);
                 dgvFakturyKsef.ItemsSource = lista;
                 OdswiezFiltrKsef();
                 PokazKsefPopup(czyZakupy
@@ -251,8 +252,9 @@ namespace PrinoNex
             }
             finally
             {
-                _ksefCancellation?.Dispose();
-                _ksefCancellation = null;
+                if (ReferenceEquals(_ksefCancellation, cancellation))
+                    _ksefCancellation = null;
+                cancellation.Dispose();
             }
         }
         private void dgvFaktury_Loaded(
@@ -269,10 +271,10 @@ namespace PrinoNex
             if (row is not FakturaKsef faktura)
                 return;
 
+            var cancellation = new CancellationTokenSource();
             try
             {
-                _ksefCancellation =
-                    new CancellationTokenSource();
+                _ksefCancellation = cancellation;
 
                 var ksef = new KsefApiService();
 
@@ -287,7 +289,7 @@ namespace PrinoNex
                 var xml =
                     await ksef.PobierzXmlFakturyAsync(
                         faktura.KsefNumber,
-                        _ksefCancellation.Token);
+                        cancellation.Token);
 
                 var settings = AppSettings.Load();
                 var xmlPath = DocumentStorageService.GetDownloadedXmlPath(settings, faktura.IssueDate, faktura.InvoiceNumber, faktura.KsefNumber);
@@ -314,8 +316,9 @@ namespace PrinoNex
             }
             finally
             {
-                _ksefCancellation?.Dispose();
-                _ksefCancellation = null;
+                if (ReferenceEquals(_ksefCancellation, cancellation))
+                    _ksefCancellation = null;
+                cancellation.Dispose();
             }
         }
         // ================= NOTA OPAKOWANIOWA =================
@@ -422,11 +425,20 @@ namespace PrinoNex
             }
             if (!await ConfirmWarehouseShortageAsync(korekta)) return;
 
-            db.SaveInvoice(korekta);
-            ApplyWarehouseSaleEffect(korekta);
+            try
+            {
+                db.SaveInvoice(korekta);
+                ApplyWarehouseSaleEffect(korekta);
 
-            var gen = new PdfGenerator();
-            gen.GenerujPdf(korekta);
+                var gen = new PdfGenerator();
+                gen.GenerujPdf(korekta);
+            }
+            catch (Exception ex)
+            {
+                ZaladujListeFaktur();
+                PokazInfoPopup(PopupType.Error, "Nie udało się zapisać korekty", ex.Message);
+                return;
+            }
             ZaladujListeFaktur();
 
             dgvFaktury.SelectedItem = dgvFaktury.Items.Cast<FakturaListaItem>().FirstOrDefault(x => x.Id == korekta.Id);
@@ -573,7 +585,8 @@ namespace PrinoNex
 
         private async void btnPobierzXml_Click(object sender, RoutedEventArgs e)
         {
-            if (WybranaFakturaKsef == null)
+            var wybrana = WybranaFakturaKsef;
+            if (wybrana == null)
             {
                 PokazInfoPopup(PopupType.Info,"Brak wyboru", "Wybierz fakturę KSeF.");
                 return;
@@ -584,10 +597,10 @@ namespace PrinoNex
                 var ksef = new Fakturki.Services.KsefApiService();
 
                 var xml = await ksef.PobierzXmlFakturyAsync(
-                    WybranaFakturaKsef.KsefNumber);
+                    wybrana.KsefNumber);
 
                 var settings = AppSettings.Load();
-                string xmlPath = DocumentStorageService.GetDownloadedXmlPath(settings, WybranaFakturaKsef.IssueDate, WybranaFakturaKsef.InvoiceNumber, WybranaFakturaKsef.KsefNumber);
+                string xmlPath = DocumentStorageService.GetDownloadedXmlPath(settings, wybrana.IssueDate, wybrana.InvoiceNumber, wybrana.KsefNumber);
                 xml.Save(xmlPath);
 
                 PokazInfoPopup(PopupType.Success,"KSeF", "XML zapisany:\n\n" + xmlPath);
