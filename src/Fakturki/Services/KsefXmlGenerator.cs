@@ -137,7 +137,7 @@ public sealed class KsefXmlGenerator
         var (ulica, miasto) = AddressFormatter.SplitForKsef(adres);
         return new XElement(Ns + nazwa,
             new XElement(Ns + "DaneIdentyfikacyjne",
-                (nip ?? string.Empty).Any(char.IsDigit) ? E("NIP", new string((nip ?? string.Empty).Where(char.IsDigit).ToArray())) : E("BrakID", "1"),
+                new string((nip ?? string.Empty).Where(char.IsDigit).ToArray()) is { Length: > 0 } cyfryNip ? E("NIP", cyfryNip) : E("BrakID", "1"),
                 E("Nazwa", nazwaPodmiotu)),
             new XElement(Ns + "Adres",
                 E("KodKraju", "PL"),
