@@ -1,6 +1,3 @@
-using System.Windows;
-using System.Windows.Media.Animation;
-
 namespace PrinoNex
 {
     public enum PopupType
