@@ -5,6 +5,8 @@ using PrinoNex.Models;
 
 namespace PrinoNex.Services
 {
+    public enum DocumentKind { Pdf, Xml, Upo, Reports }
+
     public static class DocumentStorageService
     {
         public static string GetFolder(AppSettings settings, DocumentKind kind, DateTime documentDate)

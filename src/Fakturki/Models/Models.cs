@@ -157,10 +157,7 @@ namespace Fakturki.Models
             : "—";
         public string SalePriceLabel => CenaNetto > 0 ? CenaNetto.ToString("N2") : "—";
     }
-}
 
-namespace Fakturki.Models
-{
     /// <summary>Strona faktury: sprzedawca albo nabywca.</summary>
     public class Kontrahent
     {

@@ -5,8 +5,6 @@ using System.Text.Json.Serialization;
 
 namespace PrinoNex.Services;
 
-public enum DocumentKind { Pdf, Xml, Upo, Reports }
-
 public static class KrsRiskLevels
 {
     public const string NotChecked = nameof(NotChecked);
