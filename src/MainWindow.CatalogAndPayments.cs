@@ -134,14 +134,14 @@ namespace PrinoNex
             decimal price = 0;
             if (string.IsNullOrWhiteSpace(txtKartPozycjaNazwa.Text) || (!string.IsNullOrWhiteSpace(priceText) && (!decimal.TryParse(priceText, out price) || price < 0)) || !decimal.TryParse(txtKartPozycjaVat.Text, out var vat))
             { PokazInfoPopup(PopupType.Warning, "Nieprawidłowe dane", "Wpisz nazwę i prawidłowy VAT. Domyślna cena sprzedaży jest opcjonalna, ale nie może być ujemna."); return; }
-            long? linkedProductId = null; string iaiSku = string.Empty;
+            long? linkedProductId = null; string linkedSku = string.Empty;
             if (_warehouseEnabled && chkKartPozycjaMagazynowa.IsChecked == true)
             {
                 var selected = cmbKartProduktMagazynowy.SelectedItem as Fakturki.Models.WarehouseProductSummary;
                 var product = Warehouse.EnsureProduct(selected?.Id ?? (dgvKatalogPozycji.SelectedItem as FakturkiPozycjaKatalogowa)?.WarehouseProductId, txtKartPozycjaNazwa.Text, txtKartPozycjaSku.Text, txtKartPozycjaJednostka.Text);
-                linkedProductId = product.Id; iaiSku = product.Sku;
+                linkedProductId = product.Id; linkedSku = product.Sku;
             }
-            db.SavePozycjaKatalogowa(new FakturkiPozycjaKatalogowa { Id = _edytowanaPozycjaKatalogowaId, Nazwa = txtKartPozycjaNazwa.Text, JednostkaMiary = txtKartPozycjaJednostka.Text, CenaNetto = price, StawkaVat = vat, IsWarehouseItem = linkedProductId.HasValue, WarehouseProductId = linkedProductId, Sku = iaiSku });
+            db.SavePozycjaKatalogowa(new FakturkiPozycjaKatalogowa { Id = _edytowanaPozycjaKatalogowaId, Nazwa = txtKartPozycjaNazwa.Text, JednostkaMiary = txtKartPozycjaJednostka.Text, CenaNetto = price, StawkaVat = vat, IsWarehouseItem = linkedProductId.HasValue, WarehouseProductId = linkedProductId, Sku = linkedSku });
             NowaPozycjaKatalogowa_Click(sender, e);
             ZaladujKartoteki();
             if (_warehouseEnabled) RefreshWarehouse();

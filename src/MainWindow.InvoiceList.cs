@@ -129,10 +129,10 @@ namespace PrinoNex
 
                 ZaladujListeFaktur();
 
-                bool infoZisZakceptowana = result.Contains("zaakceptowana", StringComparison.OrdinalIgnoreCase);
-                bool infoZisNumerKsef = result.Contains("Numer KSeF", StringComparison.OrdinalIgnoreCase);
+                bool zaakceptowana = result.Contains("zaakceptowana", StringComparison.OrdinalIgnoreCase);
+                bool maNumerKsef = result.Contains("Numer KSeF", StringComparison.OrdinalIgnoreCase);
 
-                if (infoZisZakceptowana || infoZisNumerKsef)
+                if (zaakceptowana || maNumerKsef)
                 {
                     OdswiezPdfPoAkceptacjiKsef(faktura.Id, xmlPath, settings);
                     WyczyscFormularzJesliPokazujeFakture(faktura.Id);

@@ -108,15 +108,15 @@ public partial class MainWindow
                 Nazwisko = settings.OwnerLastName,
                 DataUrodzenia = dataUrodzenia,
                 // Wartości P_39, P_44–P_54 (wpisane ręcznie)
-                P_39 = ParseDecimalSafe(txtJpkP39.Text),
-                P_44 = ParseDecimalSafe(txtJpkP44.Text),
-                P_45 = ParseDecimalSafe(txtJpkP45.Text),
-                P_46 = ParseDecimalSafe(txtJpkP46.Text),
-                P_47 = ParseDecimalSafe(txtJpkP47.Text),
-                P_49 = ParseDecimalSafe(txtJpkP49.Text),
-                P_50 = ParseDecimalSafe(txtJpkP50.Text),
-                P_52 = ParseDecimalSafe(txtJpkP52.Text),
-                P_54 = ParseDecimalSafe(txtJpkP54.Text),
+                P_39 = ParseJpkAmount(txtJpkP39.Text),
+                P_44 = ParseJpkAmount(txtJpkP44.Text),
+                P_45 = ParseJpkAmount(txtJpkP45.Text),
+                P_46 = ParseJpkAmount(txtJpkP46.Text),
+                P_47 = ParseJpkAmount(txtJpkP47.Text),
+                P_49 = ParseJpkAmount(txtJpkP49.Text),
+                P_50 = ParseJpkAmount(txtJpkP50.Text),
+                P_52 = ParseJpkAmount(txtJpkP52.Text),
+                P_54 = ParseJpkAmount(txtJpkP54.Text),
                 TerminZwrotu = cmbJpkRefundTerm.SelectedValue as string,
                 P_ORDZU = celZlozenia == 2 ? txtJpkCorrectionReason.Text.Trim() : null
             };
@@ -149,7 +149,7 @@ public partial class MainWindow
         }
     }
 
-    private static decimal ParseDecimalSafe(string text)
+    private static decimal ParseJpkAmount(string text)
     {
         if (string.IsNullOrWhiteSpace(text)) return 0m;
         var number = new string(text.Where(c => !char.IsWhiteSpace(c)).ToArray()).Replace(",", ".");

@@ -232,10 +232,10 @@ namespace PrinoNex
                     Dispatcher.Invoke(() => { PokazKsefPopup(status); });
                 };
                 var od = dtpKsefOd.SelectedDate ?? DateTime.Today.AddDays(-30);
-                var doo = dtpKsefDo.SelectedDate ?? DateTime.Today;
+                var doDnia = dtpKsefDo.SelectedDate ?? DateTime.Today;
                 var lista = czyZakupy
-                    ? await ksef.PobierzFakturyZakupAsync(od, doo, cancellation.Token)
-                    : await ksef.PobierzFakturySprzedazAsync(od, doo, cancellation.Token);
+                    ? await ksef.PobierzFakturyZakupAsync(od, doDnia, cancellation.Token)
+                    : await ksef.PobierzFakturySprzedazAsync(od, doDnia, cancellation.Token);
                 dgvFakturyKsef.ItemsSource = lista;
                 OdswiezFiltrKsef();
                 PokazKsefPopup(czyZakupy

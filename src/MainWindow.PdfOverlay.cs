@@ -68,7 +68,7 @@ namespace PrinoNex
                     selectedInvoice.IssueDate,
                     selectedInvoice.InvoiceNumber,
                     selectedInvoice.KsefNumber);
-                string tempPdf = Services.DocumentStorageService.GetDownloadedPdfPath(
+                string pdfPath = Services.DocumentStorageService.GetDownloadedPdfPath(
                     settings,
                     selectedInvoice.IssueDate,
                     selectedInvoice.InvoiceNumber,
@@ -78,7 +78,7 @@ namespace PrinoNex
                 var pdfGenerator = new PdfGenerator();
                 string generatedPdf = pdfGenerator.GenerujPdf(
                     previewInvoice,
-                    tempPdf,
+                    pdfPath,
                     true,
                     selectedInvoice.InvoiceHash,
                     settings.KsefEnvironment);
@@ -184,15 +184,15 @@ namespace PrinoNex
                 return null;
             }
 
-            string tempPath = Services.DocumentStorageService.GetUpoPath(
+            string upoPath = Services.DocumentStorageService.GetUpoPath(
                 settings,
                 faktura.IssueDate,
                 faktura.InvoiceNumber,
                 faktura.KsefNumber);
 
-            System.IO.File.WriteAllText(tempPath, newUpo, System.Text.Encoding.UTF8);
+            System.IO.File.WriteAllText(upoPath, newUpo, System.Text.Encoding.UTF8);
 
-            return tempPath;
+            return upoPath;
         }
     }
 }

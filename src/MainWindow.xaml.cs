@@ -299,12 +299,12 @@ namespace PrinoNex
             txtAppStatusOverall.Foreground = foregroundBrush;
             AppStatusOverallBadge.Background = backgroundBrush;
 
-            var buttonHost = tabControlMain.Template.FindName("btnAppStatusIndicator", tabControlMain) as Button;
-            if (buttonHost != null)
+            var statusButton = tabControlMain.Template.FindName("btnAppStatusIndicator", tabControlMain) as Button;
+            if (statusButton != null)
             {
-                buttonHost.Content = buttonText;
-                buttonHost.Background = backgroundBrush;
-                buttonHost.Foreground = foregroundBrush;
+                statusButton.Content = buttonText;
+                statusButton.Background = backgroundBrush;
+                statusButton.Foreground = foregroundBrush;
             }
         }
 

@@ -311,11 +311,11 @@ namespace PrinoNex
                 }
                 if (_costEntryMode)
                 {
-                    var addToWarehouse = _warehouseAvailableForCost
+                    var warehouseLines = _warehouseAvailableForCost
                         ? _lines.Where(x => x.AddToWarehouse).ToList()
                         : new List<WarehouseImportLine>();
-                    if (addToWarehouse.Count > 0)
-                        _repository.ImportReceipt(_source, addToWarehouse, true, _lines);
+                    if (warehouseLines.Count > 0)
+                        _repository.ImportReceipt(_source, warehouseLines, true, _lines);
                     else
                         new Fakturki.Data.Database(null).SaveManualPurchaseCost(_source, _lines);
                     Imported = true;

@@ -24,10 +24,10 @@ namespace Fakturki_Nowe
         [GeneratedRegex("(?is)<(?:Faktura|JPK|Invoice|Podmiot1|Podmiot2)\\b.*?</(?:Faktura|JPK|Invoice|Podmiot1|Podmiot2)>")]
         private static partial Regex InvoiceXmlRegex();
 
-        public static String Redact(String text)
+        public static string Redact(string text)
         {
-            if (String.IsNullOrEmpty(text))
-                return text ?? String.Empty;
+            if (string.IsNullOrEmpty(text))
+                return text ?? string.Empty;
 
             var result = text;
 

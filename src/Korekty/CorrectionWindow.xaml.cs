@@ -391,19 +391,19 @@ namespace PrinoNex
             decimal after = _lines.Sum(x => LineNetValue(x, false));
             txtSummary.Text = $"Różnica netto: {after - before:N2} PLN";
         }
-        internal static decimal LineNetValue(CorrectionLine x, bool before)
+        internal static decimal LineNetValue(CorrectionLine line, bool before)
         {
-            decimal quantity = before ? x.QuantityBefore : x.QuantityAfter;
-            decimal price = before ? x.PriceBefore : x.PriceAfter;
-            if (x.PriceMode != "Brutto")
+            decimal quantity = before ? line.QuantityBefore : line.QuantityAfter;
+            decimal price = before ? line.PriceBefore : line.PriceAfter;
+            if (line.PriceMode != "Brutto")
             {
                 return Math.Round(quantity * price, 2, MidpointRounding.AwayFromZero);
             }
 
             decimal gross = Math.Round(quantity * price, 2, MidpointRounding.AwayFromZero);
-            decimal vat = x.VatRate == 0m
+            decimal vat = line.VatRate == 0m
                 ? 0m
-                : Math.Round(gross * x.VatRate / (100m + x.VatRate), 2, MidpointRounding.AwayFromZero);
+                : Math.Round(gross * line.VatRate / (100m + line.VatRate), 2, MidpointRounding.AwayFromZero);
             return gross - vat;
         }
 

@@ -366,7 +366,7 @@ public class AppSettings
         }
         catch
         {
-            // Token zaszyfrowany na innej maszynie/kontynuacji użytkownika — nie psujemy ustawień.
+            // Token zaszyfrowany na innej maszynie/innym koncie użytkownika — nie psujemy ustawień.
             return string.Empty;
         }
     }

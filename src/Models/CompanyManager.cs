@@ -9,7 +9,7 @@ namespace PrinoNex.Models
             Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Fakturki");
         private static readonly string CompaniesFolder = Path.Combine(AppFolder, "Companies");
         private static readonly string RegistryPath = Path.Combine(AppFolder, "companies.json");
-        private static readonly string ActivePath = Path.Combine(AppFolder, "active-company.txt");
+        private static readonly string ActiveCompanyPath = Path.Combine(AppFolder, "active-company.txt");
         private static readonly string ArchivedCompaniesFolder = Path.Combine(AppFolder, "ArchivedCompanies");
         private static List<CompanyProfile> _companies = new();
         public static IReadOnlyList<CompanyProfile> Companies => _companies;
@@ -28,10 +28,10 @@ namespace PrinoNex.Models
             Directory.CreateDirectory(CompaniesFolder);
             _companies = LoadRegistry();
             if (_companies.Count == 0) MigrateLegacyCompany();
-            var activeId = File.Exists(ActivePath) ? File.ReadAllText(ActivePath).Trim() : null;
+            var activeId = File.Exists(ActiveCompanyPath) ? File.ReadAllText(ActiveCompanyPath).Trim() : null;
             ActiveCompany = _companies.FirstOrDefault(x => x.Id == activeId) ?? _companies[0];
             Directory.CreateDirectory(ActiveCompanyFolder);
-            File.WriteAllText(ActivePath, ActiveCompany.Id);
+            File.WriteAllText(ActiveCompanyPath, ActiveCompany.Id);
             ActiveEnvironment = LoadActiveEnvironment();
             EnsureEnvironmentStorage();
         }
@@ -59,7 +59,7 @@ namespace PrinoNex.Models
             if (!_companies.Any(x => x.Id == profile.Id)) throw new InvalidOperationException("Wybrany profil firmy nie istnieje.");
             ActiveCompany = profile;
             Directory.CreateDirectory(ActiveCompanyFolder);
-            File.WriteAllText(ActivePath, profile.Id);
+            File.WriteAllText(ActiveCompanyPath, profile.Id);
             ActiveEnvironment = LoadActiveEnvironment();
             EnsureEnvironmentStorage();
         }
@@ -141,12 +141,12 @@ namespace PrinoNex.Models
                 // bazę do skojarzonego środowiska. Od tej wersji każde świeże
                 // środowisko zaczyna od zera, dlatego zanim ustawimy marker,
                 // raz archiwizujemy pochodzący z poprzedniej wersji stan.
-                var archived = File.ReadAllText(marker);
+                var markerText = File.ReadAllText(marker);
                 var tag = "assigned to ";
-                var tagIndex = archived.IndexOf(tag, StringComparison.OrdinalIgnoreCase);
+                var tagIndex = markerText.IndexOf(tag, StringComparison.OrdinalIgnoreCase);
                 if (tagIndex >= 0)
                 {
-                    var value = archived[(tagIndex + tag.Length)..];
+                    var value = markerText[(tagIndex + tag.Length)..];
                     var suffix = value.IndexOf(" on ", StringComparison.OrdinalIgnoreCase);
                     var previous = NormalizeEnvironment(suffix >= 0 ? value[..suffix] : value);
                     var previousFolder = GetEnvironmentFolder(companyFolder, previous);

@@ -233,8 +233,8 @@ namespace PrinoNex.Services
 
         private static void CreateMigrationBackup(string databasePath)
         {
-            var companyFolder = Path.GetDirectoryName(databasePath) ?? throw new InvalidOperationException("Nie można ustalić folderu bazy danych.");
-            var backupFolder = Path.Combine(companyFolder, "Backups");
+            var databaseFolder = Path.GetDirectoryName(databasePath) ?? throw new InvalidOperationException("Nie można ustalić folderu bazy danych.");
+            var backupFolder = Path.Combine(databaseFolder, "Backups");
             Directory.CreateDirectory(backupFolder);
             var backupPath = Path.Combine(backupFolder, $"faktury_przed_zmiana_folderu_{DateTime.Now:yyyyMMdd_HHmmss_fff}.db");
             using var source = new SqliteConnection($"Data Source={databasePath};Mode=ReadOnly");

@@ -73,14 +73,14 @@ public class JpkV7MService
         }
         else
         {
-            var osobaNiefziz = new XElement(tns + "OsobaNiefizyczna",
+            var osobaNiefizyczna = new XElement(tns + "OsobaNiefizyczna",
                 new XElement(tns + "NIP", CleanNip(p.Nip)),
                 new XElement(tns + "PelnaNazwa", p.PelnaNazwa));
             
             if (!string.IsNullOrEmpty(p.Email))
-                osobaNiefziz.Add(new XElement(tns + "Email", p.Email));
+                osobaNiefizyczna.Add(new XElement(tns + "Email", p.Email));
 
-            podmiot1.Add(osobaNiefziz);
+            podmiot1.Add(osobaNiefizyczna);
         }
 
         return podmiot1;
@@ -175,16 +175,16 @@ public class JpkV7MService
         if (p50 != 0) ps.Add(new XElement(tns + "P_50", p50.ToString(CultureInfo.InvariantCulture)));
 
         // P_51: P_38 - P_48 - P_49 - P_50, nie mniej niż zero
-        var diffAdd = Math.Max(0, sumVat - p48 - p49 - p50);
-        ps.Add(new XElement(tns + "P_51", diffAdd.ToString(CultureInfo.InvariantCulture)));
+        var p51 = Math.Max(0, sumVat - p48 - p49 - p50);
+        ps.Add(new XElement(tns + "P_51", p51.ToString(CultureInfo.InvariantCulture)));
 
         if (p52 != 0) ps.Add(new XElement(tns + "P_52", p52.ToString(CultureInfo.InvariantCulture)));
 
         // P_53: P_48 + P_49 + P_50 + P_52 - P_38, nie mniej niż zero
-        var diffSub = Math.Max(0, p48 + p49 + p50 + p52 - sumVat);
-        if (diffSub != 0)
+        var p53 = Math.Max(0, p48 + p49 + p50 + p52 - sumVat);
+        if (p53 != 0)
         {
-            ps.Add(new XElement(tns + "P_53", diffSub.ToString(CultureInfo.InvariantCulture)));
+            ps.Add(new XElement(tns + "P_53", p53.ToString(CultureInfo.InvariantCulture)));
 
             // P_54: Zwrot z naliczonego i terminy
             var p54 = RoundAmount(p.P_54);
@@ -195,8 +195,8 @@ public class JpkV7MService
             }
 
             // P_62: Pozostała nadwyżka (P_53 - P_54)
-            var p61 = diffSub - p54;
-            if (p61 != 0) ps.Add(new XElement(tns + "P_62", p61.ToString(CultureInfo.InvariantCulture)));
+            var p62 = p53 - p54;
+            if (p62 != 0) ps.Add(new XElement(tns + "P_62", p62.ToString(CultureInfo.InvariantCulture)));
         }
 
         // P_ORDZU: uzasadnienie korekty
@@ -217,7 +217,7 @@ public class JpkV7MService
 
         // Sprzedaż
         int lpSprzedazy = 1;
-        decimal totalDsVat = 0;
+        decimal totalPodatekNalezny = 0;
         foreach (var inv in summary.Entries)
         {
             var wiersz = new XElement(tns + "SprzedazWiersz",
@@ -248,7 +248,7 @@ public class JpkV7MService
             if (inv.Netto23 != 0) wiersz.Add(new XElement(tns + "K_19", FormatAmount(inv.Netto23)));
             if (inv.Vat23 != 0) wiersz.Add(new XElement(tns + "K_20", FormatAmount(inv.Vat23)));
 
-            totalDsVat += inv.Vat5 + inv.Vat8 + inv.Vat23;
+            totalPodatekNalezny += inv.Vat5 + inv.Vat8 + inv.Vat23;
 
             ewidencja.Add(wiersz);
             lpSprzedazy++;
@@ -256,12 +256,12 @@ public class JpkV7MService
 
         ewidencja.Add(new XElement(tns + "SprzedazCtrl",
             new XElement(tns + "LiczbaWierszySprzedazy", summary.Entries.Count.ToString()),
-            new XElement(tns + "PodatekNalezny", FormatAmount(totalDsVat))));
+            new XElement(tns + "PodatekNalezny", FormatAmount(totalPodatekNalezny))));
 
         // Zakup
         var approvedKoszty = koszty.Where(PurchaseRegisterSummary.IsApproved).ToList();
         int lpZakupu = 1;
-        decimal totalPrzdaVat = 0;
+        decimal totalPodatekNaliczony = 0;
         foreach (var k in approvedKoszty)
         {
             var wiersz = new XElement(tns + "ZakupWiersz",
@@ -280,14 +280,14 @@ public class JpkV7MService
             if (k.NetAmount != 0) wiersz.Add(new XElement(tns + "K_42", FormatAmount(k.NetAmount)));
             if (k.DeductibleVat != 0) wiersz.Add(new XElement(tns + "K_43", FormatAmount(k.DeductibleVat)));
 
-            totalPrzdaVat += k.DeductibleVat;
+            totalPodatekNaliczony += k.DeductibleVat;
             ewidencja.Add(wiersz);
             lpZakupu++;
         }
 
         ewidencja.Add(new XElement(tns + "ZakupCtrl",
             new XElement(tns + "LiczbaWierszyZakupow", approvedKoszty.Count.ToString()),
-            new XElement(tns + "PodatekNaliczony", FormatAmount(totalPrzdaVat))));
+            new XElement(tns + "PodatekNaliczony", FormatAmount(totalPodatekNaliczony))));
 
         return ewidencja;
     }
@@ -303,7 +303,7 @@ public class JpkV7MService
             schemaSet.XmlResolver = null;
             schemaSet.Add("http://crd.gov.pl/xml/schematy/dziedzinowe/mf/2023/09/06/eD/KodyKrajow/", Path.Combine(depsDir, "KodyKrajow_v13-0E.xsd"));
             schemaSet.Add("http://crd.gov.pl/xml/schematy/dziedzinowe/mf/2022/01/05/eD/KodyUrzedowSkarbowych/", Path.Combine(depsDir, "KodyUrzedowSkarbowych_v8-0E.xsd"));
-            schemaSet.Add("http://crd.gov.pl/xml/schematy/dziedzinowe/mf/2022/09/13/eD/DefinicjeTypy/", Path.Combine(depsDir, "StrukturyDanych_v12-0E.xsd"));
+            schemaSet.Add(etd.NamespaceName, Path.Combine(depsDir, "StrukturyDanych_v12-0E.xsd"));
             schemaSet.Add(tns.NamespaceName, schemaPath);
 
             document.Validate(schemaSet, (o, e) =>
@@ -386,8 +386,8 @@ public class JpkV7MService
 
         var sumVat = RoundAmount(summary.Vat5) + RoundAmount(summary.Vat8) + RoundAmount(summary.Vat23);
         var approvedKoszty = koszty.Where(PurchaseRegisterSummary.IsApproved).ToList();
-        var sumPrzdaVat = RoundAmount(approvedKoszty.Sum(k => k.DeductibleVat));
-        var p48 = RoundAmount(parameters.P_39) + sumPrzdaVat + RoundAmount(parameters.P_44) + RoundAmount(parameters.P_45) + RoundAmount(parameters.P_46) + RoundAmount(parameters.P_47);
+        var sumVatZakup = RoundAmount(approvedKoszty.Sum(k => k.DeductibleVat));
+        var p48 = RoundAmount(parameters.P_39) + sumVatZakup + RoundAmount(parameters.P_44) + RoundAmount(parameters.P_45) + RoundAmount(parameters.P_46) + RoundAmount(parameters.P_47);
         var p49 = RoundAmount(parameters.P_49);
         var p50 = RoundAmount(parameters.P_50);
         var p52 = RoundAmount(parameters.P_52);

@@ -97,9 +97,9 @@ namespace PrinoNex.Services
             if (f.CzyKorekta)
             {
                 f.PowodKorekty = Element(fa, "PrzyczynaKorekty")?.Value ?? "";
-                XElement? dkap = Element(fa, "DaneFaKorygowanej");
-                f.NumerFakturyKorygowanej = Element(dkap, "NrFaKorygowanej")?.Value ?? "";
-                f.DataWystawieniaFakturyKorygowanej = DateTime.TryParse(Element(dkap, "DataWystFaKorygowanej")?.Value, out var dataKorygowanej) ? dataKorygowanej : null;
+                XElement? daneKorygowanej = Element(fa, "DaneFaKorygowanej");
+                f.NumerFakturyKorygowanej = Element(daneKorygowanej, "NrFaKorygowanej")?.Value ?? "";
+                f.DataWystawieniaFakturyKorygowanej = DateTime.TryParse(Element(daneKorygowanej, "DataWystFaKorygowanej")?.Value, out var dataKorygowanej) ? dataKorygowanej : null;
 
                 var podmiot2k = Element(fa, "Podmiot2K");
                 if (podmiot2k != null)

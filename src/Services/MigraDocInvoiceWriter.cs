@@ -253,11 +253,11 @@ internal static class MigraDocInvoiceWriter
         }
 
         var usesGross = invoice.Pozycje.FirstOrDefault()?.CzyCenaBrutto ?? false;
-        var table2 = AddTable(section, [6.86, 1.57, 2.94, 2.16, 1.57, 1.96, 2.55],
+        var itemsTable = AddTable(section, [6.86, 1.57, 2.94, 2.16, 1.57, 1.96, 2.55],
             ["Nazwa", "Ilość", usesGross ? "Cena brutto" : "Cena netto", "Netto", "VAT %", "VAT", "Brutto"]);
         foreach (var item in invoice.Pozycje)
         {
-            AddRow(table2,
+            AddRow(itemsTable,
             [
                 item.Nazwa ?? "", item.Ilosc.ToString("0.##", Pl),
                 Round(item.CenaZrodlowa).ToString("F2", Pl),
@@ -389,12 +389,12 @@ internal static class MigraDocInvoiceWriter
         AddVerticalSpace(section, layout.SummaryBefore);
         if (invoice.CzyKorekta)
         {
-            var old = Round(invoice.Pozycje.Sum(item => item.WartoscNettoKorekty(before: true)));
+            var oldNet = Round(invoice.Pozycje.Sum(item => item.WartoscNettoKorekty(before: true)));
             var oldVat = Round(invoice.Pozycje.Sum(item => item.VatKorekty(before: true)));
-            var current = Round(invoice.Pozycje.Sum(item => item.WartoscNettoKorekty(before: false)));
+            var currentNet = Round(invoice.Pozycje.Sum(item => item.WartoscNettoKorekty(before: false)));
             var currentVat = Round(invoice.Pozycje.Sum(item => item.VatKorekty(before: false)));
-            var oldGross = Round(old + oldVat);
-            var currentGross = Round(current + currentVat);
+            var oldGross = Round(oldNet + oldVat);
+            var currentGross = Round(currentNet + currentVat);
             var oldToPay = Round(oldGross + invoice.WartoscOpakowanWydanychPrzedKorekta - invoice.WartoscOpakowanZwroconychPrzedKorekta);
             var currentToPay = Round(currentGross + invoice.WartoscOpakowanWydanych - invoice.WartoscOpakowanZwroconych);
 
@@ -404,12 +404,12 @@ internal static class MigraDocInvoiceWriter
             title.Format.KeepWithNext = true;
             var table = AddTable(section, [5.2, 3.4, 3.4, 3.4, 4.2],
                         ["Stan dokumentu", "Netto", "VAT", "Brutto", "Do zapłaty"]);
-            var beforeRow = AddRow(table, ["Przed korektą", Money(old), Money(oldVat), Money(oldGross), Money(oldToPay)], 1);
-            AddRow(table, ["Po korekcie", Money(current), Money(currentVat), Money(currentGross), Money(currentToPay)], 1);
+            var beforeRow = AddRow(table, ["Przed korektą", Money(oldNet), Money(oldVat), Money(oldGross), Money(oldToPay)], 1);
+            AddRow(table, ["Po korekcie", Money(currentNet), Money(currentVat), Money(currentGross), Money(currentToPay)], 1);
             var difference = AddRow(table,
             [
                 "Różnica (wartość korekty)",
-                Money(current - old), Money(currentVat - oldVat),
+                Money(currentNet - oldNet), Money(currentVat - oldVat),
                 Money(currentGross - oldGross), Money(currentToPay - oldToPay)
             ], 1);
             difference.Shading.Color = AccentBackground;
@@ -502,8 +502,8 @@ internal static class MigraDocInvoiceWriter
                 + (invoice.WartoscOpakowanWydanych - invoice.WartoscOpakowanZwroconych)
                 - (invoice.WartoscOpakowanWydanychPrzedKorekta - invoice.WartoscOpakowanZwroconychPrzedKorekta))
             : Round(invoice.RazemDoZaplaty);
-        var bank = (invoice.Sprzedawca.Konto ?? "").Replace(" ", "").Replace("-", "");
-        var showPayment = bank.Length >= 26 && paymentAmount > 0;
+        var account = (invoice.Sprzedawca.Konto ?? "").Replace(" ", "").Replace("-", "");
+        var showPayment = account.Length >= 26 && paymentAmount > 0;
         var showQrCode = ksefVisualization && !string.IsNullOrWhiteSpace(hash);
         var qrCount = (showPayment ? 1 : 0) + (showQrCode ? 1 : 0);
         DocumentTable footer;
@@ -532,7 +532,7 @@ internal static class MigraDocInvoiceWriter
         if (showPayment)
         {
             var payload = PdfGenerator.ZbudujTekstKoduPlatnosciZbp(
-                bank, paymentAmount, invoice.Sprzedawca.Nazwa ?? "", "Faktura " + invoice.Numer);
+                account, paymentAmount, invoice.Sprzedawca.Nazwa ?? "", "Faktura " + invoice.Numer);
             AddQr(row.Cells[cellIndex++], payload, "Zapłać", temporaryImages, invoice.CzyKorekta ? 1.8 : 2.7);
         }
         if (showQrCode)

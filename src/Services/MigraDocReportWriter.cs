@@ -164,18 +164,18 @@ internal static class MigraDocReportWriter
         var section = document.LastSection;
         AddTwoColumnHeader(section, "RAPORT VAT", "Okres: " + sales.MonthName.ToUpper(Pl), settings.EffectiveCompanyName,
             $"NIP: {settings.EffectiveCompanyNip}\nData sporządzenia: {DateTime.Now:dd.MM.yyyy HH:mm}");
-        decimal result = sales.TotalVat - purchases.TotalDeductibleVat;
+        decimal vatBalance = sales.TotalVat - purchases.TotalDeductibleVat;
         var summaryTable = AddTable(section, [4.7, 4.7, 4.7, 4.7],
             "VAT należny", "VAT do odliczenia", "VAT do zapłaty", "Nadwyżka VAT");
         AddRow(summaryTable, [sales.TotalVat.ToString("N2", Pl), purchases.TotalDeductibleVat.ToString("N2", Pl),
-            Math.Max(result, 0m).ToString("N2", Pl), Math.Max(-result, 0m).ToString("N2", Pl)], true, 0);
+            Math.Max(vatBalance, 0m).ToString("N2", Pl), Math.Max(-vatBalance, 0m).ToString("N2", Pl)], true, 0);
         Shade(summaryTable.Rows[summaryTable.Rows.Count - 1], TotalBackground);
 
         // Sprzedaż ogółem oraz rozbicie netto/VAT/brutto per stawka VAT.
-        var saleSection = section.AddParagraph("Sprzedaż");
-        saleSection.Format.Font.Bold = true;
-        saleSection.Format.Font.Size = Unit.FromPoint(11);
-        saleSection.Format.SpaceBefore = Unit.FromPoint(10);
+        var salesHeading = section.AddParagraph("Sprzedaż");
+        salesHeading.Format.Font.Bold = true;
+        salesHeading.Format.Font.Size = Unit.FromPoint(11);
+        salesHeading.Format.SpaceBefore = Unit.FromPoint(10);
         var saleTable = AddTable(section, [4.7, 4.7, 4.7, 4.7], "Dokumenty", "Netto", "VAT należny", "Brutto");
         AddRow(saleTable, [sales.TotalInvoiceCount.ToString(), sales.TotalNetto.ToString("N2", Pl),
             sales.TotalVat.ToString("N2", Pl), sales.TotalBrutto.ToString("N2", Pl)], false, 1);
@@ -188,10 +188,10 @@ internal static class MigraDocReportWriter
         Rate("0%", sales.Netto0, 0m);
         Rate("ZW", sales.NettoZw, 0m);
 
-        var purchaseSection = section.AddParagraph("Zakupy zatwierdzone w PLN");
-        purchaseSection.Format.Font.Bold = true;
-        purchaseSection.Format.Font.Size = Unit.FromPoint(11);
-        purchaseSection.Format.SpaceBefore = Unit.FromPoint(10);
+        var purchasesHeading = section.AddParagraph("Zakupy zatwierdzone w PLN");
+        purchasesHeading.Format.Font.Bold = true;
+        purchasesHeading.Format.Font.Size = Unit.FromPoint(11);
+        purchasesHeading.Format.SpaceBefore = Unit.FromPoint(10);
         var buyTable = AddTable(section, [3.7, 3.7, 3.7, 3.7, 3.7],
             "Dokumenty", "Netto", "VAT z faktur", "VAT do odliczenia", "Brutto");
         AddRow(buyTable, [purchases.TotalDocumentCount.ToString(), purchases.TotalNet.ToString("N2", Pl),
@@ -303,14 +303,14 @@ internal static class MigraDocReportWriter
         table.Format.SpaceAfter = Unit.FromPoint(7);
     }
 
-    private static Table AddTable(Section section, double[] widthsMm, params string[] headers)
+    private static Table AddTable(Section section, double[] relativeWidths, params string[] headers)
     {
         var table = section.AddTable();
         table.Borders.Width = Unit.FromPoint(0.45); table.Borders.Color = new Color(203, 213, 225);
-        double total = widthsMm.Sum();
+        double total = relativeWidths.Sum();
         double printableWidthCm = section.PageSetup.Orientation == Orientation.Landscape ? 27.5 : 19.2;
         double scale = total > 0 ? printableWidthCm / total : 1;
-        foreach (double width in widthsMm) table.AddColumn(Unit.FromCentimeter(width * scale));
+        foreach (double width in relativeWidths) table.AddColumn(Unit.FromCentimeter(width * scale));
         if (headers.Length > 0)
         {
             var row = table.AddRow(); row.HeadingFormat = true; row.VerticalAlignment = VerticalAlignment.Center; row.Shading.Color = HeaderBackground;

@@ -52,11 +52,11 @@ namespace PrinoNex.Services
         /// <summary>Buduje tekst kodu płatności ZBP.</summary>
         /// <remarks>Metoda usuwa odstępy i myślniki, więc konto zapisane w ustawieniach może
         /// mieć format czytelny dla człowieka.</remarks>
-        public static string ZbudujTekstKoduPlatnosciZbp(string konto, decimal kwotaDec, string nazwa, string tytul)
+        public static string ZbudujTekstKoduPlatnosciZbp(string konto, decimal kwota, string nazwa, string tytul)
         {
             var account = (konto ?? "").Replace(" ", "").Replace("-", "");
-            if (account.Length < 26 || kwotaDec <= 0) return string.Empty;
-            var amount = Math.Max(0m, decimal.Round(kwotaDec * 100m, 0, MidpointRounding.AwayFromZero));
+            if (account.Length < 26 || kwota <= 0) return string.Empty;
+            var amount = Math.Max(0m, decimal.Round(kwota * 100m, 0, MidpointRounding.AwayFromZero));
             var amountText = amount.ToString("000000", CultureInfo.InvariantCulture);
             return $"||{account}|{amountText}|{CleanQrField(nazwa, 70)}|{CleanQrField(tytul, 140)}|||";
         }

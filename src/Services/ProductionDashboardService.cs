@@ -52,18 +52,18 @@ public static class ProductionDashboardService
 
         var warnings = new List<string>();
         bool critical = false;
-        void require(bool isValid, string message)
+        void Require(bool isValid, string message)
         {
             if (!isValid) { warnings.Add(message); critical = true; }
         }
 
-        require(checks[0], "Uzupełnij nazwę aktywnej firmy.");
-        require(checks[1], "Uzupełnij prawidłowy NIP aktywnej firmy.");
-        require(checks[2], "Uzupełnij adres aktywnej firmy.");
-        require(checks[3], "Ustaw domyślne miejsce wystawienia faktury.");
-        require(checks[4], "Uzupełnij rachunek bankowy firmy.");
-        require(checks[5], "Folder zapisu faktur jest niedostępny.");
-        require(checks[6], "Brak tokenu dla wybranego środowiska KSeF.");
+        Require(checks[0], "Uzupełnij nazwę aktywnej firmy.");
+        Require(checks[1], "Uzupełnij prawidłowy NIP aktywnej firmy.");
+        Require(checks[2], "Uzupełnij adres aktywnej firmy.");
+        Require(checks[3], "Ustaw domyślne miejsce wystawienia faktury.");
+        Require(checks[4], "Uzupełnij rachunek bankowy firmy.");
+        Require(checks[5], "Folder zapisu faktur jest niedostępny.");
+        Require(checks[6], "Brak tokenu dla wybranego środowiska KSeF.");
 
         if (!string.Equals(settings.KsefEnvironment, "Production", StringComparison.OrdinalIgnoreCase))
             warnings.Add("Aktywne środowisko KSeF: " + settings.KsefEnvironment.ToUpperInvariant() + " — to nie jest produkcja.");

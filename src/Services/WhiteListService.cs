@@ -196,20 +196,20 @@ public sealed class WhiteListService
         };
     }
 
-    private static WhiteListCompany ApplyGusData(WhiteListCompany mf, GusCompany gus) => new()
+    private static WhiteListCompany ApplyGusData(WhiteListCompany company, GusCompany gus) => new()
     {
-        Name = string.IsNullOrWhiteSpace(gus.Name) ? mf.Name : gus.Name,
-        Nip = mf.Nip,
+        Name = string.IsNullOrWhiteSpace(gus.Name) ? company.Name : gus.Name,
+        Nip = company.Nip,
         Regon = gus.Regon,
-        Address = string.IsNullOrWhiteSpace(gus.Address) ? mf.Address : gus.Address,
-        VatStatus = mf.VatStatus,
-        Krs = mf.Krs,
+        Address = string.IsNullOrWhiteSpace(gus.Address) ? company.Address : gus.Address,
+        VatStatus = company.VatStatus,
+        Krs = company.Krs,
         GusDataApplied = true,
         GusLookupFailed = false,
-        KrsRiskLevel = mf.KrsRiskLevel,
-        KrsRiskDetails = mf.KrsRiskDetails,
-        KrsRiskCheckedAt = mf.KrsRiskCheckedAt,
-        AccountNumbers = mf.AccountNumbers
+        KrsRiskLevel = company.KrsRiskLevel,
+        KrsRiskDetails = company.KrsRiskDetails,
+        KrsRiskCheckedAt = company.KrsRiskCheckedAt,
+        AccountNumbers = company.AccountNumbers
     };
 
     private static WhiteListCompany ApplyMfVerification(WhiteListCompany company, WhiteListCompany mf) => new()

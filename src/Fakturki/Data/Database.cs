@@ -47,10 +47,10 @@ namespace Fakturki.Data
             System.IO.Directory.CreateDirectory(PrinoNex.Models.CompanyManager.ActiveBackupFolder);
             var target=System.IO.Path.Combine(PrinoNex.Models.CompanyManager.ActiveBackupFolder,
                 $"faktury_przed_modulem_kosztow_{DateTime.Now:yyyyMMdd_HHmmss_fff}.db");
-            using var left=new SqliteConnection("Data Source=" + databasePath + ";Mode=ReadOnly");
-            using var right=new SqliteConnection("Data Source=" + target);
-            left.Open(); right.Open();
-            left.BackupDatabase(right);
+            using var sourceConnection=new SqliteConnection("Data Source=" + databasePath + ";Mode=ReadOnly");
+            using var backupConnection=new SqliteConnection("Data Source=" + target);
+            sourceConnection.Open(); backupConnection.Open();
+            sourceConnection.BackupDatabase(backupConnection);
         }
 
         public void Reset()
@@ -1037,14 +1037,14 @@ namespace Fakturki.Data
 
             command.ExecuteNonQuery();
 
-            var lastId = connection.CreateCommand();
+            var lastIdCommand = connection.CreateCommand();
 
-            lastId.CommandText =
+            lastIdCommand.CommandText =
                 "SELECT last_insert_rowid();";
 
             faktura.Id =
                 Convert.ToInt64(
-                    lastId.ExecuteScalar());
+                    lastIdCommand.ExecuteScalar());
 
             foreach (var pozycja in faktura.Pozycje)
             {

@@ -593,7 +593,7 @@ FROM MagazynProdukty p LEFT JOIN MagazynRuchy r ON r.ProduktId=p.Id LEFT JOIN Ma
         if (string.IsNullOrWhiteSpace(reason)) throw new InvalidOperationException("Podaj powód operacji magazynowej.");
         using var connection = Open();
         using var transaction = connection.BeginTransaction();
-        decimal stock, value_net, averageCost;
+        decimal stock, stockValueNet, averageCost;
         using (var current = connection.CreateCommand())
         {
             current.Transaction = transaction;
@@ -606,7 +606,7 @@ FROM MagazynRuchy r LEFT JOIN MagazynDokumenty d ON d.Id=r.DokumentMagazynowyId 
 """;
             current.Parameters.AddWithValue("@id", productId);
             using var reader = current.ExecuteReader(); reader.Read();
-            stock = reader.GetDecimal(0); value_net = reader.GetDecimal(1); averageCost = reader.GetDecimal(2);
+            stock = reader.GetDecimal(0); stockValueNet = reader.GetDecimal(1); averageCost = reader.GetDecimal(2);
         }
         string movementType;
         decimal quantity, cost;
@@ -619,15 +619,15 @@ FROM MagazynRuchy r LEFT JOIN MagazynDokumenty d ON d.Id=r.DokumentMagazynowyId 
         {
             if (value <= 0) throw new InvalidOperationException("Ilość rozchodu musi być większa od zera.");
             if (value > stock) throw new InvalidOperationException($"Brak wystarczającego stanu. Dostępne: {stock:0.####}.");
-            movementType = "RW"; quantity = value; cost = stock > 0 ? Math.Max(0, value_net / stock) : averageCost;
+            movementType = "RW"; quantity = value; cost = stock > 0 ? Math.Max(0, stockValueNet / stock) : averageCost;
         }
         else if (operation == "correction")
         {
             var delta = value - stock;
             if (delta == 0) throw new InvalidOperationException("Nowy stan jest równy aktualnemu.");
             movementType = delta > 0 ? "K+" : "K-"; quantity = Math.Abs(delta);
-            cost = delta > 0 ? (unitCost > 0 ? unitCost : (stock > 0 ? Math.Max(0, value_net / stock) : averageCost))
-                : (stock > 0 ? Math.Max(0, value_net / stock) : averageCost);
+            cost = delta > 0 ? (unitCost > 0 ? unitCost : (stock > 0 ? Math.Max(0, stockValueNet / stock) : averageCost))
+                : (stock > 0 ? Math.Max(0, stockValueNet / stock) : averageCost);
         }
         else throw new InvalidOperationException("Nieznany rodzaj operacji magazynowej.");
 
