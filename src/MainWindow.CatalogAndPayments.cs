@@ -238,7 +238,7 @@ namespace PrinoNex
             PonumerujPozycjeFaktury();
             PrzeliczSumy();
             btnGeneruj.Content = "Zapisz lokalnie";
-            tabControlMain.SelectedIndex = 1;
+            tabControlMain.SelectedItem = tabNewInvoice;
             CaptureCleanDraftState();
             txtNumerFaktury.Focus();
         }
@@ -271,7 +271,7 @@ namespace PrinoNex
             PonumerujPozycjeFaktury();
             ZaladujPozycjeKaucji(source);
             PrzeliczSumy(); btnGeneruj.Content = "Zapisz lokalnie";
-            _pomijajSledzenieZmian = false; _formularzZmodyfikowany = true; tabControlMain.SelectedIndex = 1; txtNumerFaktury.Focus();
+            _pomijajSledzenieZmian = false; _formularzZmodyfikowany = true; tabControlMain.SelectedItem = tabNewInvoice; txtNumerFaktury.Focus();
         }
 
         private void btnPlatnosc_Click(object sender, RoutedEventArgs e)

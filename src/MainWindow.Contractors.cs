@@ -343,7 +343,7 @@ namespace PrinoNex
             txtKartKontrahentOsoba.Clear();
             txtKartKontrahentNotatka.Clear();
             SetContractorVatStatus(string.Empty, null);
-            SetContractorRisk(string.Empty, "NotChecked", string.Empty, null);
+            SetContractorRisk(string.Empty, KrsRiskLevels.NotChecked, string.Empty, null);
             txtKartKontrahentNazwa.Focus();
         }
 

@@ -87,7 +87,7 @@ namespace PrinoNex {
                 txtOpakowanieKaucja.Text = draft.PendingDepositValue;
                 PrzeliczSumy();
                 btnGeneruj.Content = "Zapisz lokalnie";
-                tabControlMain.SelectedIndex = 1;
+                tabControlMain.SelectedItem = tabNewInvoice;
                 _formularzZmodyfikowany = !string.Equals(CurrentDraftFingerprint(), _cleanDraftFingerprint, StringComparison.Ordinal);
                 if (odlaczonoOdFakturyKsef) {
                     _invoiceDraftService.Save(BuildInvoiceDraft());

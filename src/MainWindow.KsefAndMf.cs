@@ -174,7 +174,7 @@ namespace PrinoNex
             if (nip != _buyerRiskNip)
             {
                 SetBuyerVatStatus(string.Empty, null);
-                SetBuyerRisk(string.Empty, "NotChecked", string.Empty, null);
+                SetBuyerRisk(string.Empty, KrsRiskLevels.NotChecked, string.Empty, null);
             }
 
             if (!ShouldAutoLookupMf(nip, _lastBuyerLookupNip, txtNabywcaNazwa.Text, txtNabywcaAdres.Text))
@@ -200,7 +200,7 @@ namespace PrinoNex
             if (nip != _contractorRiskNip)
             {
                 SetContractorVatStatus(string.Empty, null);
-                SetContractorRisk(string.Empty, "NotChecked", string.Empty, null);
+                SetContractorRisk(string.Empty, KrsRiskLevels.NotChecked, string.Empty, null);
             }
 
             if (!ShouldAutoLookupMf(nip, _lastContractorLookupNip, txtKartKontrahentNazwa.Text, txtKartKontrahentAdres.Text))
@@ -305,7 +305,7 @@ namespace PrinoNex
         private void SetBuyerRisk(string krs, string level, string details, DateTime? checkedAt)
         {
             _buyerKrsNumber = krs?.Trim() ?? string.Empty;
-            _buyerKrsRiskLevel = string.IsNullOrWhiteSpace(level) ? "NotChecked" : level;
+            _buyerKrsRiskLevel = string.IsNullOrWhiteSpace(level) ? KrsRiskLevels.NotChecked : level;
             _buyerKrsRiskDetails = details?.Trim() ?? string.Empty;
             _buyerKrsRiskCheckedAt = checkedAt;
             _buyerRiskNip = NormalizeNip(txtNabywcaNip.Text);
@@ -315,7 +315,7 @@ namespace PrinoNex
         private void SetContractorRisk(string krs, string level, string details, DateTime? checkedAt)
         {
             _contractorKrsNumber = krs?.Trim() ?? string.Empty;
-            _contractorKrsRiskLevel = string.IsNullOrWhiteSpace(level) ? "NotChecked" : level;
+            _contractorKrsRiskLevel = string.IsNullOrWhiteSpace(level) ? KrsRiskLevels.NotChecked : level;
             _contractorKrsRiskDetails = details?.Trim() ?? string.Empty;
             _contractorKrsRiskCheckedAt = checkedAt;
             _contractorRiskNip = NormalizeNip(txtKartKontrahentNip.Text);
@@ -327,18 +327,18 @@ namespace PrinoNex
             badge.Visibility = hasValidNip ? Visibility.Visible : Visibility.Collapsed;
             badge.Content = level switch
             {
-                "Clear" => "Ocena: brak ostrzeżeń",
-                "Attention" => "Ocena: wymaga uwagi",
-                "High" => "Ocena: wysokie ryzyko",
-                "OutsideKrs" => "Ocena: poza KRS",
+                KrsRiskLevels.Clear => "Ocena: brak ostrzeżeń",
+                KrsRiskLevels.Attention => "Ocena: wymaga uwagi",
+                KrsRiskLevels.High => "Ocena: wysokie ryzyko",
+                KrsRiskLevels.OutsideKrs => "Ocena: poza KRS",
                 _ => "Ocena: nie sprawdzono"
             };
 
             (Brush background, Brush foreground) = level switch
             {
-                "Clear" => (new SolidColorBrush(Color.FromRgb(220, 252, 231)), new SolidColorBrush(Color.FromRgb(22, 101, 52))),
-                "Attention" => (new SolidColorBrush(Color.FromRgb(254, 243, 199)), new SolidColorBrush(Color.FromRgb(146, 64, 14))),
-                "High" => (new SolidColorBrush(Color.FromRgb(254, 226, 226)), new SolidColorBrush(Color.FromRgb(153, 27, 27))),
+                KrsRiskLevels.Clear => (new SolidColorBrush(Color.FromRgb(220, 252, 231)), new SolidColorBrush(Color.FromRgb(22, 101, 52))),
+                KrsRiskLevels.Attention => (new SolidColorBrush(Color.FromRgb(254, 243, 199)), new SolidColorBrush(Color.FromRgb(146, 64, 14))),
+                KrsRiskLevels.High => (new SolidColorBrush(Color.FromRgb(254, 226, 226)), new SolidColorBrush(Color.FromRgb(153, 27, 27))),
                 _ => (new SolidColorBrush(Color.FromRgb(226, 232, 240)), new SolidColorBrush(Color.FromRgb(71, 85, 105)))
             };
 
@@ -367,17 +367,17 @@ namespace PrinoNex
 
         private void ShowRiskDetails(string krs, string level, string details, DateTime? checkedAt)
         {
-            string riskLevel = string.IsNullOrWhiteSpace(level) ? "NotChecked" : level;
+            string riskLevel = string.IsNullOrWhiteSpace(level) ? KrsRiskLevels.NotChecked : level;
             string checkedInfo = checkedAt.HasValue ? $"\nSprawdzono: {checkedAt.Value:dd.MM.yyyy HH:mm}." : string.Empty;
             string krsText = string.IsNullOrWhiteSpace(krs) ? string.Empty : "\nKRS: " + krs + ".";
             string legend = "\n\nZielony — brak rozpoznanych wpisów ostrzegawczych.\nPomarańczowy — wpis wymaga uwagi.\nCzerwony — likwidacja, upadłość, restrukturyzacja lub podobny poważny wpis.";
 
             (PopupType type, string title, string message) = riskLevel switch
             {
-                "Clear" => (PopupType.Success, "Brak ostrzeżeń w KRS", "W aktualnym odpisie KRS nie znaleziono rozpoznanych wpisów ostrzegawczych."),
-                "Attention" => (PopupType.Warning, "Kontrahent wymaga uwagi", string.IsNullOrWhiteSpace(details) ? "KRS zawiera wpis wymagający dodatkowego sprawdzenia." : details),
-                "High" => (PopupType.Warning, "Wysokie ryzyko w KRS", string.IsNullOrWhiteSpace(details) ? "KRS zawiera poważny wpis dotyczący sytuacji podmiotu." : details),
-                "OutsideKrs" => (PopupType.Info, "Podmiot poza KRS", "Biała Lista nie zwróciła numeru KRS. Tak bywa m.in. przy jednoosobowych działalnościach. Nie jest to ocena pozytywna ani negatywna."),
+                KrsRiskLevels.Clear => (PopupType.Success, "Brak ostrzeżeń w KRS", "W aktualnym odpisie KRS nie znaleziono rozpoznanych wpisów ostrzegawczych."),
+                KrsRiskLevels.Attention => (PopupType.Warning, "Kontrahent wymaga uwagi", string.IsNullOrWhiteSpace(details) ? "KRS zawiera wpis wymagający dodatkowego sprawdzenia." : details),
+                KrsRiskLevels.High => (PopupType.Warning, "Wysokie ryzyko w KRS", string.IsNullOrWhiteSpace(details) ? "KRS zawiera poważny wpis dotyczący sytuacji podmiotu." : details),
+                KrsRiskLevels.OutsideKrs => (PopupType.Info, "Podmiot poza KRS", "Biała Lista nie zwróciła numeru KRS. Tak bywa m.in. przy jednoosobowych działalnościach. Nie jest to ocena pozytywna ani negatywna."),
                 _ => (PopupType.Info, "Ocena nie została wykonana", "Dane KRS nie zostały jeszcze sprawdzone. Kliknij chmurkę VAT albo użyj odświeżania w kartotece kontrahentów.")
             };
 

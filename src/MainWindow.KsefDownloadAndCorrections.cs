@@ -475,7 +475,7 @@ namespace PrinoNex
             txtNabywcaNip.Clear();
             txtNabywcaAdres.Clear();
             SetBuyerVatStatus(string.Empty, null);
-            SetBuyerRisk(string.Empty, "NotChecked", string.Empty, null);
+            SetBuyerRisk(string.Empty, KrsRiskLevels.NotChecked, string.Empty, null);
             cmbKontrahentZKartoteki.SelectedIndex = -1;
 
             // 3. Pozycje i kaucje.

@@ -31,8 +31,8 @@ namespace PrinoNex
                 var status = string.IsNullOrWhiteSpace(result.VatStatus) ? "brak informacji" : result.VatStatus;
                 var title = result.GusLookupFailed ? "Sprawdzono VAT, ale GUS nie zwrócił danych" : result.KrsDataApplied ? "Sprawdzono dane firmy, VAT i KRS" : "Sprawdzono dane firmy i VAT";
                 var gusInfo = result.GusDataApplied ? $"Nazwa, REGON {result.Regon} i adres pochodzą z GUS BIR.\n" : result.GusLookupFailed ? "GUS chwilowo nie zwrócił nazwy i adresu. Możesz spróbować ponownie, klikając status VAT.\n" : string.Empty;
-                var krsInfo = result.KrsRiskLevel switch { "Clear" => "\nOcena KRS: brak rozpoznanych wpisów ostrzegawczych.", "Attention" => "\nOcena KRS: wymaga uwagi — kliknij chmurkę Ocena, aby zobaczyć szczegóły.", "High" => "\nOcena KRS: wysokie ryzyko — kliknij chmurkę Ocena, aby zobaczyć szczegóły.", "OutsideKrs" => "\nOcena KRS: podmiot poza KRS.", _ => "\nOcena KRS: nie udało się sprawdzić." };
-                var popupType = result.GusLookupFailed || result.KrsRiskLevel is "Attention" or "High" ? PopupType.Warning : PopupType.Info;
+                var krsInfo = result.KrsRiskLevel switch { KrsRiskLevels.Clear => "\nOcena KRS: brak rozpoznanych wpisów ostrzegawczych.", KrsRiskLevels.Attention => "\nOcena KRS: wymaga uwagi — kliknij chmurkę Ocena, aby zobaczyć szczegóły.", KrsRiskLevels.High => "\nOcena KRS: wysokie ryzyko — kliknij chmurkę Ocena, aby zobaczyć szczegóły.", KrsRiskLevels.OutsideKrs => "\nOcena KRS: podmiot poza KRS.", _ => "\nOcena KRS: nie udało się sprawdzić." };
+                var popupType = result.GusLookupFailed || result.KrsRiskLevel is KrsRiskLevels.Attention or KrsRiskLevels.High ? PopupType.Warning : PopupType.Info;
                 PokazInfoPopup(popupType, title, $"{gusInfo}Status VAT: {status}.{krsInfo}");
                 return true;
             }

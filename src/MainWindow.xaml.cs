@@ -39,12 +39,12 @@ namespace PrinoNex
         private string _lastContractorLookupNip = string.Empty;
         private string _buyerVatStatus = string.Empty;
         private string _buyerKrsNumber = string.Empty;
-        private string _buyerKrsRiskLevel = "NotChecked";
+        private string _buyerKrsRiskLevel = KrsRiskLevels.NotChecked;
         private string _buyerKrsRiskDetails = string.Empty;
         private string _buyerRiskNip = string.Empty;
         private string _contractorVatStatus = string.Empty;
         private string _contractorKrsNumber = string.Empty;
-        private string _contractorKrsRiskLevel = "NotChecked";
+        private string _contractorKrsRiskLevel = KrsRiskLevels.NotChecked;
         private string _contractorKrsRiskDetails = string.Empty;
         private string _contractorRiskNip = string.Empty;
         private string _dashboardKsefMessage = string.Empty;
@@ -371,17 +371,17 @@ namespace PrinoNex
 
         private void OpenNewInvoiceFromDashboard_Click(object sender, RoutedEventArgs e)
         {
-            tabControlMain.SelectedIndex = 1;
+            tabControlMain.SelectedItem = tabNewInvoice;
         }
 
         private void OpenInvoicesFromDashboard_Click(object sender, RoutedEventArgs e)
         {
-            tabControlMain.SelectedIndex = 2;
+            tabControlMain.SelectedItem = tabSales;
         }
 
         private void OpenContractorsFromDashboard_Click(object sender, RoutedEventArgs e)
         {
-            tabControlMain.SelectedIndex = 4;
+            tabControlMain.SelectedItem = tabDirectories;
         }
 
         private void CheckForOverdueInvoicesOnStartup()
@@ -431,7 +431,7 @@ namespace PrinoNex
         private void OpenOverdueInvoices_Click(object sender, RoutedEventArgs e)
         {
             OverdueInvoicesToast.Visibility = Visibility.Collapsed;
-            tabControlMain.SelectedIndex = 2;
+            tabControlMain.SelectedItem = tabSales;
             txtFiltrFaktury.Clear();
             dtpFiltrFakturyOd.SelectedDate = null;
             dtpFiltrFakturyDo.SelectedDate = null;

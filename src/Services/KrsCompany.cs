@@ -11,7 +11,7 @@ public sealed class KrsCompany
     public string Nip { get; init; } = string.Empty;
     public string Address { get; init; } = string.Empty;
     public bool HasCompleteAddress { get; init; }
-    public string RiskLevel { get; init; } = "Clear";
+    public string RiskLevel { get; init; } = KrsRiskLevels.Clear;
     public IReadOnlyList<KrsRiskAlert> RiskAlerts { get; init; } = [];
     public string RiskDetails => string.Join(Environment.NewLine, RiskAlerts.Select(x => $"• {x.Title} — {x.Explanation} ({x.Section})"));
 }
@@ -21,5 +21,5 @@ public sealed class KrsRiskAlert
     public string Section { get; init; } = string.Empty;
     public string Title { get; init; } = string.Empty;
     public string Explanation { get; init; } = string.Empty;
-    public string Level { get; init; } = "Attention";
+    public string Level { get; init; } = KrsRiskLevels.Attention;
 }

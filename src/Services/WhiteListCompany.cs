@@ -21,7 +21,7 @@ namespace PrinoNex.Services
         public bool KrsAddressApplied { get; init; }
         public string Krs { get; init; } = string.Empty;
         public string Regon { get; init; } = string.Empty;
-        public string KrsRiskLevel { get; init; } = "NotChecked";
+        public string KrsRiskLevel { get; init; } = KrsRiskLevels.NotChecked;
         public string KrsRiskDetails { get; init; } = string.Empty;
         public DateTime? KrsRiskCheckedAt { get; init; }
     }

@@ -190,7 +190,7 @@ public sealed class WhiteListService
             Address = AddressFormatter.FormatForDisplay(SelectBestAddress(subject.ResidenceAddress, subject.WorkingAddress)),
             VatStatus = subject.StatusVat ?? string.Empty,
             Krs = krs,
-            KrsRiskLevel = string.IsNullOrWhiteSpace(krs) ? "OutsideKrs" : "NotChecked",
+            KrsRiskLevel = string.IsNullOrWhiteSpace(krs) ? KrsRiskLevels.OutsideKrs : KrsRiskLevels.NotChecked,
             KrsRiskCheckedAt = string.IsNullOrWhiteSpace(krs) ? DateTime.Now : null,
             AccountNumbers = subject.AccountNumbers ?? Array.Empty<string>()
         };

@@ -6,6 +6,7 @@ using System.Globalization;
 using System.Linq;
 using Microsoft.Data.Sqlite;
 using Fakturki.Models;
+using PrinoNex.Services;
 
 namespace Fakturki.Data
 {
@@ -1241,7 +1242,7 @@ namespace Fakturki.Data
                 VatStatus = reader.IsDBNull(9) ? "" : reader.GetString(9),
                 VatStatusCheckedAt = reader.IsDBNull(10) ? null : DateTime.Parse(reader.GetString(10), CultureInfo.InvariantCulture),
                 KrsNumber = reader.IsDBNull(11) ? "" : reader.GetString(11),
-                KrsRiskLevel = reader.IsDBNull(12) ? "NotChecked" : reader.GetString(12),
+                KrsRiskLevel = reader.IsDBNull(12) ? KrsRiskLevels.NotChecked : reader.GetString(12),
                 KrsRiskDetails = reader.IsDBNull(13) ? "" : reader.GetString(13),
                 KrsRiskCheckedAt = reader.IsDBNull(14) ? null : DateTime.Parse(reader.GetString(14), CultureInfo.InvariantCulture)
             });
@@ -1327,7 +1328,7 @@ namespace Fakturki.Data
             var command = connection.CreateCommand();
             command.CommandText = "UPDATE Kontrahenci SET KrsNumber=@krs,KrsRiskLevel=@level,KrsRiskDetails=@details,KrsRiskCheckedAt=@date WHERE Id IN (" + string.Join(',', ids) + ");";
             command.Parameters.AddWithValue("@krs", krsNumber ?? string.Empty);
-            command.Parameters.AddWithValue("@level", string.IsNullOrWhiteSpace(level) ? "NotChecked" : level);
+            command.Parameters.AddWithValue("@level", string.IsNullOrWhiteSpace(level) ? KrsRiskLevels.NotChecked : level);
             command.Parameters.AddWithValue("@details", details ?? string.Empty);
             command.Parameters.AddWithValue("@date", checkedAt.HasValue ? checkedAt.Value.ToString("O", CultureInfo.InvariantCulture) : DBNull.Value);
             command.ExecuteNonQuery();
@@ -1364,7 +1365,7 @@ namespace Fakturki.Data
             command.Parameters.AddWithValue("@vat", vatStatus ?? string.Empty);
             command.Parameters.AddWithValue("@vatDate", vatCheckedAt.ToString("O", CultureInfo.InvariantCulture));
             command.Parameters.AddWithValue("@krs", krsNumber ?? string.Empty);
-            command.Parameters.AddWithValue("@risk", string.IsNullOrWhiteSpace(riskLevel) ? "NotChecked" : riskLevel);
+            command.Parameters.AddWithValue("@risk", string.IsNullOrWhiteSpace(riskLevel) ? KrsRiskLevels.NotChecked : riskLevel);
             command.Parameters.AddWithValue("@details", riskDetails ?? string.Empty);
             command.Parameters.AddWithValue("@riskDate", riskCheckedAt.HasValue
                 ? riskCheckedAt.Value.ToString("O", CultureInfo.InvariantCulture)

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using PrinoNex.Services;
 
 namespace Fakturki.Models
 {
@@ -111,16 +112,16 @@ namespace Fakturki.Models
 
         // Ryzyko KRS ────────────────────────────────────────────────
         public string KrsNumber { get; set; } = "";
-        public string KrsRiskLevel { get; set; } = "NotChecked";
+        public string KrsRiskLevel { get; set; } = KrsRiskLevels.NotChecked;
         public string KrsRiskDetails { get; set; } = "";
         public DateTime? KrsRiskCheckedAt { get; set; }
 
         public string KrsRiskLabel => KrsRiskLevel switch
         {
-            "Clear" => "✓ Brak ostrzeżeń",
-            "Attention" => "! Wymaga uwagi",
-            "High" => "⚠ Wysokie ryzyko",
-            "OutsideKrs" => "Poza KRS",
+            KrsRiskLevels.Clear => "✓ Brak ostrzeżeń",
+            KrsRiskLevels.Attention => "! Wymaga uwagi",
+            KrsRiskLevels.High => "⚠ Wysokie ryzyko",
+            KrsRiskLevels.OutsideKrs => "Poza KRS",
             _ => "Nie sprawdzono"
         };
     }
