@@ -65,7 +65,7 @@ namespace PrinoNex
         {
             DispatcherUnhandledException += (s, e) =>
             {
-                CrashReporterService.ReportExceptionAsync(e.Exception, "Wątek graficzny (UI Dispatcher)", false).ConfigureAwait(false);
+                _ = CrashReporterService.ReportExceptionAsync(e.Exception, "Wątek graficzny (UI Dispatcher)", false);
 
                 try
                 {
@@ -109,7 +109,7 @@ namespace PrinoNex
 
             TaskScheduler.UnobservedTaskException += (s, e) =>
             {
-                CrashReporterService.ReportExceptionAsync(e.Exception, "Zadanie asynchroniczne w tle (TaskScheduler)", false).ConfigureAwait(false);
+                _ = CrashReporterService.ReportExceptionAsync(e.Exception, "Zadanie asynchroniczne w tle (TaskScheduler)", false);
                 e.SetObserved();
             };
         }

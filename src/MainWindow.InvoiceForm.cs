@@ -437,7 +437,7 @@ namespace PrinoNex {
                 InitialDirectory = Directory.Exists(folderPdf) ? folderPdf : Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments),
                 FileName = BezpiecznaNazwaPliku(faktura.Numer ?? string.Empty) + ".pdf"
             };
-            if (dialog.ShowDialog().GetValueOrDefault()) {
+            if (dialog.ShowDialog() == true) {
                 bool byłaEdycja = _trybEdycjiFaktury;
                 try {
                     PdfGenerator generatorPdf = new PdfGenerator();
@@ -481,7 +481,7 @@ namespace PrinoNex {
                 RefreshWarehouse();
                 return;
             }
-            bool wplywNaMagazyn = chkWarehouseEffect.IsChecked.GetValueOrDefault();
+            bool wplywNaMagazyn = chkWarehouseEffect.IsChecked == true;
             Warehouse.SetSaleEffect(faktura.Id, wplywNaMagazyn);
             if (wplywNaMagazyn) {
                 Warehouse.SyncSale(faktura.Id, faktura.Numer ?? string.Empty, faktura.DataSprzedazy, faktura.Pozycje, faktura.Nabywca?.Nazwa ?? string.Empty, faktura.Nabywca?.NIP ?? string.Empty);

@@ -70,8 +70,7 @@ namespace PrinoNex
                 }
                 if (requestId != _costDetailsRequestId || CostEditorOverlay.Visibility != Visibility.Visible) return;
 
-                string xml = cachedXml;
-                var xDoc = XDocument.Parse(xml);
+                var xDoc = XDocument.Parse(cachedXml);
                 var faktura = new PrinoNex.Services.KsefXmlParser().Parse(xDoc);
                 var items = faktura.Pozycje ?? new List<PozycjaFaktury>();
                 faktura.NumerKSeF = cost.KsefNumber;
@@ -85,12 +84,12 @@ namespace PrinoNex
                 txtCostPdfMessage.Text = "Lokalny generator CIRF/MF tworzy PDF ze źródłowego XML KSeF…";
                 var previewFolder = Path.Combine(CompanyManager.ActiveEnvironmentFolder, "Previews");
                 Directory.CreateDirectory(previewFolder);
-                string xmlHash = Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(xml))).Substring(0, 12);
+                string xmlHash = Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(cachedXml))).Substring(0, 12);
                 string pdfPath = Path.Combine(previewFolder,
                     BezpiecznaNazwaPliku(cost.InvoiceNumber) + "_" + xmlHash + "_CIRF1131.pdf");
                 if (!File.Exists(pdfPath) || new FileInfo(pdfPath).Length == 0)
                 {
-                    await KsefOfficialPdfService.GenerateAsync(xml, CreateOfficialKsefPdfData(cost, faktura), pdfPath);
+                    await KsefOfficialPdfService.GenerateAsync(cachedXml, CreateOfficialKsefPdfData(cost, faktura), pdfPath);
                 }
                 if (requestId != _costDetailsRequestId || CostEditorOverlay.Visibility != Visibility.Visible) return;
 
@@ -266,9 +265,7 @@ namespace PrinoNex
     object sender,
     MouseButtonEventArgs e)
         {
-            var row = dgvFakturyKsef.SelectedItem;
-
-            if (row is not FakturaKsef faktura)
+            if (dgvFakturyKsef.SelectedItem is not FakturaKsef faktura)
                 return;
 
             var cancellation = new CancellationTokenSource();
@@ -336,7 +333,7 @@ namespace PrinoNex
             var source = db.GetFakturaById(selectedRow.Id);
             string nextNumber = db.GetNextPackagingNoteNumber(DateTime.Today);
             var window = new PackagingNoteWindow(source, nextNumber) { Owner = this };
-            if (!window.ShowDialog().GetValueOrDefault() || window.Note == null) return;
+            if (!window.ShowDialog() == true || window.Note == null) return;
 
             try
             {

@@ -238,7 +238,7 @@ namespace PrinoNex
                 try
                 {
                     var pdfGen = new PdfGenerator();
-                    pdfGen.GenerujPdf(faktura, null, false, null, null);
+                    pdfGen.GenerujPdf(faktura);
                 }
                 catch { }
 
@@ -252,7 +252,7 @@ namespace PrinoNex
                 var xmlGenerator = new KsefXmlGenerator();
                 xmlGenerator.ZapiszXmlDoPliku(faktura, xmlPath);
 
-                var ksef = new KsefApiService(null);
+                var ksef = new KsefApiService();
 
                 ksef.StatusChanged = status =>
                 {
@@ -288,14 +288,13 @@ namespace PrinoNex
 
         private void dgvFaktury_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
-            var btn = FindName("btnWyslijZListy") as Button;
-            if (btn == null || btnEdytujFakture == null || btnUsunFakture == null)
+            if (btnWyslijZListy == null || btnEdytujFakture == null || btnUsunFakture == null)
                 return;
 
             var selected = dgvFaktury.SelectedItem is FakturaListaItem;
             var item = dgvFaktury.SelectedItem as FakturaListaItem;
             var canSend = selected && item.CanSendToKsef;
-            btn.IsEnabled = canSend && !_licenseReadOnly;
+            btnWyslijZListy.IsEnabled = canSend && !_licenseReadOnly;
             btnEdytujFakture.IsEnabled = canSend && !_licenseReadOnly;
             btnUsunFakture.IsEnabled = canSend && !_licenseReadOnly;
             btnWystawPodobna.IsEnabled = selected && !_licenseReadOnly;

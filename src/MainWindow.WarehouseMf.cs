@@ -57,7 +57,7 @@ namespace PrinoNex
             }
             var companyId = CompanyManager.ActiveCompany.Id;
             var dialog = new CompanySelectionWindow { Owner = this };
-            if (!dialog.ShowDialog().GetValueOrDefault() && CompanyManager.ActiveCompany.Id == companyId)
+            if (!dialog.ShowDialog() == true && CompanyManager.ActiveCompany.Id == companyId)
             {
                 return;
             }

@@ -317,7 +317,7 @@ namespace PrinoNex
                     if (warehouseLines.Count > 0)
                         _repository.ImportReceipt(_source, warehouseLines, true, _lines);
                     else
-                        new Fakturki.Data.Database(null).SaveManualPurchaseCost(_source, _lines);
+                        new Fakturki.Data.Database().SaveManualPurchaseCost(_source, _lines);
                     Imported = true;
                     DialogResult = true;
                     return;

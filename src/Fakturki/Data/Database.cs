@@ -20,7 +20,7 @@ namespace Fakturki.Data
             databasePath ??= PrinoNex.Models.CompanyManager.ActiveDatabasePath;
             ConnectionString = "Data Source=" + databasePath;
 
-            var folder = System.IO.Path.GetDirectoryName(ConnectionString.Replace("Data Source=", ""));
+            var folder = System.IO.Path.GetDirectoryName(databasePath);
 
             if (!string.IsNullOrEmpty(folder) &&
                 !System.IO.Directory.Exists(folder))
@@ -1637,7 +1637,7 @@ namespace Fakturki.Data
                         CenaBruttoPrzedKorekta = pozReader.IsDBNull(11) ? 0 : pozReader.GetDecimal(11),
                         CenaBruttoPoKorekcie = pozReader.IsDBNull(12) ? 0 : pozReader.GetDecimal(12),
                         WarehouseProductId = pozReader.IsDBNull(13)
-                            ? (long?)null
+                            ? null
                             : pozReader.GetInt64(13)
                     }
                 );
