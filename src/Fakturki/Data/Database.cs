@@ -2163,17 +2163,17 @@ namespace Fakturki.Data
                 ("Faktury", "UpoPath"),
                 ("WysylkiKsef", "SciezkaXml")
             };
-            foreach (var target in targets)
+            foreach (var (table, column) in targets)
             {
                 using var command = connection.CreateCommand();
                 command.Transaction = transaction;
                 command.CommandText = $@"
-                    UPDATE {target.Item1}
-                    SET {target.Item2} = @newRoot || substr({target.Item2}, @suffixStart)
-                    WHERE {target.Item2} IS NOT NULL
-                      AND lower(substr({target.Item2}, 1, @oldLength)) = lower(@oldRoot)
-                      AND (length({target.Item2}) = @oldLength
-                           OR substr({target.Item2}, @suffixStart, 1) IN ('\', '/'));";
+                    UPDATE {table}
+                    SET {column} = @newRoot || substr({column}, @suffixStart)
+                    WHERE {column} IS NOT NULL
+                      AND lower(substr({column}, 1, @oldLength)) = lower(@oldRoot)
+                      AND (length({column}) = @oldLength
+                           OR substr({column}, @suffixStart, 1) IN ('\', '/'));";
                 command.Parameters.AddWithValue("@newRoot", newRoot);
                 command.Parameters.AddWithValue("@oldRoot", oldRoot);
                 command.Parameters.AddWithValue("@oldLength", oldRoot.Length);
